@@ -276,7 +276,7 @@ namespace BRATAVIK.Highseat
             // this its typed value would be lost on close.
             Commit(_lastFocused);                    // Esc still lands on that same frame
             // Flushed after both commits, so those committed values are in what gets written.
-            ModSettings.Flush(includeFiles: true);   // everything, in case the mod is disabled next
+            ModSettings.Flush(force: true);   // everything, in case the mod is disabled next
             // The closing key reaches the game on the next frames, so keep blocking it briefly.
             _guardUntilFrame = Time.frameCount + 4;
             // Saved after the flush and before the cursor is re-locked; SaveRect itself refuses a
@@ -1725,7 +1725,7 @@ namespace BRATAVIK.Highseat
             // Commits a field that lost focus and flushes it on each Mods frame, so an edited
             // value applies without closing the panel.
             CommitLapsedFocus();
-            ModSettings.Flush(includeFiles: false);   // what was just edited
+            ModSettings.Flush(force: false);   // what was just edited
 
             List<ModEntry> mods = ModSettings.Mods;
             if (mods == null || mods.Count == 0)

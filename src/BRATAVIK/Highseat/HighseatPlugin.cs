@@ -358,7 +358,7 @@ namespace BRATAVIK.Highseat
 
         private void OnDestroy()
         {
-            _harmony?.UnpatchSelf();
+            _harmony?.UnpatchAll(PluginGuid);
         }
     }
 }

@@ -291,7 +291,7 @@ namespace BRATAVIK.Highseat
             }
         }
 
-        private static string PlatformIdOf(long uid)
+        internal static string PlatformIdOf(long uid)
         {
             try
             {
@@ -309,7 +309,7 @@ namespace BRATAVIK.Highseat
             return null;
         }
 
-        private static bool SenderIsAdmin(string platformId)
+        internal static bool SenderIsAdmin(string platformId)
         {
             if (string.IsNullOrEmpty(platformId)) { return false; }
             try

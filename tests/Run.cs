@@ -1,0 +1,40 @@
+// Starts the plug-ins once, as the loader does, and sets up the stand-in world for each test.
+using System.Collections.Generic;
+using System.IO;
+using BepInEx;
+using BepInEx.Bootstrap;
+using BepInEx.Logging;
+using UnityEngine;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+static class Run
+{
+    static bool s_started;
+
+    public static void Start()
+    {
+        if (s_started) return;
+        s_started = true;
+        ManualLogSource.Echo = false;
+        Paths.ConfigPath = Path.Combine(Path.GetTempPath(), "highseat-tests", "config");
+        if (Directory.Exists(Paths.ConfigPath)) Directory.Delete(Paths.ConfigPath, true);
+        Chainloader.Start<BRATAVIK.Highseat.HighseatPlugin>();
+    }
+
+    /// <summary>Leaves any world (a frame runs, so the plug-ins see it go), then enters a new one.</summary>
+    public static ZNet World(System.Func<ZNet> enter)
+    {
+        Start();
+        StandIn.Leave();
+        Frames.Run(2);
+        ZNet net = enter();
+        Frames.Run(2);
+        return net;
+    }
+
+    /// <summary>Log lines written from here on.</summary>
+    public static int Mark() => ManualLogSource.Kept.Count;
+    public static List<string> Since(int mark) => ManualLogSource.Kept.GetRange(mark, ManualLogSource.Kept.Count - mark);
+}
