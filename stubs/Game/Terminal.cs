@@ -1,16 +1,16 @@
-// Stand-in for the game's console: Terminal with its command table, Console (the text console the
-// game opens on its key), and the commands the panel runs, each doing the plain state change its
-// name says and printing through AddString.
+// Stand-in for the game's console: Terminal with its command table and Console (the text console
+// the game opens on its key). The commands live beside it (Commands.*.cs), each doing the plain
+// state change its name says and printing through AddString.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
-public class Terminal : MonoBehaviour
+public partial class Terminal : MonoBehaviour
 {
     public static bool m_cheat;
-    static Dictionary<string, ConsoleCommand> commands = new Dictionary<string, ConsoleCommand>();
+    static Dictionary<string, ConsoleCommand> commands;
     public readonly List<string> m_chatBuffer = new List<string>();
 
     public class ConsoleEventArgs
@@ -46,7 +46,7 @@ public class Terminal : MonoBehaviour
             OnlyServer = onlyServer;
             RemoteCommand = remoteCommand;
             m_tabOptionsFetcher = optionsFetcher;
-            commands[Command] = this;
+            (commands ??= new Dictionary<string, ConsoleCommand>())[Command] = this;
         }
 
         public List<string> GetTabOptions() => m_tabOptionsFetcher?.Invoke();
@@ -89,15 +89,6 @@ public class Terminal : MonoBehaviour
             return;
         }
         command.RunAction(new ConsoleEventArgs { Args = args, FullLine = text, Context = this });
-    }
-
-    static Terminal()
-    {
-        new ConsoleCommand("devcommands", "toggles cheats", args =>
-        {
-            m_cheat = !m_cheat;
-            args.Context.AddString("Dev commands: " + m_cheat);
-        });
     }
 }
 
