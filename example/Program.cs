@@ -14,10 +14,11 @@ static class Program
         Paths.ConfigPath = Path.Combine(Path.GetTempPath(), "highseat-example", "config");
         Directory.CreateDirectory(Paths.ConfigPath);
 
+        Chainloader.Start<BRATAVIK.Highseat.HighseatPlugin>();
+        Chainloader.Start<HighSeat.HighSeatPlugin>();
+
         StandIn.Host("Ragnhild", "Steam_76561190000000001", "Steam_76561190000000001");
         StandIn.AddPeer("Torvald", "Steam_76561190000000002", new Vector3(40f, 0f, 25f));
-
-        Chainloader.Start<BRATAVIK.Highseat.HighseatPlugin>();
         Frames.Run(5);
 
         Frames.Press(KeyCode.F5);

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using BepInEx;
 using BepInEx.Bootstrap;
+using BepInEx.Configuration;
 using BepInEx.Logging;
 using UnityEngine;
 using Xunit;
@@ -20,7 +21,19 @@ static class Run
         ManualLogSource.Echo = false;
         Paths.ConfigPath = Path.Combine(Path.GetTempPath(), "highseat-tests", "config");
         if (Directory.Exists(Paths.ConfigPath)) Directory.Delete(Paths.ConfigPath, true);
+#if BATCHMODE
+        Application.isBatchMode = true;
+#endif
         Chainloader.Start<BRATAVIK.Highseat.HighseatPlugin>();
+        Chainloader.Start<HighSeat.HighSeatPlugin>();
+    }
+
+    /// <summary>Sets a plug-in's setting as its config entry does.</summary>
+    public static void Set<T>(string guid, string key, T value)
+    {
+        Start();
+        foreach (ConfigEntryBase entry in Chainloader.PluginInfos[guid].Instance.Config.Values)
+            if (entry.Definition.Key == key) ((ConfigEntry<T>)entry).Value = value;
     }
 
     /// <summary>Leaves any world (a frame runs, so the plug-ins see it go), then enters a new one.</summary>

@@ -40,8 +40,9 @@ namespace HighSeat
         [HarmonyPrefix]
         private static bool EmptyPassword(string password, ref bool __result)
         {
-            // A non-empty password goes through the game's own check.
-            if (!string.IsNullOrEmpty(password))
+            // A non-empty password, or a server without the setting, goes through the game's own
+            // check.
+            if (!string.IsNullOrEmpty(password) || !Settings.OpenServer.Value)
             {
                 return true;
             }

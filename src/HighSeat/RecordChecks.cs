@@ -130,7 +130,7 @@ namespace HighSeat
             if (info == null) return null;
             // Any kind of patch counts; the first kind present gives the owner.
             return First(info.Prefixes) ?? First(info.Postfixes) ?? First(info.Transpilers) ??
-                   First(info.Finalizers) ?? First(info.ILManipulators);
+                   First(info.Finalizers) ?? First(info.InnerPrefixes) ?? First(info.InnerPostfixes);
         }
 
         private static string First(System.Collections.ObjectModel.ReadOnlyCollection<Patch> patches)

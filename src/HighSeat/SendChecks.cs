@@ -96,9 +96,9 @@ internal static class SendChecks
         // An unpatched method has no patch info, so nothing else patches it.
         if (info == null) return null;
         // Only prefixes can be on the allow list; any other mod's postfix, transpiler, finalizer
-        // or IL manipulator counts.
+        // or inner patch counts.
         return Other(info.Prefixes, prefixes: true) ?? Other(info.Postfixes)
-               ?? Other(info.Transpilers) ?? Other(info.Finalizers) ?? Other(info.ILManipulators);
+               ?? Other(info.Transpilers) ?? Other(info.Finalizers) ?? Other(info.InnerPrefixes) ?? Other(info.InnerPostfixes);
     }
 
     // Names the first patch that is neither this mod's own nor one of the allowed prefixes.

@@ -331,7 +331,7 @@ namespace HighSeat
                 ?? (allowPostfixes ? null : Other(patches.Postfixes))
                 ?? Other(patches.Transpilers)
                 ?? Other(patches.Finalizers)
-                ?? Other(patches.ILManipulators);
+                ?? Other(patches.InnerPrefixes) ?? Other(patches.InnerPostfixes);
             return owner == null ? null : owner + " also patches " + Name(method);
         }
 

@@ -204,6 +204,7 @@ public class ZRoutedRpc
             pkg.Write(m_parameters);
         }
 
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public void Deserialize(ZPackage pkg)
         {
             m_msgID = pkg.ReadLong();
@@ -306,7 +307,7 @@ public class ZRoutedRpc
         if (m_server && data.m_targetPeerID != m_id) RouteRPC(data);
     }
 
-    /// <summary>Hands in a call as if the peer with this id had sent it.</summary>
+    /// <summary>Hands in a call as if the peer with this id had sent it: read from the bytes it came in.</summary>
     public void HandIn(long senderPeerID, long targetPeerID, string methodName, params object[] parameters)
     {
         RoutedRPCData data = new RoutedRPCData
@@ -318,8 +319,10 @@ public class ZRoutedRpc
             m_methodHash = methodName.GetStableHashCode(),
         };
         ZRpc.Serialize(parameters, ref data.m_parameters);
-        data.m_parameters.SetPos(0);
-        HandIn(data);
+        ZPackage pkg = new ZPackage();
+        data.Serialize(pkg);
+        pkg.SetPos(0);
+        RPC_RoutedRPC(null, pkg);
     }
 
     void HandleRoutedRPC(RoutedRPCData data)

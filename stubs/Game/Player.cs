@@ -70,6 +70,13 @@ public class Player : Humanoid
     public void SetNoPlacementCost(bool value) => m_noPlacementCost = value;
     public void ToggleNoPlacementCost() => m_noPlacementCost = !m_noPlacementCost;
 
+    // Getting up from a bed or a seat.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void AttachStop()
+    {
+        if (m_nview != null && m_nview.IsValid()) m_nview.GetZDO().Set(ZDOVars.s_inBed, false);
+    }
+
     public bool TryGetUniqueKeyValue(string key, out string value) => m_uniques.TryGetValue(key, out value);
     public void AddUniqueKeyValue(string key, string value) => m_uniques[key] = value;
 

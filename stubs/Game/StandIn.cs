@@ -10,12 +10,24 @@ public static class StandIn
     static GameObject s_root;
     static long s_nextPeer = 2000;
 
+    /// <summary>The password a server is started with, and peers join with.</summary>
+    public static string ServerPassword = string.Empty;
+
+    /// <summary>Whether a dedicated server is listed publicly, which needs a valid password.</summary>
+    public static bool Public;
+
     /// <summary>A hosted world: a server with a local player.</summary>
     public static ZNet Host(string name = "Host", string platformId = "Steam_76561190000000001", params string[] admins) =>
         Start(true, false, name, platformId, admins);
 
-    /// <summary>A dedicated server: no local player.</summary>
-    public static ZNet Dedicated(params string[] admins) => Start(true, true, null, null, admins);
+    /// <summary>A dedicated server: no local player. Null when the game refuses a public server's password.</summary>
+    public static ZNet Dedicated(params string[] admins)
+    {
+        GameObject start = new GameObject("FejdStartup");
+        bool valid = !Public || start.AddComponent<FejdStartup>().IsPublicPasswordValid(ServerPassword, null);
+        Object.Destroy(start);
+        return valid ? Start(true, true, null, null, admins) : null;
+    }
 
     /// <summary>A client connected to a server over one peer; the admin list arrives later, if the server sends it.</summary>
     public static ZNet Client(string name = "Client", string platformId = "Steam_76561190000000002") =>
@@ -24,6 +36,7 @@ public static class StandIn
     static ZNet Start(bool server, bool dedicated, string name, string platformId, string[] admins)
     {
         Leave();
+        if (server) ZNet.SetServer(true, true, Public || !dedicated, "Highseat", ServerPassword);
         long session = server ? 1000 : 1500;
         new ZDOMan(session);
         new ZRoutedRpc(server).SetUID(session);
@@ -38,6 +51,10 @@ public static class StandIn
         s_root.AddComponent<EnvMan>();
         s_root.AddComponent<Console>();
         s_root.AddComponent<Minimap>();
+        s_root.AddComponent<Game>();
+        s_root.AddComponent<Chat>();
+        if (server && dedicated) ZSteamMatchmaking.instance.RegisterServer("Highseat", ZNet.HasPassword(), "1.0.0", Public, ZNet.m_world.m_name);
+        else if (server) ZSteamMatchmaking.instance.CreateLobby(109775240000000001UL);
         if (!server)
         {
             ZNetPeer host = net.Connect(new ZSocketStandIn(), true);
@@ -78,19 +95,45 @@ public static class StandIn
         m_publicPosition = true,
     };
 
-    /// <summary>A remote player joins a server over a socket that keeps what it is sent.</summary>
-    public static ZNetPeer AddPeer(string name, string platformId, Vector3 position, ISocket socket = null)
+    /// <summary>
+    /// A remote player connects to a server over a socket that keeps what it is sent and says who
+    /// it is; the peer is ready unless the server turned it away.
+    /// </summary>
+    public static ZNetPeer AddPeer(string name, string platformId, Vector3 position, ISocket socket = null, string password = null)
     {
-        ZNet net = ZNet.instance;
-        ZNetPeer peer = net.Connect(socket ?? new ZSocketStandIn(), false);
-        peer.m_uid = ++s_nextPeer;
-        peer.m_playerName = name;
-        peer.m_refPos = position;
-        ZDO character = ZDOMan.instance.CreateNewZDO(position, "Player".GetStableHashCode());
-        character.SetOwner(peer.m_uid);
-        peer.m_characterID = character.m_uid;
-        net.m_players.Add(Info(name, platformId, character.m_uid, position));
+        ZNetPeer peer = ZNet.instance.Connect(socket ?? new ZSocketStandIn(), false);
+        ZPackage info = new ZPackage();
+        info.Write(++s_nextPeer);
+        info.Write(name);
+        info.Write(platformId);
+        info.Write(position);
+        info.Write(password ?? ServerPassword);
+        Send(peer, "PeerInfo", info);
         return peer;
+    }
+
+    /// <summary>A call arriving over a peer's socket, as that peer's game sends it.</summary>
+    public static void Send(ZNetPeer peer, string method, params object[] args)
+    {
+        ZPackage pkg = new ZPackage();
+        pkg.Write(method.GetStableHashCode());
+        ZRpc.Serialize(args, ref pkg);
+        pkg.SetPos(0);
+        peer.m_rpc.HandlePackage(pkg);
+    }
+
+    /// <summary>A routed call arriving over a peer's socket, from that peer.</summary>
+    public static void Route(ZNetPeer peer, long target, string method, params object[] args)
+    {
+        ZRoutedRpc.RoutedRPCData data = new ZRoutedRpc.RoutedRPCData
+        {
+            m_msgID = peer.m_uid + 1, m_senderPeerID = peer.m_uid, m_targetPeerID = target, m_targetZDO = ZDOID.None,
+            m_methodHash = method.GetStableHashCode(),
+        };
+        ZRpc.Serialize(args, ref data.m_parameters);
+        ZPackage pkg = new ZPackage();
+        data.Serialize(pkg);
+        Send(peer, "RoutedRPC", pkg);
     }
 
     /// <summary>On a client, the player list as the server reports it: one more player with this id.</summary>
@@ -100,15 +143,10 @@ public static class StandIn
     /// <summary>On a client, the server sends its admin list over the server peer.</summary>
     public static void ServerSendsAdminList(params string[] admins)
     {
-        ZNetPeer server = ZNet.instance.GetServerPeer();
-        ZPackage pkg = new ZPackage();
-        pkg.Write("AdminList".GetStableHashCode());
         ZPackage list = new ZPackage();
         list.Write(admins.Length);
         foreach (string id in admins) list.Write(id);
-        pkg.Write(list);
-        pkg.SetPos(0);
-        server.m_rpc.HandlePackage(pkg);
+        Send(ZNet.instance.GetServerPeer(), "AdminList", list);
     }
 
     /// <summary>Leaves the world: every object of the scene is destroyed and the session ends.</summary>

@@ -58,6 +58,36 @@ public class EnvMan : MonoBehaviour
 {
     public static EnvMan instance;
     public List<EnvSetup> m_environments = new List<EnvSetup>();
+    public long m_dayLengthSec = 1800;
+    bool m_skipTime;
+    double m_skipTarget;
+
+    // The time of day as a fraction: 0 midnight, 0.25 dawn, 0.5 midday, 0.75 dusk.
+    public float GetDayFraction()
+    {
+        double t = ZNet.instance == null ? 0.0 : ZNet.instance.GetTimeSeconds();
+        return (float)(t % m_dayLengthSec / m_dayLengthSec);
+    }
+
+    public static bool IsNight() { float f = instance.GetDayFraction(); return f < 0.25f || f > 0.75f; }
+    public static bool IsAfternoon() { float f = instance.GetDayFraction(); return f >= 0.5f && f <= 0.75f; }
+    public bool IsTimeSkipping() => m_skipTime;
+
+    // The clock moves on to the next dawn; the skip is over on the next frame.
+    public void SkipToMorning()
+    {
+        double t = ZNet.instance.GetTimeSeconds();
+        double day = System.Math.Floor(t / m_dayLengthSec);
+        m_skipTarget = (GetDayFraction() < 0.25f ? day : day + 1) * m_dayLengthSec + m_dayLengthSec * 0.25;
+        m_skipTime = true;
+    }
+
+    void Update()
+    {
+        if (!m_skipTime || ZNet.instance == null) return;
+        ZNet.instance.m_netTime = m_skipTarget;
+        m_skipTime = false;
+    }
 
     void Awake() => instance = this;
 

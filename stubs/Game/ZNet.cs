@@ -36,8 +36,16 @@ public class ZNet : MonoBehaviour
         public Vector3 m_position;
     }
 
+    public enum ConnectionStatus { None, Connecting, Connected, ErrorVersion, ErrorDisconnected, ErrorConnectFailed, ErrorPassword, ErrorAlreadyConnected, ErrorBanned, ErrorFull }
+
+    static bool m_openServer;
+    static bool m_publicServer;
+    static string m_serverPassword = string.Empty;
+    static string m_ServerName = string.Empty;
+
     public bool m_isServer;
     public bool m_isDedicated;
+    public double m_netTime = 2700.0;
     public readonly List<ZNetPeer> m_peers = new List<ZNetPeer>();
     public List<PlayerInfo> m_players = new List<PlayerInfo>();
     public List<string> m_adminList = new List<string>();
@@ -54,6 +62,23 @@ public class ZNet : MonoBehaviour
     {
         if (instance == this) instance = null;
     }
+
+    // The game's start-up tells the session what kind of server it is before it starts.
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    public static void SetServer(bool server, bool openServer, bool publicServer, string serverName, string password)
+    {
+        m_openServer = openServer;
+        m_publicServer = publicServer;
+        m_serverPassword = password ?? string.Empty;
+        m_ServerName = serverName;
+    }
+
+    public static bool HasPassword() => m_serverPassword.Length > 0;
+
+    void Update() => m_netTime += Time.deltaTime;
+
+    public double GetTimeSeconds() => m_netTime;
+    public ZDOID LocalPlayerCharacterID => Player.m_localPlayer != null && Player.m_localPlayer.m_nview.IsValid() ? Player.m_localPlayer.m_nview.GetZDO().m_uid : ZDOID.None;
 
     public bool IsServer() => m_isServer;
     public bool IsDedicated() => m_isDedicated;
@@ -79,6 +104,7 @@ public class ZNet : MonoBehaviour
     {
         m_peers.Add(peer);
         if (!m_isServer) peer.m_rpc.Register<ZPackage>("AdminList", RPC_AdminList);
+        if (m_isServer) peer.m_rpc.Register<ZPackage>("PeerInfo", RPC_PeerInfo);
         ZRoutedRpc.instance?.AddPeer(peer);
     }
 
@@ -96,6 +122,53 @@ public class ZNet : MonoBehaviour
         ZRoutedRpc.instance?.RemovePeer(peer);
         m_players.RemoveAll(p => p.m_characterID == peer.m_characterID && !p.m_characterID.IsNone());
         peer.Dispose();
+    }
+
+    // A joining peer says who it is; a full server, a wrong password or a banned id turns it away.
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    public void RPC_PeerInfo(ZRpc rpc, ZPackage pkg)
+    {
+        ZNetPeer peer = m_peers.Find(p => p.m_rpc == rpc);
+        if (peer == null) return;
+        long uid = pkg.ReadLong();
+        string name = pkg.ReadString();
+        string platformId = pkg.ReadString();
+        Vector3 refPos = pkg.ReadVector3();
+        string password = pkg.ReadString();
+        if (GetNrOfPlayers() >= 10)
+        {
+            Refuse(peer, ConnectionStatus.ErrorFull);
+            return;
+        }
+        if (password != m_serverPassword)
+        {
+            Refuse(peer, ConnectionStatus.ErrorPassword);
+            return;
+        }
+        if (m_bannedList.Contains(platformId) || m_bannedList.Contains(name))
+        {
+            Refuse(peer, ConnectionStatus.ErrorBanned);
+            return;
+        }
+        peer.m_uid = uid;
+        peer.m_playerName = name;
+        peer.m_refPos = refPos;
+        ZDO character = ZDOMan.instance.CreateNewZDO(refPos, "Player".GetStableHashCode());
+        character.SetOwner(uid);
+        peer.m_characterID = character.m_uid;
+        m_players.Add(new PlayerInfo
+        {
+            m_name = name, m_host = platformId, m_characterID = character.m_uid, m_position = refPos, m_publicPosition = true,
+            m_serverAssignedDisplayName = name,
+            m_userInfo = new CrossNetworkUserInfo { m_id = new PlatformUserID(platformId), m_displayName = name },
+        });
+        SendAdminList(peer);
+    }
+
+    void Refuse(ZNetPeer peer, ConnectionStatus status)
+    {
+        peer.m_rpc.Invoke("Error", (int)status);
+        Disconnect(peer);
     }
 
     // The server sends the admin list as a package of the ids.
