@@ -137,3 +137,20 @@ public class CharacterDrop : MonoBehaviour
         return list;
     }
 }
+
+public struct GameVersion
+{
+    public int m_major, m_minor, m_patch;
+    public GameVersion(int major, int minor, int patch) { m_major = major; m_minor = minor; m_patch = patch; }
+    public static bool operator ==(GameVersion a, GameVersion b) => a.m_major == b.m_major && a.m_minor == b.m_minor && a.m_patch == b.m_patch;
+    public static bool operator !=(GameVersion a, GameVersion b) => !(a == b);
+    public override bool Equals(object o) => o is GameVersion v && v == this;
+    public override int GetHashCode() => m_major * 10000 + m_minor * 100 + m_patch;
+    public override string ToString() => m_major + "." + m_minor + "." + m_patch;
+}
+
+public static class Version
+{
+    /// <summary>The running game's version; a run may set another.</summary>
+    public static GameVersion CurrentVersion { get; set; } = new GameVersion(1, 0, 21);
+}

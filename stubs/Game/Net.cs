@@ -23,7 +23,7 @@ public interface ISocket
 }
 
 /// <summary>A socket that keeps a copy of every package sent through it, and gives back what a run queues as received.</summary>
-public class ZSocketStandIn : ISocket
+public partial class ZSocketStandIn : ISocket
 {
     public readonly List<byte[]> Sent = new List<byte[]>();
     public readonly Queue<ZPackage> Incoming = new Queue<ZPackage>();
@@ -44,7 +44,7 @@ public class ZSocketStandIn : ISocket
     public virtual string GetHostName() => HostName;
 }
 
-public class ZRpc : IDisposable
+public partial class ZRpc : IDisposable
 {
     public static bool m_DEBUG;
     readonly ISocket m_socket;
@@ -156,7 +156,7 @@ public class ZRpc : IDisposable
     }
 }
 
-public class ZNetPeer : IDisposable
+public partial class ZNetPeer : IDisposable
 {
     public ZRpc m_rpc;
     public ISocket m_socket;
@@ -180,7 +180,7 @@ public class ZNetPeer : IDisposable
     public void Dispose() => m_rpc.Dispose();
 }
 
-public class ZRoutedRpc
+public partial class ZRoutedRpc
 {
     public const long Everybody = 0L;
     public static ZRoutedRpc instance;

@@ -19,7 +19,7 @@ public static class StringExtensionMethods
     }
 }
 
-public class ZPackage
+public partial class ZPackage
 {
     MemoryStream m_stream = new MemoryStream();
     BinaryWriter m_writer;

@@ -5,7 +5,7 @@ using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
-public class Character : MonoBehaviour
+public partial class Character : MonoBehaviour
 {
     public static readonly List<Character> s_characters = new List<Character>();
     public string m_name = string.Empty;
@@ -31,7 +31,7 @@ public class Humanoid : Character
 {
 }
 
-public class Player : Humanoid
+public partial class Player : Humanoid
 {
     public static Player m_localPlayer;
     public static bool m_debugMode;

@@ -16,7 +16,7 @@ public enum GlobalKeys
     Fire, NoSnowDamage, SnowDamageTest,
 }
 
-public class ZoneSystem : MonoBehaviour
+public partial class ZoneSystem : MonoBehaviour
 {
     public static ZoneSystem instance;
 
@@ -54,7 +54,7 @@ public class EnvSetup
     public string m_name = string.Empty;
 }
 
-public class EnvMan : MonoBehaviour
+public partial class EnvMan : MonoBehaviour
 {
     public static EnvMan instance;
     public List<EnvSetup> m_environments = new List<EnvSetup>();
@@ -97,7 +97,7 @@ public class EnvMan : MonoBehaviour
     }
 }
 
-public class ZNetScene : MonoBehaviour
+public partial class ZNetScene : MonoBehaviour
 {
     public static ZNetScene instance;
     public List<GameObject> m_prefabs = new List<GameObject>();

@@ -23,7 +23,7 @@ public struct ZDOID : IEquatable<ZDOID>
 }
 
 /// <summary>The data of every ZDO, one table per value type.</summary>
-public static class ZDOExtraData
+public static partial class ZDOExtraData
 {
     public static readonly Dictionary<ZDOID, Dictionary<int, float>> s_floats = new Dictionary<ZDOID, Dictionary<int, float>>();
     public static readonly Dictionary<ZDOID, Dictionary<int, Vector3>> s_vec3 = new Dictionary<ZDOID, Dictionary<int, Vector3>>();
@@ -55,7 +55,7 @@ public static class ZDOExtraData
     }
 }
 
-public class ZDO
+public partial class ZDO
 {
     public ZDOID m_uid;
     Vector3 m_position;
@@ -122,7 +122,7 @@ public class ZDO
     public override string ToString() => "ZDO " + m_uid;
 }
 
-public class ZDOMan
+public partial class ZDOMan
 {
     public static ZDOMan instance;
     static long s_sessionID;
@@ -163,7 +163,7 @@ public class ZDOMan
     }
 }
 
-public class ZNetView : MonoBehaviour
+public partial class ZNetView : MonoBehaviour
 {
     ZDO m_zdo;
     public bool m_persistent = true;
