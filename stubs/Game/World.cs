@@ -52,12 +52,18 @@ public class ZoneSystem : MonoBehaviour
 public class EnvSetup
 {
     public string m_name = string.Empty;
+    /// <summary>The weather this environment brings: rain, ash and heavy snow.</summary>
+    public bool m_rain;
+    public bool m_ash;
+    public bool m_snow;
 }
 
 public class EnvMan : MonoBehaviour
 {
     public static EnvMan instance;
     public List<EnvSetup> m_environments = new List<EnvSetup>();
+    /// <summary>The environment now over the world, null for clear weather.</summary>
+    public EnvSetup m_currentEnv;
 
     void Awake() => instance = this;
 
@@ -103,23 +109,77 @@ public class Minimap : MonoBehaviour
     void OnMapLeftDown() { }
 }
 
+// A building piece: its health kept in its ZDO, worn by the weather and brought down when nothing
+// holds it up.
 public class WearNTear : MonoBehaviour
 {
+    const float WearPerSecond = 1f;
     ZNetView m_nview;
     float m_rainTimer;
     float m_ashTimer;
+    float m_updateTimer;
     public bool m_snowDamageImmune;
+    public float m_health = 100f;
+    /// <summary>What holds the piece up; with none left it collapses on its next wear update.</summary>
+    public float m_support = 1f;
 
-    void Awake() => m_nview = GetComponent<ZNetView>();
+    void Awake()
+    {
+        m_nview = GetComponent<ZNetView>();
+        m_rainTimer = m_ashTimer = Time.time;
+    }
+
+    // The game updates every piece's wear once a second.
+    void Update()
+    {
+        m_updateTimer += Time.deltaTime;
+        if (m_updateTimer < 1f) return;
+        m_updateTimer = 0f;
+        UpdateWear(Time.time);
+    }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void OnPlaced() { }
+    public void OnPlaced()
+    {
+        if (m_nview.IsValid()) m_nview.GetZDO().Set("health", m_health);
+    }
+
+    // Rain and ash wear the piece for the time since their timers, snow for one update unless the
+    // piece is immune to it.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void UpdateWear(float time)
+    {
+        if (!m_nview.IsValid()) return;
+        if (m_support <= 0f)
+        {
+            Remove();
+            return;
+        }
+        EnvSetup env = EnvMan.instance != null ? EnvMan.instance.m_currentEnv : null;
+        float wear = 0f;
+        if (env != null && env.m_rain) wear += (time - m_rainTimer) * WearPerSecond;
+        if (env != null && env.m_ash) wear += (time - m_ashTimer) * WearPerSecond;
+        if (env != null && env.m_snow && !m_snowDamageImmune) wear += WearPerSecond;
+        m_rainTimer = m_ashTimer = time;
+        if (wear > 0f) ApplyDamage(wear);
+    }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void UpdateWear(float time) { }
+    public bool ApplyDamage(float damage)
+    {
+        if (!m_nview.IsValid()) return false;
+        float health = m_nview.GetZDO().GetFloat("health", m_health) - damage;
+        m_nview.GetZDO().Set("health", health);
+        if (health <= 0f) Remove();
+        return true;
+    }
 
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    public bool ApplyDamage(float damage) => true;
+    void Remove()
+    {
+        ZDOMan.instance.DestroyZDO(m_nview.GetZDO());
+        m_nview.SetZDO(null);
+        Destroy(gameObject);
+    }
 }
 
 public static class Achievements
