@@ -186,6 +186,7 @@ public static class Achievements
 {
     public static bool m_cheated;
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public static bool IsCheatedAtAll() => m_cheated;
 }
 

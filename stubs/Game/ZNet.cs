@@ -11,6 +11,8 @@ public class World
 {
     public string m_name = "World";
     public List<ZNet.CrossNetworkUserInfo> m_playerHistory = new List<ZNet.CrossNetworkUserInfo>();
+    /// <summary>The global keys as the world was last saved with them.</summary>
+    public Dictionary<string, string> m_savedGlobalKeys = new Dictionary<string, string>();
 }
 
 public class ZNet : MonoBehaviour

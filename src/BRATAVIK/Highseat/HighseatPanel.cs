@@ -2465,6 +2465,7 @@ namespace BRATAVIK.Highseat
             // registry again.
             if (_cheatFlagChecked) return _cheatFlagOwner;
             _cheatFlagChecked = true;
+            _cheatFlagOwner = null;          // a mod removed since the last open no longer counts
             try
             {
                 MethodInfo method = AccessTools.Method(typeof(Achievements), "IsCheatedAtAll");
