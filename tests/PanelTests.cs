@@ -14,12 +14,7 @@ public class PanelTests
 {
     const string Me = "Steam_76561190000000002";
 
-    // Admin status is read at most once a second, so a new world is given that second.
-    static void Enter(Func<ZNet> world)
-    {
-        Run.World(world);
-        Frames.Wait(1.1f);
-    }
+    static void Enter(Func<ZNet> world) => Run.World(world);
 
     static bool Shown(string text) => Frames.Drawn.Any(d => d.Text == text);
     static bool Open => Shown("HIGHSEAT");

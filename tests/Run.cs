@@ -36,14 +36,17 @@ static class Run
             if (entry.Definition.Key == key) ((ConfigEntry<T>)entry).Value = value;
     }
 
-    /// <summary>Leaves any world (a frame runs, so the plug-ins see it go), then enters a new one.</summary>
+    /// <summary>
+    /// Leaves any world (a frame runs, so the plug-ins see it go), then enters a new one and gives
+    /// it a second: the panel reads admin status at most once a second.
+    /// </summary>
     public static ZNet World(System.Func<ZNet> enter)
     {
         Start();
         StandIn.Leave();
         Frames.Run(2);
         ZNet net = enter();
-        Frames.Run(2);
+        Frames.Wait(1.1f);
         return net;
     }
 
