@@ -1,5 +1,7 @@
 // Stand-in for the game's world: ZoneSystem with its global keys, EnvMan with its environments,
-// ZNetScene with its prefabs, Minimap, WearNTear building pieces, Achievements and Skills.
+// ZNetScene with its prefabs, Minimap (its mode, its pins, a screen-to-world mapping a run sets,
+// a right-click on the large map removing the pin under the pointer), WearNTear building pieces,
+// Achievements and Skills.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -89,6 +91,21 @@ public class Minimap : MonoBehaviour
     public enum MapMode { None, Small, Large }
     public MapMode m_mode = MapMode.Small;
 
+    public class PinData
+    {
+        public string m_name;
+        public Vector3 m_pos;
+    }
+
+    public readonly List<PinData> m_pins = new List<PinData>();
+
+    /// <summary>The large map's view as a run sets it: the world point at the screen's centre and world units per pixel.</summary>
+    public Vector3 m_mapCenter;
+    public float m_pixelSize = 1f;
+
+    /// <summary>How near the pointer (in world units) a pin must be to count as under it.</summary>
+    public float m_removeRadius = 10f;
+
     void Awake() => instance = this;
 
     void OnDestroy()
@@ -96,8 +113,35 @@ public class Minimap : MonoBehaviour
         if (instance == this) instance = null;
     }
 
+    // On the large map a right-click removes the pin under the pointer.
+    void Update()
+    {
+        if (m_mode == MapMode.Large && ZInput.GetKeyDown(KeyCode.Mouse1)) RemovePinUnderPointer();
+    }
+
+    Vector3 ScreenToWorldPoint(Vector3 mousePos) => new Vector3(
+        m_mapCenter.x + (mousePos.x - Screen.width / 2f) * m_pixelSize, 0f,
+        m_mapCenter.z + (mousePos.y - Screen.height / 2f) * m_pixelSize);
+
+    PinData GetClosestPinToCursor()
+    {
+        Vector3 pointer = ScreenToWorldPoint(ZInput.pointerPosition);
+        PinData closest = null;
+        float best = m_removeRadius;
+        foreach (PinData pin in m_pins)
+        {
+            float distance = Vector3.Distance(pointer, new Vector3(pin.m_pos.x, 0f, pin.m_pos.z));
+            if (distance < best) { best = distance; closest = pin; }
+        }
+        return closest;
+    }
+
     [MethodImpl(MethodImplOptions.NoInlining)]
-    void RemovePinUnderPointer() { }
+    void RemovePinUnderPointer()
+    {
+        PinData pin = GetClosestPinToCursor();
+        if (pin != null) m_pins.Remove(pin);
+    }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     void OnMapLeftDown() { }

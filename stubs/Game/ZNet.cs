@@ -2,6 +2,7 @@
 // player list, the admin and ban lists, and the RPCs a peer's connection registers.
 using System;
 using System.Collections.Generic;
+using System.Runtime.CompilerServices;
 using Splatform;
 using UnityEngine;
 
@@ -75,6 +76,7 @@ public class ZNet : MonoBehaviour
     public int GetNrOfPlayers() => m_players.Count;
 
     // A new connection's peer gets the calls this side answers on it.
+    [MethodImpl(MethodImplOptions.NoInlining)]
     void OnNewConnection(ZNetPeer peer)
     {
         m_peers.Add(peer);
