@@ -1,6 +1,6 @@
 // The host's part, and no more: the game sets up a hosted world with a local admin player and a
-// remote peer, the loader starts the plug-ins, the engine runs frames. The panel's hotkey is
-// pressed once and what the panel draws is printed.
+// remote peer and loads its prefabs, the loader starts the plug-ins, the engine runs frames. The
+// panel's hotkey is pressed once and what the panel draws is printed.
 using System;
 using System.IO;
 using BepInEx;
@@ -15,6 +15,7 @@ static class Program
         Directory.CreateDirectory(Paths.ConfigPath);
 
         StandIn.Host("Ragnhild", "Steam_76561190000000001", "Steam_76561190000000001");
+        StandIn.LoadPrefabs();
         StandIn.AddPeer("Torvald", "Steam_76561190000000002", new Vector3(40f, 0f, 25f));
 
         Chainloader.Start<BRATAVIK.Highseat.HighseatPlugin>();

@@ -1,6 +1,6 @@
-// Stand-in for the game's characters and input: Character, Humanoid and Player with the modes the
-// console toggles, PlayerController, ZInput (key and button reads over the engine's Input) and
-// ZCursor.
+// Stand-in for the game's characters and input: Character (with its level), Humanoid and Player
+// with the modes the console toggles, PlayerController, ZInput (key and button reads over the
+// engine's Input) and ZCursor.
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;
@@ -11,6 +11,7 @@ public class Character : MonoBehaviour
     public string m_name = string.Empty;
     public float m_health = 100f;
     public float m_maxHealth = 100f;
+    public int m_level = 1;
     public ZNetView m_nview;
 
     protected virtual void Awake()
@@ -25,6 +26,13 @@ public class Character : MonoBehaviour
     public virtual bool IsPlayer() => false;
     public float GetHealth() => m_health;
     public bool IsDead() => m_health <= 0f;
+
+    // The level is kept on the character's ZDO too, so every game that sees it reads the same.
+    public void SetLevel(int level)
+    {
+        m_level = level;
+        if (m_nview != null && m_nview.IsValid()) m_nview.GetZDO().Set("level", level);
+    }
 }
 
 public class Humanoid : Character

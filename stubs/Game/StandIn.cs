@@ -1,6 +1,7 @@
 // Stand-in for what the game sets up when a world is entered: the session (hosted, dedicated or
 // client), the scene's managers, the local player and remote peers joining. A run calls these in
 // place of the game's start-up; each leaves the game's own classes in the state the game would.
+// The world's prefabs (items, creatures, pieces and other objects) load when a run asks for them.
 using System.Collections.Generic;
 using Splatform;
 using UnityEngine;
@@ -9,6 +10,9 @@ public static class StandIn
 {
     static GameObject s_root;
     static long s_nextPeer = 2000;
+    static GameObject s_prefabRoot;
+    static Texture2D s_atlas;
+    static readonly List<GameObject> s_prefabs = new List<GameObject>();
 
     /// <summary>A hosted world: a server with a local player.</summary>
     public static ZNet Host(string name = "Host", string platformId = "Steam_76561190000000001", params string[] admins) =>
@@ -77,6 +81,82 @@ public static class StandIn
         m_position = position,
         m_publicPosition = true,
     };
+
+    /// <summary>
+    /// The world's prefabs load into its scene: items of each kind with icons, creatures, build
+    /// pieces, other networked objects, the player, and an effect that is not networked. They are
+    /// made once, under an inactive root so that none of them wakes, and their names translate
+    /// through Localization (one item's name has no translation).
+    /// </summary>
+    public static void LoadPrefabs()
+    {
+        if (s_prefabRoot == null)
+        {
+            s_prefabRoot = new GameObject("_Prefabs");
+            s_prefabRoot.SetActive(false);
+            s_atlas = new Texture2D(256, 256);
+            Item("SwordIron", "Iron sword", ItemDrop.ItemData.ItemType.OneHandedWeapon);
+            Item("HelmetBronze", "Bronze helmet", ItemDrop.ItemData.ItemType.Helmet);
+            Item("Hammer", "Hammer", ItemDrop.ItemData.ItemType.Tool);
+            Item("ArrowWood", "Wood arrow", ItemDrop.ItemData.ItemType.Ammo);
+            Item("CookedMeat", "Cooked boar meat", ItemDrop.ItemData.ItemType.Consumable);
+            Item("Wood", "Wood", ItemDrop.ItemData.ItemType.Material);
+            Item("TrophyBoar", "Boar trophy", ItemDrop.ItemData.ItemType.Trophy);
+            Item("BoneFragments", null, ItemDrop.ItemData.ItemType.Material);
+            Creature("Boar", "Boar");
+            Creature("Greydwarf", "Greydwarf");
+            Creature("Neck", "Neck");
+            Build("wood_wall", "Wood wall").gameObject.AddComponent<WearNTear>();
+            Build("piece_workbench", "Workbench");
+            Prefab("Pinetree_01");
+            Prefab("rock4_copper");
+            Prefab("Player").AddComponent<Player>().m_name = "$player";
+            Prefab("vfx_HitSparks", false);
+        }
+        ZNetScene.instance.m_prefabs.AddRange(s_prefabs);
+    }
+
+    static GameObject Prefab(string name, bool networked = true)
+    {
+        GameObject go = new GameObject(name);
+        go.transform.SetParent(s_prefabRoot.transform);
+        if (networked) go.AddComponent<ZNetView>();
+        s_prefabs.Add(go);
+        return go;
+    }
+
+    // "$token" for a name, and its words when it has a translation.
+    static string Token(string kind, string prefab, string words)
+    {
+        string token = kind + "_" + prefab.ToLowerInvariant();
+        if (words != null) Localization.instance.m_translations[token] = words;
+        return "$" + token;
+    }
+
+    // Each icon is the next 64 by 64 cell of one atlas.
+    static Sprite Icon()
+    {
+        int n = s_prefabs.Count;
+        return Sprite.Create(s_atlas, new Rect(n % 4 * 64f, n / 4 % 4 * 64f, 64f, 64f), Vector2.zero);
+    }
+
+    static void Item(string name, string words, ItemDrop.ItemData.ItemType type)
+    {
+        Sprite icon = Icon();
+        ItemDrop item = Prefab(name).AddComponent<ItemDrop>();
+        item.m_itemData.m_shared = new ItemDrop.ItemData.SharedData { m_name = Token("item", name, words), m_itemType = type, m_icons = new[] { icon } };
+    }
+
+    static void Creature(string name, string words) => Prefab(name).AddComponent<Character>().m_name = Token("enemy", name, words);
+
+    static Piece Build(string name, string words)
+    {
+        Sprite icon = Icon();
+        Piece piece = Prefab(name).AddComponent<Piece>();
+        piece.m_name = Token("piece", name, words);
+        piece.m_icon = icon;
+        return piece;
+    }
 
     /// <summary>A remote player joins a server over a socket that keeps what it is sent.</summary>
     public static ZNetPeer AddPeer(string name, string platformId, Vector3 position, ISocket socket = null)

@@ -1,5 +1,6 @@
 // Stand-in for the game's world: ZoneSystem with its global keys, EnvMan with its environments,
-// ZNetScene with its prefabs, Minimap, WearNTear building pieces, Achievements and Skills.
+// ZNetScene with its prefabs (and the instances it makes of them), Minimap, WearNTear building
+// pieces, Achievements and Skills.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -81,6 +82,16 @@ public class ZNetScene : MonoBehaviour
 
     public GameObject GetPrefab(string name) => m_prefabs.Find(p => p.name == name);
     public GameObject GetPrefab(int hash) => m_prefabs.Find(p => p.name.GetStableHashCode() == hash);
+
+    /// <summary>An instance of the ZDO's prefab, tied to that ZDO, as the scene makes one for each object it shows.</summary>
+    public GameObject CreateObject(ZDO zdo)
+    {
+        GameObject prefab = GetPrefab(zdo.GetPrefab());
+        if (prefab == null) return null;
+        GameObject go = UnityEngine.Object.Instantiate(prefab, zdo.GetPosition(), Quaternion.identity);
+        go.GetComponent<ZNetView>().SetZDO(zdo);
+        return go;
+    }
 }
 
 public class Minimap : MonoBehaviour

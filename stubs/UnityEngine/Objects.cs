@@ -1,6 +1,8 @@
 // Stand-in for the Unity engine's object model: Object, GameObject, Component, Transform and
-// MonoBehaviour (AddComponent calls Awake; Destroy calls OnDestroy), with the frame runner
-// (Frames) that plays the engine's loop: Update, LateUpdate and OnGUI on every live behaviour.
+// MonoBehaviour (AddComponent calls Awake on an object active in the hierarchy, as the engine
+// does, so a prefab kept under an inactive root stays asleep; Destroy calls OnDestroy), with the
+// frame runner (Frames) that plays the engine's loop: Update, LateUpdate and OnGUI on every live
+// behaviour.
 using System;
 using System.Collections.Generic;
 using System.Reflection;
@@ -118,7 +120,7 @@ namespace UnityEngine
         {
             Component c = (Component)Activator.CreateInstance(type, true);
             Attach(c);
-            if (c is MonoBehaviour mb) Frames.Call(mb, "Awake");
+            if (c is MonoBehaviour mb && activeInHierarchy) Frames.Call(mb, "Awake");
             return c;
         }
 
