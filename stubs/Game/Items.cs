@@ -1,11 +1,15 @@
-// Stand-in for the game's item and piece prefabs (ItemDrop with its shared item data, Piece) and
-// Localization, which turns "$token" names into the words a run gives it.
+// Stand-in for the game's item and piece prefabs (ItemDrop with its shared item data and the drops
+// lying in the world, Piece) and Localization, which turns "$token" names into the words a run
+// gives it.
 using System.Collections.Generic;
 using System.Text.RegularExpressions;
 using UnityEngine;
 
 public class ItemDrop : MonoBehaviour
 {
+    /// <summary>The item drops lying in the world.</summary>
+    public static readonly List<ItemDrop> s_instances = new List<ItemDrop>();
+
     public class ItemData
     {
         public enum ItemType
@@ -29,6 +33,9 @@ public class ItemDrop : MonoBehaviour
     }
 
     public ItemData m_itemData = new ItemData();
+
+    void Awake() => s_instances.Add(this);
+    void OnDestroy() => s_instances.Remove(this);
 }
 
 public class Piece : MonoBehaviour

@@ -1,6 +1,6 @@
 // Stand-in for the game's characters and input: Character (with its level), Humanoid and Player
-// with the modes the console toggles, PlayerController, ZInput (key and button reads over the
-// engine's Input) and ZCursor.
+// with the modes the console toggles, its foods and skills, PlayerController, ZInput (key and
+// button reads over the engine's Input) and ZCursor.
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;
@@ -45,6 +45,14 @@ public class Player : Humanoid
     public static bool m_debugMode;
     static readonly List<Player> s_players = new List<Player>();
 
+    public class Food
+    {
+        public string m_name = string.Empty;
+    }
+
+    public readonly List<Food> m_foods = new List<Food>();
+    Skills m_skills;
+
     bool m_godMode;
     bool m_ghostMode;
     bool m_debugFly;
@@ -55,6 +63,7 @@ public class Player : Humanoid
     {
         base.Awake();
         s_players.Add(this);
+        m_skills = GetComponent<Skills>();
     }
 
     protected override void OnDestroy()
@@ -67,6 +76,8 @@ public class Player : Humanoid
     public static List<Player> GetAllPlayers() => s_players;
     public override bool IsPlayer() => true;
     public string GetPlayerName() => m_name;
+    public Skills GetSkills() => m_skills;
+    public void ClearFood() => m_foods.Clear();
 
     public bool InGodMode() => m_godMode;
     public void SetGodMode(bool godMode) => m_godMode = godMode;

@@ -13,6 +13,7 @@ public static class StandIn
     static GameObject s_prefabRoot;
     static Texture2D s_atlas;
     static readonly List<GameObject> s_prefabs = new List<GameObject>();
+    static readonly string[] s_weathers = { "Clear", "Twilight_Clear", "Misty", "LightRain", "Rain", "ThunderStorm", "SnowStorm", "Ashrain" };
 
     /// <summary>A hosted world: a server with a local player.</summary>
     public static ZNet Host(string name = "Host", string platformId = "Steam_76561190000000001", params string[] admins) =>
@@ -39,7 +40,8 @@ public static class StandIn
         net.m_adminList.AddRange(admins);
         s_root.AddComponent<ZNetScene>();
         s_root.AddComponent<ZoneSystem>();
-        s_root.AddComponent<EnvMan>();
+        EnvMan env = s_root.AddComponent<EnvMan>();
+        foreach (string weather in s_weathers) env.m_environments.Add(new EnvSetup { m_name = weather });
         s_root.AddComponent<Console>();
         s_root.AddComponent<Minimap>();
         if (!server)
@@ -65,6 +67,7 @@ public static class StandIn
         ZDO zdo = ZDOMan.instance.CreateNewZDO(position, "Player".GetStableHashCode());
         zdo.SetOwner(owner);
         view.SetZDO(zdo);
+        go.AddComponent<Skills>();
         Player player = go.AddComponent<Player>();
         player.m_name = name;
         go.AddComponent<PlayerController>();

@@ -1,6 +1,6 @@
-// Stand-in for the game's world: ZoneSystem with its global keys, EnvMan with its environments,
-// ZNetScene with its prefabs (and the instances it makes of them), Minimap, WearNTear building
-// pieces, Achievements and Skills.
+// Stand-in for the game's world: ZoneSystem with its global keys, EnvMan with its environments and
+// the time and weather forced on it, ZNetScene with its prefabs (and the instances it makes of
+// them), Minimap, WearNTear building pieces, Achievements and Skills (a character's levels).
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -60,6 +60,13 @@ public class EnvMan : MonoBehaviour
     public static EnvMan instance;
     public List<EnvSetup> m_environments = new List<EnvSetup>();
 
+    /// <summary>A time of day forced by the console (0 midnight, 0.5 midday), while m_debugTimeOfDay is on.</summary>
+    public bool m_debugTimeOfDay;
+    public float m_debugTime = 0.5f;
+
+    /// <summary>The environment forced by the console; empty for the world's own weather.</summary>
+    public string m_debugEnv = string.Empty;
+
     void Awake() => instance = this;
 
     void OnDestroy()
@@ -91,6 +98,14 @@ public class ZNetScene : MonoBehaviour
         GameObject go = UnityEngine.Object.Instantiate(prefab, zdo.GetPosition(), Quaternion.identity);
         go.GetComponent<ZNetView>().SetZDO(zdo);
         return go;
+    }
+
+    /// <summary>Destroys an instance and the ZDO behind it.</summary>
+    public void Destroy(GameObject go)
+    {
+        ZNetView view = go.GetComponent<ZNetView>();
+        if (view != null && view.IsValid()) ZDOMan.instance.DestroyZDO(view.GetZDO());
+        UnityEngine.Object.Destroy(go);
     }
 }
 
@@ -146,5 +161,23 @@ public class Skills : MonoBehaviour
     {
         None, Swords, Knives, Clubs, Polearms, Spears, Blocking, Axes, Bows, ElementalMagic, BloodMagic, Unarmed, Pickaxes,
         WoodCutting, Crossbows, Jump, Sneak, Run, Swim, Fishing, Cooking, Farming, Crafting, Ride, All,
+    }
+
+    public readonly Dictionary<SkillType, float> m_skillLevels = new Dictionary<SkillType, float>();
+
+    public float GetSkillLevel(SkillType skillType) => m_skillLevels.TryGetValue(skillType, out float level) ? level : 0f;
+
+    // Raises the skill so named (case aside), or every skill for "all", up to level 100; false when no skill has that name.
+    public bool CheatRaiseSkill(string name, float value)
+    {
+        bool found = false;
+        foreach (SkillType type in Enum.GetValues(typeof(SkillType)))
+        {
+            if (type == SkillType.None || type == SkillType.All) continue;
+            if (!name.Equals("all", StringComparison.OrdinalIgnoreCase) && !name.Equals(type.ToString(), StringComparison.OrdinalIgnoreCase)) continue;
+            m_skillLevels[type] = Mathf.Clamp(GetSkillLevel(type) + value, 0f, 100f);
+            found = true;
+        }
+        return found;
     }
 }

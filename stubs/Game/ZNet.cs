@@ -1,5 +1,6 @@
 // Stand-in for the game's session (ZNet): server, dedicated server or client, its peers, the
-// player list, the admin and ban lists, and the RPCs a peer's connection registers.
+// player list, the admin and ban lists, the world's clock, and the RPCs a peer's connection
+// registers.
 using System;
 using System.Collections.Generic;
 using Splatform;
@@ -43,6 +44,7 @@ public class ZNet : MonoBehaviour
     public List<string> m_adminList = new List<string>();
     public List<string> m_bannedList = new List<string>();
     public Platform m_steamPlatform = new Platform("Steam");
+    double m_netTime;
 
     void Awake()
     {
@@ -73,6 +75,10 @@ public class ZNet : MonoBehaviour
     }
 
     public int GetNrOfPlayers() => m_players.Count;
+
+    /// <summary>The world's clock, in seconds; the console's skiptime moves it on.</summary>
+    public double GetTimeSeconds() => m_netTime;
+    public void SetNetTime(double time) => m_netTime = time;
 
     // A new connection's peer gets the calls this side answers on it.
     void OnNewConnection(ZNetPeer peer)
