@@ -1,6 +1,6 @@
 // The host's part, and no more: the game sets up a hosted world with a local admin player and a
-// remote peer, the loader starts the plug-ins, the engine runs frames. The panel's hotkey is
-// pressed once and what the panel draws is printed.
+// remote peer and loads its prefabs, the loader starts the plug-ins, the engine runs frames. The
+// panel's hotkey is pressed once and what the panel draws is printed.
 using System;
 using System.IO;
 using BepInEx;
@@ -18,6 +18,7 @@ static class Program
         Chainloader.Start<HighSeat.HighSeatPlugin>();
 
         StandIn.Host("Ragnhild", "Steam_76561190000000001", "Steam_76561190000000001");
+        StandIn.LoadPrefabs();
         StandIn.AddPeer("Torvald", "Steam_76561190000000002", new Vector3(40f, 0f, 25f));
         Frames.Run(5);
 

@@ -1,6 +1,6 @@
-// Stand-in for the game's characters and input: Character, Humanoid and Player with the modes the
-// console toggles, PlayerController, ZInput (key and button reads over the engine's Input) and
-// ZCursor.
+// Stand-in for the game's characters and input: Character (with its level), Humanoid and Player
+// with the modes the console toggles, its foods and skills, PlayerController, ZInput (key and
+// button reads over the engine's Input) and ZCursor.
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;
@@ -11,6 +11,7 @@ public partial class Character : MonoBehaviour
     public string m_name = string.Empty;
     public float m_health = 100f;
     public float m_maxHealth = 100f;
+    public int m_level = 1;
     public ZNetView m_nview;
 
     protected virtual void Awake()
@@ -25,6 +26,13 @@ public partial class Character : MonoBehaviour
     public virtual bool IsPlayer() => false;
     public float GetHealth() => m_health;
     public bool IsDead() => m_health <= 0f;
+
+    // The level is kept on the character's ZDO too, so every game that sees it reads the same.
+    public void SetLevel(int level)
+    {
+        m_level = level;
+        if (m_nview != null && m_nview.IsValid()) m_nview.GetZDO().Set("level", level);
+    }
 }
 
 public class Humanoid : Character
@@ -37,6 +45,14 @@ public partial class Player : Humanoid
     public static bool m_debugMode;
     static readonly List<Player> s_players = new List<Player>();
 
+    public class Food
+    {
+        public string m_name = string.Empty;
+    }
+
+    public readonly List<Food> m_foods = new List<Food>();
+    Skills m_skills;
+
     bool m_godMode;
     bool m_ghostMode;
     bool m_debugFly;
@@ -47,6 +63,7 @@ public partial class Player : Humanoid
     {
         base.Awake();
         s_players.Add(this);
+        m_skills = GetComponent<Skills>();
     }
 
     protected override void OnDestroy()
@@ -59,6 +76,8 @@ public partial class Player : Humanoid
     public static List<Player> GetAllPlayers() => s_players;
     public override bool IsPlayer() => true;
     public string GetPlayerName() => m_name;
+    public Skills GetSkills() => m_skills;
+    public void ClearFood() => m_foods.Clear();
 
     public bool InGodMode() => m_godMode;
     public void SetGodMode(bool godMode) => m_godMode = godMode;

@@ -1,7 +1,8 @@
-// Stand-in for the game's world: ZoneSystem with its global keys, EnvMan with its environments,
-// ZNetScene with its prefabs, Minimap (its mode, its pins, a screen-to-world mapping a run sets,
-// a right-click on the large map removing the pin under the pointer), WearNTear building pieces,
-// Achievements and Skills.
+// Stand-in for the game's world: ZoneSystem with its global keys, EnvMan with its environments, the
+// clock's day and the time and weather forced on it, ZNetScene with its prefabs (and the instances
+// it makes of them), Minimap (its mode, its pins, a screen-to-world mapping a run sets, a
+// right-click on the large map removing the pin under the pointer), WearNTear building pieces,
+// Achievements and Skills (a character's levels).
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -71,6 +72,7 @@ public partial class EnvMan : MonoBehaviour
     // The time of day as a fraction: 0 midnight, 0.25 dawn, 0.5 midday, 0.75 dusk.
     public float GetDayFraction()
     {
+        if (m_debugTimeOfDay) return m_debugTime;
         double t = ZNet.instance == null ? 0.0 : ZNet.instance.GetTimeSeconds();
         return (float)(t % m_dayLengthSec / m_dayLengthSec);
     }
@@ -98,6 +100,13 @@ public partial class EnvMan : MonoBehaviour
     /// <summary>The environment now over the world, null for clear weather.</summary>
     public EnvSetup m_currentEnv;
 
+    /// <summary>A time of day forced by the console (0 midnight, 0.5 midday), while m_debugTimeOfDay is on.</summary>
+    public bool m_debugTimeOfDay;
+    public float m_debugTime = 0.5f;
+
+    /// <summary>The environment forced by the console; empty for the world's own weather.</summary>
+    public string m_debugEnv = string.Empty;
+
     void Awake() => instance = this;
 
     void OnDestroy()
@@ -120,6 +129,24 @@ public partial class ZNetScene : MonoBehaviour
 
     public GameObject GetPrefab(string name) => m_prefabs.Find(p => p.name == name);
     public GameObject GetPrefab(int hash) => m_prefabs.Find(p => p.name.GetStableHashCode() == hash);
+
+    /// <summary>An instance of the ZDO's prefab, tied to that ZDO, as the scene makes one for each object it shows.</summary>
+    public GameObject CreateObject(ZDO zdo)
+    {
+        GameObject prefab = GetPrefab(zdo.GetPrefab());
+        if (prefab == null) return null;
+        GameObject go = UnityEngine.Object.Instantiate(prefab, zdo.GetPosition(), Quaternion.identity);
+        go.GetComponent<ZNetView>().SetZDO(zdo);
+        return go;
+    }
+
+    /// <summary>Destroys an instance and the ZDO behind it.</summary>
+    public void Destroy(GameObject go)
+    {
+        ZNetView view = go.GetComponent<ZNetView>();
+        if (view != null && view.IsValid()) ZDOMan.instance.DestroyZDO(view.GetZDO());
+        UnityEngine.Object.Destroy(go);
+    }
 }
 
 public class Minimap : MonoBehaviour
@@ -271,5 +298,23 @@ public class Skills : MonoBehaviour
     {
         None, Swords, Knives, Clubs, Polearms, Spears, Blocking, Axes, Bows, ElementalMagic, BloodMagic, Unarmed, Pickaxes,
         WoodCutting, Crossbows, Jump, Sneak, Run, Swim, Fishing, Cooking, Farming, Crafting, Ride, All,
+    }
+
+    public readonly Dictionary<SkillType, float> m_skillLevels = new Dictionary<SkillType, float>();
+
+    public float GetSkillLevel(SkillType skillType) => m_skillLevels.TryGetValue(skillType, out float level) ? level : 0f;
+
+    // Raises the skill so named (case aside), or every skill for "all", up to level 100; false when no skill has that name.
+    public bool CheatRaiseSkill(string name, float value)
+    {
+        bool found = false;
+        foreach (SkillType type in Enum.GetValues(typeof(SkillType)))
+        {
+            if (type == SkillType.None || type == SkillType.All) continue;
+            if (!name.Equals("all", StringComparison.OrdinalIgnoreCase) && !name.Equals(type.ToString(), StringComparison.OrdinalIgnoreCase)) continue;
+            m_skillLevels[type] = Mathf.Clamp(GetSkillLevel(type) + value, 0f, 100f);
+            found = true;
+        }
+        return found;
     }
 }

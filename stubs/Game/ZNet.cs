@@ -1,5 +1,6 @@
 // Stand-in for the game's session (ZNet): server, dedicated server or client, its peers, the
-// player list, the admin and ban lists, and the RPCs a peer's connection registers.
+// player list, the admin and ban lists, the world's clock, and the RPCs a peer's connection
+// registers.
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
@@ -101,6 +102,8 @@ public partial class ZNet : MonoBehaviour
     }
 
     public int GetNrOfPlayers() => m_players.Count;
+
+    public void SetNetTime(double time) => m_netTime = time;
 
     // A new connection's peer gets the calls this side answers on it.
     [MethodImpl(MethodImplOptions.NoInlining)]
