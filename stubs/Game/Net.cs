@@ -47,7 +47,7 @@ public partial class ZSocketStandIn : ISocket
 public partial class ZRpc : IDisposable
 {
     public static bool m_DEBUG;
-    readonly ISocket m_socket;
+    public readonly ISocket m_socket;
     readonly Dictionary<int, Delegate> m_functions = new Dictionary<int, Delegate>();
     public int m_sentPackages;
     public int m_sentData;
@@ -75,7 +75,7 @@ public partial class ZRpc : IDisposable
         SendPackage(pkg);
     }
 
-    void SendPackage(ZPackage pkg)
+    public void SendPackage(ZPackage pkg)
     {
         m_sentPackages++;
         m_sentData += pkg.Size();
@@ -216,13 +216,13 @@ public partial class ZRoutedRpc
         }
     }
 
-    readonly bool m_server;
+    public readonly bool m_server;
     long m_id;
     int m_rpcMsgID = 1;
     readonly Dictionary<int, Delegate> m_functions = new Dictionary<int, Delegate>();
-    readonly List<ZNetPeer> m_peers = new List<ZNetPeer>();
+    public readonly List<ZNetPeer> m_peers = new List<ZNetPeer>();
 
-    /// <summary>Calls this process routed on to others (or, on a client, sent to the server), kept for a run to read.</summary>
+    /// <summary>Calls this process routed on to others (or, on a client, sent to the server) through RouteRPC, kept for a run to read.</summary>
     public readonly List<RoutedRPCData> Routed = new List<RoutedRPCData>();
 
     public ZRoutedRpc(bool server)
@@ -278,6 +278,7 @@ public partial class ZRoutedRpc
 
     // The server passes a call on to its target, or to everybody but its sender; a client sends
     // everything to the server.
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public void RouteRPC(RoutedRPCData rpcData)
     {
         Routed.Add(rpcData);

@@ -21,8 +21,8 @@ public static class StringExtensionMethods
 
 public partial class ZPackage
 {
-    MemoryStream m_stream = new MemoryStream();
-    BinaryWriter m_writer;
+    public MemoryStream m_stream = new MemoryStream();
+    public BinaryWriter m_writer;
     BinaryReader m_reader;
 
     public ZPackage()
@@ -47,6 +47,7 @@ public partial class ZPackage
         m_stream.Position = 0;
     }
 
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public void Write(ZPackage pkg)
     {
         byte[] array = pkg.GetArray();

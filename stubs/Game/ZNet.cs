@@ -79,7 +79,8 @@ public partial class ZNet : MonoBehaviour
 
     public static bool HasPassword() => m_serverPassword.Length > 0;
 
-    void Update() => m_netTime += Time.deltaTime;
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void Update() => m_netTime += Time.deltaTime;
 
     public double GetTimeSeconds() => m_netTime;
     public ZDOID LocalPlayerCharacterID => Player.m_localPlayer != null && Player.m_localPlayer.m_nview.IsValid() ? Player.m_localPlayer.m_nview.GetZDO().m_uid : ZDOID.None;
