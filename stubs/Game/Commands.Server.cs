@@ -15,7 +15,7 @@ public partial class Terminal
         {
             string name = NameIn(args);
             ZNet.PlayerInfo info = ZNet.instance.m_players.Find(p => p.m_name == name);
-            string id = info.m_name == name ? info.m_host : name;
+            string id = info.m_name == name ? info.m_userInfo.m_id.ToString() : name;
             if (!ZNet.instance.m_bannedList.Contains(id)) ZNet.instance.m_bannedList.Add(id);
             args.Context.AddString("Banned " + id);
             Kick(args.Context, name);

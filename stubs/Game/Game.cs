@@ -29,7 +29,7 @@ public class FejdStartup : MonoBehaviour
         password.Length >= 5 && (world == null || !password.Contains(world.m_name));
 }
 
-public class Game : MonoBehaviour
+public partial class Game : MonoBehaviour
 {
     public static Game instance;
     public bool m_sleeping;

@@ -42,6 +42,15 @@ public class Piece : MonoBehaviour
 {
     public string m_name = string.Empty;
     public Sprite m_icon;
+    public long m_creator;
+    public Splatform.PlatformUserID m_creatorPlatformID;
+
+    // Who built the piece: their player id and platform id.
+    public void SetCreator(long uid, Splatform.PlatformUserID platformUserID)
+    {
+        m_creator = uid;
+        m_creatorPlatformID = platformUserID;
+    }
 }
 
 public class Localization

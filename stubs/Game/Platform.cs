@@ -1,5 +1,6 @@
-// Stand-in for the game's platform layer (Splatform): platform user ids and the local user, as a
-// run sets them.
+// Stand-in for the game's platform layer (Splatform): platform user ids, the distribution platform
+// with its local user and its recent-players list, and the local user, as a run sets them.
+using System.Collections.Generic;
 
 namespace Splatform
 {
@@ -31,12 +32,50 @@ namespace Splatform
         }
 
         public static PlatformUserID None => default(PlatformUserID);
+
+        // The text form back into an id; false when it names no valid id.
+        public static bool TryParse(string text, out PlatformUserID id)
+        {
+            id = new PlatformUserID(text);
+            return id.IsValid;
+        }
+
         public bool IsValid => m_platform.IsValid && !string.IsNullOrEmpty(m_userID);
         public static bool operator ==(PlatformUserID a, PlatformUserID b) => a.m_platform == b.m_platform && a.m_userID == b.m_userID;
         public static bool operator !=(PlatformUserID a, PlatformUserID b) => !(a == b);
         public override bool Equals(object o) => o is PlatformUserID p && p == this;
         public override int GetHashCode() => m_platform.GetHashCode() ^ (m_userID ?? "").GetHashCode();
         public override string ToString() => IsValid ? m_platform + "_" + m_userID : string.Empty;
+    }
+
+    /// <summary>The user signed in to the platform this game runs on.</summary>
+    public class LocalUser
+    {
+        public string DisplayName = string.Empty;
+        public PlatformUserID PlatformUserID;
+    }
+
+    public interface IMatchmakingProvider
+    {
+        void AddRecentPlayers(PlatformUserID[] players);
+    }
+
+    /// <summary>The platform's list of players met recently, as the game tells it.</summary>
+    public class MatchmakingProvider : IMatchmakingProvider
+    {
+        public readonly List<PlatformUserID> RecentPlayers = new List<PlatformUserID>();
+        public void AddRecentPlayers(PlatformUserID[] players) => RecentPlayers.AddRange(players);
+    }
+
+    public class DistributionPlatform
+    {
+        public LocalUser LocalUser;
+        public IMatchmakingProvider MatchmakingProvider = new MatchmakingProvider();
+    }
+
+    public static class PlatformManager
+    {
+        public static DistributionPlatform DistributionPlatform = new DistributionPlatform();
     }
 }
 
@@ -51,5 +90,9 @@ public class UserInfo
     public static UserInfo GetLocalUser() => s_local;
 
     /// <summary>A run sets who the local user is.</summary>
-    public static void SetLocalUser(string name, Splatform.PlatformUserID id) => s_local = new UserInfo { Name = name, UserId = id };
+    public static void SetLocalUser(string name, Splatform.PlatformUserID id)
+    {
+        s_local = new UserInfo { Name = name, UserId = id };
+        Splatform.PlatformManager.DistributionPlatform.LocalUser = new Splatform.LocalUser { DisplayName = name, PlatformUserID = id };
+    }
 }

@@ -10,13 +10,23 @@ public partial class ZSteamSocket : ZSocketStandIn
     public Steamworks.SteamNetworkingIdentity m_peerID;
     public Queue<byte[]> m_sendQueue = new Queue<byte[]>();
     public int m_totalSent;
+    /// <summary>How often the game asked this socket for its host name (a run reads it).</summary>
+    public int HostNameAsked;
 
-    public override string GetHostName() => m_peerID.GetSteamID().ToString();
+    // The peer's SteamID as text.
+    public override string GetHostName()
+    {
+        HostNameAsked++;
+        return m_peerID.GetSteamID().ToString();
+    }
 }
 
 public partial class ZPlayFabSocket : ZSocketStandIn
 {
     public PlatformUserID m_platformPlayerId;
+
+    // The peer's platform id as text ("Steam_7656...", "Xbox_...").
+    public override string GetHostName() => m_platformPlayerId.ToString();
 }
 
 namespace Steamworks

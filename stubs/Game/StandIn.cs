@@ -46,6 +46,8 @@ public static class StandIn
         new ZDOMan(session);
         new ZRoutedRpc(server).SetUID(session);
         if (platformId != null) UserInfo.SetLocalUser(name, new PlatformUserID(platformId));
+        // A dedicated server runs without graphics.
+        SystemInfo.graphicsDeviceType = dedicated ? UnityEngine.Rendering.GraphicsDeviceType.Null : UnityEngine.Rendering.GraphicsDeviceType.Direct3D11;
         s_root = new GameObject("_GameMain");
         ZNet net = s_root.AddComponent<ZNet>();
         net.m_isServer = server;
@@ -57,7 +59,7 @@ public static class StandIn
         foreach (string weather in s_weathers) env.m_environments.Add(new EnvSetup { m_name = weather });
         s_root.AddComponent<Console>();
         s_root.AddComponent<Minimap>();
-        s_root.AddComponent<Game>();
+        s_root.AddComponent<Game>().m_playerProfile.m_playerName = name ?? string.Empty;
         s_root.AddComponent<Chat>();
         if (server && dedicated) ZSteamMatchmaking.instance.RegisterServer("Highseat", ZNet.HasPassword(), "1.0.0", Public, ZNet.m_world.m_name);
         else if (server) ZSteamMatchmaking.instance.CreateLobby(109775240000000001UL);
@@ -71,8 +73,9 @@ public static class StandIn
         {
             Player me = MakePlayer(name, Vector3.zero, session);
             Player.m_localPlayer = me;
-            if (server) net.m_players.Add(Info(name, platformId, me.m_nview.GetZDO().m_uid, Vector3.zero));
+            net.m_characterID = me.m_nview.GetZDO().m_uid;
         }
+        if (server) net.UpdatePlayerList();
         return net;
     }
 
@@ -94,10 +97,8 @@ public static class StandIn
     static ZNet.PlayerInfo Info(string name, string platformId, ZDOID character, Vector3 position) => new ZNet.PlayerInfo
     {
         m_name = name,
-        m_host = platformId,
         m_characterID = character,
-        m_userInfo = new ZNet.CrossNetworkUserInfo { m_id = new PlatformUserID(platformId), m_displayName = name },
-        m_serverAssignedDisplayName = name,
+        m_userInfo = new ZNet.CrossNetworkUserInfo { m_id = new PlatformUserID(platformId), m_displayName = name, m_serverAssignedDisplayName = name },
         m_position = position,
         m_publicPosition = true,
     };
@@ -180,11 +181,16 @@ public static class StandIn
 
     /// <summary>
     /// A remote player connects to a server over a socket that keeps what it is sent and says who
-    /// it is; the peer is ready unless the server turned it away.
+    /// it is (a plain socket gives the platform id as the session's backend reads it: Steam the
+    /// SteamID, crossplay the whole id); the peer is ready unless the server turned it away.
     /// </summary>
     public static ZNetPeer AddPeer(string name, string platformId, Vector3 position, ISocket socket = null, string password = null)
     {
-        ZNetPeer peer = ZNet.instance.Connect(socket ?? new ZSocketStandIn(), false);
+        socket = socket ?? new ZSocketStandIn();
+        if (socket.GetType() == typeof(ZSocketStandIn))
+            ((ZSocketStandIn)socket).HostName = ZNet.m_onlineBackend == OnlineBackendType.Steamworks ? new PlatformUserID(platformId).m_userID : platformId;
+        ZNetPeer peer = ZNet.instance.Connect(socket, false);
+        ShowAs(peer, name);
         ZPackage info = new ZPackage();
         info.Write(++s_nextPeer);
         info.Write(name);
@@ -193,6 +199,16 @@ public static class StandIn
         info.Write(password ?? ServerPassword);
         Send(peer, "PeerInfo", info);
         return peer;
+    }
+
+    /// <summary>The peer's game tells the server the name its platform shows for it.</summary>
+    public static void ShowAs(ZNetPeer peer, string displayName)
+    {
+        ZPackage data = new ZPackage();
+        data.Write(1);
+        data.Write("platformDisplayName");
+        data.Write(displayName);
+        Send(peer, "ServerSyncedPlayerData", data);
     }
 
     /// <summary>A call arriving over a peer's socket, as that peer's game sends it.</summary>

@@ -27,15 +27,23 @@ public partial class ZNet : MonoBehaviour
     {
         public PlatformUserID m_id;
         public string m_displayName;
+        public string m_serverAssignedDisplayName;
+        public string m_playfabId;
+
+        public static bool operator ==(CrossNetworkUserInfo a, CrossNetworkUserInfo b) =>
+            a.m_id == b.m_id && a.m_displayName == b.m_displayName &&
+            a.m_serverAssignedDisplayName == b.m_serverAssignedDisplayName && a.m_playfabId == b.m_playfabId;
+        public static bool operator !=(CrossNetworkUserInfo a, CrossNetworkUserInfo b) => !(a == b);
+        public override bool Equals(object o) => o is CrossNetworkUserInfo u && u == this;
+        public override int GetHashCode() => m_id.GetHashCode();
+        public override string ToString() => m_id + " (" + m_displayName + ")";
     }
 
     public struct PlayerInfo
     {
         public string m_name;
-        public string m_host;
         public ZDOID m_characterID;
         public CrossNetworkUserInfo m_userInfo;
-        public string m_serverAssignedDisplayName;
         public bool m_publicPosition;
         public Vector3 m_position;
     }
@@ -79,7 +87,11 @@ public partial class ZNet : MonoBehaviour
 
     public static bool HasPassword() => m_serverPassword.Length > 0;
 
-    void Update() => m_netTime += Time.deltaTime;
+    void Update()
+    {
+        m_netTime += Time.deltaTime;
+        if (m_isServer) SendPlayerLists(Time.deltaTime);
+    }
 
     public double GetTimeSeconds() => m_netTime;
     public ZDOID LocalPlayerCharacterID => Player.m_localPlayer != null && Player.m_localPlayer.m_nview.IsValid() ? Player.m_localPlayer.m_nview.GetZDO().m_uid : ZDOID.None;
@@ -112,6 +124,8 @@ public partial class ZNet : MonoBehaviour
         m_peers.Add(peer);
         if (!m_isServer) peer.m_rpc.Register<ZPackage>("AdminList", RPC_AdminList);
         if (m_isServer) peer.m_rpc.Register<ZPackage>("PeerInfo", RPC_PeerInfo);
+        if (m_isServer) peer.m_rpc.Register<ZPackage>("ServerSyncedPlayerData", RPC_ServerSyncedPlayerData);
+        if (!m_isServer) peer.m_rpc.Register<ZPackage>("HistoricalPlayerList", RPC_HistoricalPlayerList);
         ZRoutedRpc.instance?.AddPeer(peer);
     }
 
@@ -163,13 +177,9 @@ public partial class ZNet : MonoBehaviour
         ZDO character = ZDOMan.instance.CreateNewZDO(refPos, "Player".GetStableHashCode());
         character.SetOwner(uid);
         peer.m_characterID = character.m_uid;
-        m_players.Add(new PlayerInfo
-        {
-            m_name = name, m_host = platformId, m_characterID = character.m_uid, m_position = refPos, m_publicPosition = true,
-            m_serverAssignedDisplayName = name,
-            m_userInfo = new CrossNetworkUserInfo { m_id = new PlatformUserID(platformId), m_displayName = name },
-        });
+        UpdatePlayerList();
         SendAdminList(peer);
+        SendHistoricalPlayerList();
     }
 
     void Refuse(ZNetPeer peer, ConnectionStatus status)

@@ -85,11 +85,9 @@ namespace UnityEngine
         public static bool isPlaying => true;
     }
 
-    public enum GraphicsDeviceType { Null = 4, Direct3D11 = 2, OpenGLCore = 17, Vulkan = 21 }
-
     public static class SystemInfo
     {
-        public static GraphicsDeviceType graphicsDeviceType { get; set; } = GraphicsDeviceType.Direct3D11;
+        public static Rendering.GraphicsDeviceType graphicsDeviceType { get; set; } = Rendering.GraphicsDeviceType.Direct3D11;
         public static int processorCount { get; set; } = System.Environment.ProcessorCount;
     }
 
@@ -109,4 +107,9 @@ namespace UnityEngine
 
         public void Use() => type = EventType.Used;
     }
+}
+
+namespace UnityEngine.Rendering
+{
+    public enum GraphicsDeviceType { Null = 4, Direct3D11 = 2, OpenGLCore = 17, Vulkan = 21 }
 }

@@ -1,0 +1,7 @@
+// Stand-in for the game's log (ZLog): its lines go to the error output.
+
+/// <summary>The game's log.</summary>
+public static class ZLog
+{
+    public static void LogError(object o) => System.Console.Error.WriteLine(o);
+}
