@@ -101,10 +101,12 @@ public class PlayerTabTests
         Panel.Click("No Cost");
         Panel.Click("Grant", 1); // Torvald's row, under the host's
         Assert.Equal((Peer, true), Sent(ZRoutedRpc.instance.Routed[^1]));
-        Assert.Single(socket.Sent);
+        // The game's ZDO sends go over the same socket.
+        System.Predicate<byte[]> routed = p => System.BitConverter.ToInt32(p, 0) == "RoutedRPC".GetStableHashCode();
+        Assert.Single(socket.Sent.FindAll(routed));
         Panel.Click("Revoke");
         Assert.Equal((Peer, false), Sent(ZRoutedRpc.instance.Routed[^1]));
-        Assert.Equal(2, socket.Sent.Count);
+        Assert.Equal(2, socket.Sent.FindAll(routed).Count);
     }
 
     [Fact]

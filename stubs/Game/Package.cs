@@ -21,8 +21,8 @@ public static class StringExtensionMethods
 
 public partial class ZPackage
 {
-    MemoryStream m_stream = new MemoryStream();
-    BinaryWriter m_writer;
+    public MemoryStream m_stream = new MemoryStream();
+    public BinaryWriter m_writer;
     BinaryReader m_reader;
 
     public ZPackage()

@@ -79,7 +79,11 @@ public partial class ZNet : MonoBehaviour
 
     public static bool HasPassword() => m_serverPassword.Length > 0;
 
-    void Update() => m_netTime += Time.deltaTime;
+    void Update()
+    {
+        m_netTime += Time.deltaTime;
+        ZDOMan.instance?.Update(Time.deltaTime);
+    }
 
     public double GetTimeSeconds() => m_netTime;
     public ZDOID LocalPlayerCharacterID => Player.m_localPlayer != null && Player.m_localPlayer.m_nview.IsValid() ? Player.m_localPlayer.m_nview.GetZDO().m_uid : ZDOID.None;
@@ -126,6 +130,7 @@ public partial class ZNet : MonoBehaviour
     public void Disconnect(ZNetPeer peer)
     {
         m_peers.Remove(peer);
+        ZDOMan.instance?.RemovePeer(peer);
         ZRoutedRpc.instance?.RemovePeer(peer);
         m_players.RemoveAll(p => p.m_characterID == peer.m_characterID && !p.m_characterID.IsNone());
         peer.Dispose();
@@ -169,6 +174,7 @@ public partial class ZNet : MonoBehaviour
             m_serverAssignedDisplayName = name,
             m_userInfo = new CrossNetworkUserInfo { m_id = new PlatformUserID(platformId), m_displayName = name },
         });
+        ZDOMan.instance.AddPeer(peer);
         SendAdminList(peer);
     }
 
