@@ -92,6 +92,7 @@ public partial class ZNet : MonoBehaviour
     {
         m_netTime += Time.deltaTime;
         if (m_isServer) SendPlayerLists(Time.deltaTime);
+        ZDOMan.instance?.Update(Time.deltaTime);
     }
 
     public double GetTimeSeconds() => m_netTime;
@@ -141,6 +142,7 @@ public partial class ZNet : MonoBehaviour
     public void Disconnect(ZNetPeer peer)
     {
         m_peers.Remove(peer);
+        ZDOMan.instance?.RemovePeer(peer);
         ZRoutedRpc.instance?.RemovePeer(peer);
         m_players.RemoveAll(p => p.m_characterID == peer.m_characterID && !p.m_characterID.IsNone());
         peer.Dispose();
@@ -179,6 +181,7 @@ public partial class ZNet : MonoBehaviour
         character.SetOwner(uid);
         peer.m_characterID = character.m_uid;
         UpdatePlayerList();
+        ZDOMan.instance.AddPeer(peer);
         SendAdminList(peer);
         SendHistoricalPlayerList();
     }
