@@ -44,8 +44,9 @@ namespace HighSeat
         /// thread, lane zero.
         public static int Lanes
         {
-            // Falls back to the main thread alone once a worker is lost, or after a lane failed.
-            get { return _workers <= 0 || _alone || _lost ? 1 : _workers + 1; }
+            // Falls back to the main thread alone once a worker is lost, after a lane failed, or
+            // once a batch hung: a worker may still be in it.
+            get { return _workers <= 0 || _alone || _lost || Hung ? 1 : _workers + 1; }
         }
 
         /// How many lanes a batch of this many peers is worth: one peer per lane,

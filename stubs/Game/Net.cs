@@ -47,7 +47,7 @@ public partial class ZSocketStandIn : ISocket
 public partial class ZRpc : IDisposable
 {
     public static bool m_DEBUG;
-    readonly ISocket m_socket;
+    public readonly ISocket m_socket;
     readonly Dictionary<int, Delegate> m_functions = new Dictionary<int, Delegate>();
     public int m_sentPackages;
     public int m_sentData;
@@ -176,6 +176,7 @@ public partial class ZNetPeer : IDisposable
     }
 
     public bool IsReady() => m_uid != 0;
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public Vector3 GetRefPos() => m_refPos;
     public void Dispose() => m_rpc.Dispose();
 }
