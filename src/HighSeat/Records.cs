@@ -46,24 +46,32 @@ namespace HighSeat
             return span;
         }
 
-        /// The record, for a peer that takes deltas.
+        /// The record, for a peer that takes deltas: kept in History as the
+        /// copy the peer holds once told, for the delta of its next change.
+        /// A peer told again what it holds already has that copy kept.
         public static Span Get(ZDO zdo, bool held, ZDOMan.ZDOPeer.PeerZDOInfo info)
         {
-            return Make(zdo);
+            Span span = Make(zdo);
+            if (!held || info.m_dataRevision != span.DataRevision || info.m_ownerRevision != span.OwnerRevision)
+                History.Keep(zdo.m_uid, Buffer.Bytes, span.Start, span.Length, span.DataRevision, span.OwnerRevision);
+            return span;
         }
 
-        /// At the round's end: the next round writes its records anew.
+        /// At the round's end: the next round writes its records anew, and
+        /// the deltas built against this round's records go with them, as the
+        /// next round's records start at the same places.
         public static void Clear()
         {
             Buffer.Clear();
             Made.Clear();
+            DeltaCache.Clear();
         }
 
         private static Span Make(ZDO zdo)
         {
             if (Made.TryGetValue(zdo, out Span span)) return span;
             int start = Buffer.Size;
-            if (!Ahead(zdo) && !(RecordChecks.On && Writer.Write(Buffer, zdo) &&
+            if (!Ahead(zdo, start) && !(RecordChecks.On && Writer.Write(Buffer, zdo) &&
                                  RecordChecks.Agrees(zdo, Buffer.Bytes, start, Buffer.Size - start)))
             {
                 Buffer.Size = start;
@@ -83,7 +91,7 @@ namespace HighSeat
 
         /// A record made ahead on a send lane in this batch is copied in,
         /// when the checks still trust the writer and agree with it.
-        private static bool Ahead(ZDO zdo)
+        private static bool Ahead(ZDO zdo, int start)
         {
             if (!Premade.Open || !RecordChecks.On) return false;
             int at = Premade.Find(zdo, 0L, 0);
@@ -93,6 +101,8 @@ namespace HighSeat
             int length = Premade.LengthOf(at);
             if (!RecordChecks.Agrees(zdo, bytes, from, length)) return false;
             Buffer.Run(bytes, from, length);
+            // Where it now lies, so a delta made ahead against it is found again.
+            Premade.Note(at, start);
             return true;
         }
 

@@ -111,7 +111,7 @@ public partial class ZNet : MonoBehaviour
 
     // A new connection's peer gets the calls this side answers on it.
     [MethodImpl(MethodImplOptions.NoInlining)]
-    void OnNewConnection(ZNetPeer peer)
+    public void OnNewConnection(ZNetPeer peer)
     {
         m_peers.Add(peer);
         if (!m_isServer) peer.m_rpc.Register<ZPackage>("AdminList", RPC_AdminList);
