@@ -47,9 +47,11 @@ public partial class ZDOMan
         public readonly HashSet<ZDOID> m_forceSend = new HashSet<ZDOID>();
         /// <summary>Held ZDOs that left the peer's area: the next package tells it to drop them.</summary>
         public readonly HashSet<ZDOID> m_invalidSector = new HashSet<ZDOID>();
-        // Where the last send looked from, and whether it sent all it found.
+        // Where the last send looked from, whether it sent all it found, and how many ZDOs the
+        // peer held after it.
         internal Vector2s m_sentZone;
         internal bool m_sentAll;
+        internal int m_sentHeld;
 
         public bool ShouldSend(ZDO zdo) => !m_zdos.TryGetValue(zdo.m_uid, out PeerZDOInfo info)
             || zdo.OwnerRevision > info.m_ownerRevision || zdo.DataRevision > info.m_dataRevision;
@@ -173,13 +175,15 @@ public partial class ZDOMan
         Vector3 refPos = peer.m_peer.GetRefPos();
         Vector2s zone = ZoneSystem.GetZone(refPos);
         m_tempToSync.Clear();
-        // Nothing changed in the area, the peer stayed in its zone and the last package held all
-        // that was found: there is nothing new to look for.
-        if (!peer.m_sentAll || zone != peer.m_sentZone || AreaChanged(peer.m_peer.m_simulationDistance, zone))
+        // Nothing changed in the area, the peer stayed in its zone, still holds all it held and
+        // the last package held all that was found: there is nothing new to look for.
+        if (!peer.m_sentAll || zone != peer.m_sentZone || peer.m_zdos.Count != peer.m_sentHeld ||
+            AreaChanged(peer.m_peer.m_simulationDistance, zone))
             CreateSyncList(peer, zone, refPos);
         AddForceSendZdos(peer, m_tempToSync);
         peer.m_sentZone = zone;
         peer.m_sentAll = true;
+        peer.m_sentHeld = peer.m_zdos.Count;
         if (m_tempToSync.Count == 0 && peer.m_invalidSector.Count == 0) return;
 
         ZPackage pkg = new ZPackage();
@@ -209,6 +213,7 @@ public partial class ZDOMan
         pkg.Write(ZDOID.None);
         peer.m_peer.m_rpc.Invoke("ZDOData", pkg);
         peer.m_invalidSector.Clear();
+        peer.m_sentHeld = peer.m_zdos.Count;
     }
 
     bool AreaChanged(SimulationDistance sim, Vector2s zone)
