@@ -315,7 +315,6 @@ public class SendLoopTests
             int mark = Run.Mark();
             Assert.Equal(lanes, Scenario(() => Other.FailLanes = true));
             Other.FailLanes = false;
-            System.Console.WriteLine(string.Join("\n", Run.Since(0)));
             Assert.Single(Run.Since(mark), l => l.Contains("preparing a send on a thread failed, so the main thread prepares alone"));
 
             mark = Run.Mark();
