@@ -176,6 +176,7 @@ public partial class ZNetPeer : IDisposable
     }
 
     public bool IsReady() => m_uid != 0;
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public Vector3 GetRefPos() => m_refPos;
     public void Dispose() => m_rpc.Dispose();
 }
