@@ -4,7 +4,7 @@ using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
-public static class ZDOVars
+public static partial class ZDOVars
 {
     public static readonly int s_inBed = "inBed".GetStableHashCode();
     public static readonly int s_level = "level".GetStableHashCode();

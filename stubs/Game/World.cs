@@ -135,7 +135,10 @@ public partial class ZNetScene : MonoBehaviour
     {
         GameObject prefab = GetPrefab(zdo.GetPrefab());
         if (prefab == null) return null;
-        GameObject go = UnityEngine.Object.Instantiate(prefab, zdo.GetPosition(), Quaternion.identity);
+        GameObject go;
+        ZNetView.m_useInitZDO = true;
+        try { go = UnityEngine.Object.Instantiate(prefab, zdo.GetPosition(), Quaternion.identity); }
+        finally { ZNetView.m_useInitZDO = false; }
         go.GetComponent<ZNetView>().SetZDO(zdo);
         return go;
     }

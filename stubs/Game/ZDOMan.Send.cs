@@ -149,8 +149,12 @@ public partial class ZDOMan
         syncList.InsertRange(0, m_tempForced);
     }
 
-    /// <summary>The ZDOs' per-frame work.</summary>
-    public void Update(float dt) => SendZDOToPeers(dt);
+    /// <summary>The ZDOs' per-frame work: a server hands out its objects, then each peer is sent its own.</summary>
+    public void Update(float dt)
+    {
+        if (ZNet.instance != null && ZNet.instance.IsServer()) ReleaseZDOS(dt);
+        SendZDOToPeers(dt);
+    }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void SendZDOToPeers(float dt)

@@ -251,7 +251,7 @@ public partial class ZNetView : MonoBehaviour
     public bool m_persistent = true;
 
     public ZDO GetZDO() => m_zdo;
-    public void SetZDO(ZDO zdo) => m_zdo = zdo;
+    public void SetZDO(ZDO zdo) => Tie(zdo);
     public bool IsValid() => m_zdo != null;
     public bool IsOwner() => m_zdo != null && m_zdo.IsOwner();
     public void ClaimOwnership() { if (m_zdo != null) m_zdo.SetOwner(ZDOMan.GetSessionID()); }

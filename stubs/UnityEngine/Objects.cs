@@ -138,6 +138,11 @@ namespace UnityEngine
             Collect(this, found, includeInactive);
             return found.ToArray();
         }
+        public void GetComponentsInChildren<T>(bool includeInactive, List<T> result)
+        {
+            result.Clear();
+            Collect(this, result, includeInactive);
+        }
         static void Collect<T>(GameObject go, List<T> into, bool includeInactive)
         {
             if (!includeInactive && !go.activeSelf) return;
@@ -156,6 +161,7 @@ namespace UnityEngine
         public T GetComponentInChildren<T>() => gameObject.GetComponentInChildren<T>();
         public T[] GetComponentsInChildren<T>() => gameObject.GetComponentsInChildren<T>();
         public T[] GetComponentsInChildren<T>(bool includeInactive) => gameObject.GetComponentsInChildren<T>(includeInactive);
+        public void GetComponentsInChildren<T>(bool includeInactive, List<T> result) => gameObject.GetComponentsInChildren(includeInactive, result);
         public bool CompareTag(string t) => gameObject.CompareTag(t);
     }
 
@@ -174,6 +180,18 @@ namespace UnityEngine
         }
         public Vector3 localPosition { get => _local; set => _local = value; }
         public Vector3 forward => Vector3.forward;
+        /// <summary>Places points of this transform's space in the world: its position, rotation and scale.</summary>
+        public Matrix4x4 localToWorldMatrix => Matrix4x4.TRS(position, rotation, lossyScale);
+        public Matrix4x4 worldToLocalMatrix
+        {
+            get
+            {
+                Quaternion q = rotation;
+                Vector3 s = lossyScale;
+                return Matrix4x4.Scale(new Vector3(1f / s.x, 1f / s.y, 1f / s.z)) * Matrix4x4.Rotate(new Quaternion(-q.x, -q.y, -q.z, q.w))
+                    * Matrix4x4.Translate(-position);
+            }
+        }
         public int childCount => Children.Count;
         public Transform GetChild(int i) => Children[i];
         public void SetParent(Transform p)
