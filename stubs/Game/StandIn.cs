@@ -248,10 +248,12 @@ public static class StandIn
         Send(ZNet.instance.GetServerPeer(), "AdminList", list);
     }
 
-    /// <summary>Leaves the world: every object of the scene is destroyed and the session ends.</summary>
+    /// <summary>Leaves the world: every object of the scene (each instance it shows) is destroyed and the session ends.</summary>
     public static void Leave()
     {
         foreach (Player p in new List<Player>(Player.GetAllPlayers())) Object.Destroy(p.gameObject);
+        if (ZNetScene.instance != null)
+            foreach (ZNetView view in new List<ZNetView>(ZNetScene.instance.m_instances.Values)) Object.Destroy(view.gameObject);
         if (s_root != null) Object.Destroy(s_root);
         s_root = null;
         ZDOMan.instance?.ShutDown();
