@@ -134,7 +134,7 @@ internal static class ServerRun
                 if (peer.IsReady()) Around(man, shape, ZoneSystem.GetZone(peer.GetRefPos()), AreaShape.Distant, now);
 
             CreatePace.Create(scene, Near, Distant);
-            if (now - _planned >= PlanSeconds || now < _planned)
+            if (now - _planned >= PlanSeconds)
             {
                 _planned = now;
                 PacedRemove.Plan(scene, Near, Distant);

@@ -1,7 +1,8 @@
 // Stand-in for the game's creatures and what makes them: BaseAI (the mind a creature's prefab
 // carries, with its body, its tameness and its view), Tameable with its saddle (Sadle), FootStep
-// (how far its steps are heard), a boss among characters, SpawnSystem (a zone's wild spawns), CreatureSpawner (a spawn point), SpawnArea (a nest)
-// and OfferingBowl (an altar that calls up a boss).
+// (how far its steps are heard), a boss among characters, SpawnSystem (a zone's wild spawns: a spot
+// is good away from every player), CreatureSpawner (a spawn point), SpawnArea (a nest: its spots
+// round it at its spawn radius, in turn) and OfferingBowl (an altar that calls up a boss); Fish.
 using System.Runtime.CompilerServices;
 using UnityEngine;
 

@@ -1,4 +1,5 @@
-// Stand-in for the Unity engine's object model: Object, GameObject, Component, Transform and
+// Stand-in for the Unity engine's object model: Object, GameObject, Component, Transform (with the
+// matrices that place its points) and
 // MonoBehaviour (AddComponent calls Awake on an object active in the hierarchy, as the engine
 // does, so a prefab kept under an inactive root stays asleep; Destroy calls OnDestroy), with the
 // frame runner (Frames) that plays the engine's loop: Update, LateUpdate and OnGUI on every live
