@@ -133,6 +133,7 @@ public class SendLoopTests
         Assert.All(zdos, z => Assert.Equal(z.DataRevision, peerA.m_zdos[z.m_uid].m_dataRevision));
         Assert.Contains(away.m_uid, Ids(Read(b)));
 
+        Frames.Wait(2.5f); // an ownership round hands out what is near each peer
         int sentA = a.Sent.Count, sentB = b.Sent.Count, sentC = c.Sent.Count;
         Frames.Run(30);
         Assert.Empty(Read(a, sentA));
@@ -282,7 +283,6 @@ public class SendLoopTests
         Run.Set(Guid, "Big server sync", false);
     }
 
-    // Everything each peer is told over a few rounds, but for owners (a peer's id differs per run).
     static string Scenario(System.Action started = null)
     {
         Run.World(() => StandIn.Dedicated());
@@ -294,9 +294,10 @@ public class SendLoopTests
         Frames.Run(90);
         for (int i = 0; i < 600; i += 3) zdos[i].Set("i", i);
         Frames.Run(45);
-        // Sorted, as when a round's slice of time runs out is no part of it.
-        return string.Join("\n", sockets.Select(s => string.Join(";", Read(s).SelectMany(t => t.Records)
-            .Select(r => r.Id + " " + r.OwnerRevision + " " + r.DataRevision + " " + r.Position + " " + System.Convert.ToBase64String(r.Block)).OrderBy(r => r))));
+        // What each peer holds in the end, by id: when a round's slice of time runs out, and when
+        // an ownership round hands objects out, is no part of it.
+        return string.Join("\n", sockets.Select(s => string.Join(";", Read(s).SelectMany(t => t.Records).GroupBy(r => r.Id).Select(g => g.Last())
+            .Select(r => r.Id + " " + r.Position + " " + System.Convert.ToBase64String(r.Block)).OrderBy(r => r))));
     }
 
     // With worker threads each peer gets the same bytes as from the main thread alone; a lane
