@@ -17,7 +17,7 @@ namespace HighSeat
         private const int SampleEvery = 256;
 
         // The game's own writing of a record, to compare against.
-        private static readonly ZPackage Game = new ZPackage();
+        internal static readonly ZPackage Game = new ZPackage();
         private static readonly ZPackage GameData = new ZPackage();
 
         private static MethodBase[] _methods;
@@ -93,7 +93,7 @@ namespace HighSeat
             return true;
         }
 
-        private static void Serialize(ZDO zdo)
+        internal static void Serialize(ZDO zdo)
         {
             Game.Clear();
             // The same fields in the same order as the record writer's output.

@@ -22,10 +22,6 @@ namespace HighSeat
         private static readonly Dictionary<ZDO, Span> Made = new Dictionary<ZDO, Span>();
         private static readonly RecordWriter Writer = new RecordWriter();
 
-        // The game's own writing of a record.
-        private static readonly ZPackage Game = new ZPackage();
-        private static readonly ZPackage GameData = new ZPackage();
-
         public static byte[] Bytes
         {
             get { return Buffer.Bytes; }
@@ -75,7 +71,9 @@ namespace HighSeat
                                  RecordChecks.Agrees(zdo, Buffer.Bytes, start, Buffer.Size - start)))
             {
                 Buffer.Size = start;
-                Serialize(zdo);
+                // The record as the game's own code writes it.
+                RecordChecks.Serialize(zdo);
+                Buffer.Run(RecordChecks.Game.m_stream.GetBuffer(), 0, RecordChecks.Game.Size());
             }
             span = new Span
             {
@@ -104,21 +102,6 @@ namespace HighSeat
             // Where it now lies, so a delta made ahead against it is found again.
             Premade.Note(at, start);
             return true;
-        }
-
-        /// The record as the game's own code writes it.
-        private static void Serialize(ZDO zdo)
-        {
-            Game.Clear();
-            Game.Write(zdo.m_uid);
-            Game.Write(zdo.OwnerRevision);
-            Game.Write(zdo.DataRevision);
-            Game.Write(zdo.GetOwner());
-            Game.Write(zdo.GetPosition());
-            GameData.Clear();
-            zdo.Serialize(GameData);
-            Game.Write(GameData);
-            Buffer.Run(Game.m_stream.GetBuffer(), 0, Game.Size());
         }
     }
 }
