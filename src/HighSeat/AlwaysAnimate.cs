@@ -5,7 +5,33 @@ namespace HighSeat;
 // Creature animation that follows ownership: the side that owns a creature animates it, every other
 // side rests it. Any failure puts every creature back to its shipped culling for the session.
 internal static class AlwaysAnimate {
-    public static bool Failed { get; private set; }
+    // The scene of the session that failed; a new world starts afresh.
+    private static ZNetScene _failedIn;
+
+    public static bool Failed => _failedIn != null && _failedIn == ZNetScene.instance;
+
+    /// <summary>
+    /// A creature is recorded as it wakes, before anything here touches its animators, so the
+    /// culling it came with is the shipped one.
+    /// </summary>
+    public static void OnWake(BaseAI ai) {
+        if (Failed) return;
+        try { CreatureAnim.Of(ai); }
+        catch (System.Exception e) { Fail(e); }
+    }
+
+    /// <summary>
+    /// A creature owned here that starts an attack or takes damage animates fully at once.
+    /// Players and creatures owned elsewhere are left alone.
+    /// </summary>
+    public static void Wake(Character character) {
+        if (Failed || !ServerRun.Active) return;
+        try {
+            BaseAI ai = character.GetComponent<BaseAI>();
+            if (ai != null && ai.m_nview != null && ai.m_nview.IsOwner()) Wake(CreatureAnim.Of(ai));
+        }
+        catch (System.Exception e) { Fail(e); }
+    }
 
     /// <summary>
     /// After a hand-over the animation follows at once: a creature the host took animates fully
@@ -50,7 +76,7 @@ internal static class AlwaysAnimate {
     /// </summary>
     public static void Fail(System.Exception e) {
         if (Failed) return;
-        Failed = true;
+        _failedIn = ZNetScene.instance;
         Log.LogWarning($"creature animation failed, so every creature keeps its shipped animation for this session: {e}");
         if (ZNetScene.instance == null) return;
         foreach (ZNetView view in ZNetScene.instance.m_instances.Values) {

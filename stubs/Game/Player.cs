@@ -35,7 +35,7 @@ public partial class Character : MonoBehaviour
     }
 }
 
-public class Humanoid : Character
+public partial class Humanoid : Character
 {
 }
 

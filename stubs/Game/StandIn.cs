@@ -54,6 +54,7 @@ public static class StandIn
         net.m_isDedicated = dedicated;
         net.m_adminList.AddRange(admins);
         s_root.AddComponent<ZNetScene>();
+        s_root.AddComponent<MonoUpdaters>();
         s_root.AddComponent<ZoneSystem>();
         EnvMan env = s_root.AddComponent<EnvMan>();
         foreach (string weather in s_weathers) env.m_environments.Add(new EnvSetup { m_name = weather });
@@ -71,6 +72,10 @@ public static class StandIn
         }
         if (!dedicated)
         {
+            // The game's camera, at the player.
+            GameObject camera = new GameObject("GameCamera") { tag = "MainCamera" };
+            camera.transform.SetParent(s_root.transform);
+            camera.AddComponent<Camera>();
             Player me = MakePlayer(name, Vector3.zero, session);
             Player.m_localPlayer = me;
             net.m_characterID = me.m_nview.GetZDO().m_uid;
