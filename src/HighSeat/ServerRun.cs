@@ -132,6 +132,8 @@ internal static class ServerRun
                 if (peer.IsReady()) Around(man, shape, ZoneSystem.GetZone(peer.GetRefPos()), AreaShape.Near, now);
             foreach (ZNetPeer peer in net.GetPeers())
                 if (peer.IsReady()) Around(man, shape, ZoneSystem.GetZone(peer.GetRefPos()), AreaShape.Distant, now);
+            // The still objects of kept places join the near ones, in sectors not taken yet.
+            KeptPlaces.AddStill(Near, Visited);
 
             CreatePace.Create(scene, Near, Distant);
             if (now - _planned >= PlanSeconds)
@@ -173,8 +175,8 @@ internal static class ServerRun
         }
     }
 
-    // The game's zone upkeep on the server: before the zones age, the ground under the players is
-    // kept loaded.
+    // The game's zone upkeep on the server: before the zones age, the ground under the players and
+    // of kept places is kept loaded.
     [HarmonyPatch(typeof(ZoneSystem), nameof(ZoneSystem.UpdateTTL))]
     private static class ZoneUpkeep
     {
@@ -186,6 +188,7 @@ internal static class ServerRun
             try
             {
                 PlayerGround.Keep(__instance);
+                KeptPlaces.KeepGround(__instance);
             }
             catch (System.Exception e)
             {

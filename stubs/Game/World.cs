@@ -137,8 +137,9 @@ public partial class ZNetScene : MonoBehaviour
         if (prefab == null) return null;
         GameObject go;
         ZNetView.m_useInitZDO = true;
+        ZNetView.m_initZDO = zdo;
         try { go = UnityEngine.Object.Instantiate(prefab, zdo.GetPosition(), Quaternion.identity); }
-        finally { ZNetView.m_useInitZDO = false; }
+        finally { ZNetView.m_useInitZDO = false; ZNetView.m_initZDO = null; }
         go.GetComponent<ZNetView>().SetZDO(zdo);
         return go;
     }
