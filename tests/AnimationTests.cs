@@ -63,7 +63,8 @@ public class AnimationTests
         World(false);
         ZNetPeer peer = Peer("Ulf", new Vector3(640f, 0f, 0f));
         MonsterAI near = Wolf(5f, 0f), away = Wolf(40f, 0f), lent = Wolf(8f, 0f);
-        Frames.Wait(0.6f);
+        // An ownership round may wake a creature it finds new; it goes quiet 5 s after.
+        Frames.Wait(5.6f);
         Assert.Equal(new[] { Full, Quiet, Full }, new[] { Mode(near), Mode(away), Mode(lent) });
 
         // Owned by the peer (and not persistent, so no ownership round takes it back), it rests
@@ -134,7 +135,7 @@ public class AnimationTests
         needed[10].m_aggravated = true;
         ((AnimalAI)needed[11]).m_target = me;
         MonsterAI idle = Wolf(25f, 0f);
-        Frames.Wait(0.6f);
+        Frames.Wait(5.6f);
         Assert.All(needed, ai => Assert.Equal(Full, Mode(ai)));
         Assert.Equal(Quiet, Mode(idle));
     }

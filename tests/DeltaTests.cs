@@ -158,6 +158,7 @@ public class DeltaTests
     static ZDO Full(float x)
     {
         ZDO zdo = SendLoopTests.Make(x, 0f);
+        zdo.Persistent = true;
         zdo.Set("s", "Æsir ✓ " + new string('x', 100));
         zdo.Set("i", 1);
         zdo.SetConnection(3, new ZDOID(77L, 5u));

@@ -61,6 +61,8 @@ public class SendLoopTests
     public static ZDO Make(float x, float z, bool distant = false)
     {
         ZDO zdo = ZDOMan.instance.CreateNewZDO(new Vector3(x, 0f, z), "Pinetree_01".GetStableHashCode());
+        // Not persistent, so no ownership round hands it to a peer while a test counts sends.
+        zdo.Persistent = false;
         zdo.Distant = distant;
         zdo.Set("health", x + z);
         return zdo;

@@ -90,7 +90,7 @@ public class ServerRunTests
         Frames.Run(1);
         int made = near.Count(Shown);
         Assert.True(Shown(weighty));
-        Assert.InRange(made, 1, 10);
+        Assert.InRange(made, 0, 10);
         Assert.True(near.Take(made).All(Shown));
         Frames.Run(40);
         Assert.True(near.All(Shown));

@@ -238,6 +238,13 @@ namespace UnityEngine
             return true;
         }
 
+        // As in the engine, an exception in a frame's message is logged and the frame goes on.
+        static void Message(MonoBehaviour mb, string method)
+        {
+            try { Call(mb, method); }
+            catch (TargetInvocationException e) { System.Console.WriteLine("Exception in " + mb.GetType().Name + "." + method + ": " + e.InnerException); }
+        }
+
         static MethodInfo Find(Type type, string name)
         {
             if (_methods.TryGetValue((type, name), out MethodInfo m)) return m;
@@ -272,10 +279,10 @@ namespace UnityEngine
             Input.BeginFrame();
             foreach (MonoBehaviour b in Running())
             {
-                if (!b.Started) { b.Started = true; Call(b, "Start"); }
+                if (!b.Started) { b.Started = true; Message(b, "Start"); }
             }
-            foreach (MonoBehaviour b in Running()) if (b.Started) Call(b, "Update");
-            foreach (MonoBehaviour b in Running()) if (b.Started) Call(b, "LateUpdate");
+            foreach (MonoBehaviour b in Running()) if (b.Started) Message(b, "Update");
+            foreach (MonoBehaviour b in Running()) if (b.Started) Message(b, "LateUpdate");
             if (GUI.BeginInputPass()) Pass();
             GUI.BeginRepaintPass();
             Pass();
@@ -283,7 +290,7 @@ namespace UnityEngine
 
         static void Pass()
         {
-            foreach (MonoBehaviour b in Running()) if (b.Started) Call(b, "OnGUI");
+            foreach (MonoBehaviour b in Running()) if (b.Started) Message(b, "OnGUI");
         }
 
         /// <summary>Controls drawn in the last repaint pass.</summary>
