@@ -53,7 +53,6 @@ namespace UnityEngine
 
         public static bool GetKeyDown(KeyCode key) => key != KeyCode.None && _down == key;
         public static bool GetKey(KeyCode key) => key != KeyCode.None && (_down == key || _held.Contains(key));
-        public static bool GetKeyUp(KeyCode key) => false;
 
         /// <summary>A run holds a key (a modifier, say) down until Release.</summary>
         public static void Hold(KeyCode key) => _held.Add(key);

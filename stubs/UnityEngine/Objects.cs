@@ -326,12 +326,5 @@ namespace UnityEngine
             foreach (GUI.Drawn d in GUI.Recorded) sb.AppendLine(d.ToString());
             return sb.ToString();
         }
-
-        /// <summary>Forgets every live behaviour (a new run).</summary>
-        public static void Reset()
-        {
-            Live.Clear();
-            GUI.Recorded.Clear();
-        }
     }
 }
