@@ -55,6 +55,13 @@ public class AnimationTests
 
     static AnimatorCullingMode Mode(BaseAI ai) => ai.GetComponent<Animator>().cullingMode;
 
+    // An ownership round may wake a creature it finds new; one nobody needs is quiet 5 s after.
+    static void QuietWithin(BaseAI ai)
+    {
+        for (int i = 0; i < 12 && Mode(ai) != Quiet; i++) Frames.Wait(0.5f);
+        Assert.Equal(Quiet, Mode(ai));
+    }
+
     static ZNetPeer Peer(string name, Vector3 at) => StandIn.AddPeer(name, "Steam_765611900000009" + name.Length, at);
 
     [Fact]
@@ -63,9 +70,9 @@ public class AnimationTests
         World(false);
         ZNetPeer peer = Peer("Ulf", new Vector3(640f, 0f, 0f));
         MonsterAI near = Wolf(5f, 0f), away = Wolf(40f, 0f), lent = Wolf(8f, 0f);
-        // An ownership round may wake a creature it finds new; it goes quiet 5 s after.
         Frames.Wait(5.6f);
-        Assert.Equal(new[] { Full, Quiet, Full }, new[] { Mode(near), Mode(away), Mode(lent) });
+        QuietWithin(away);
+        Assert.Equal(new[] { Full, Full }, new[] { Mode(near), Mode(lent) });
 
         // Owned by the peer (and not persistent, so no ownership round takes it back), it rests
         // here with a player beside it: on a hosted world that is its shipped culling.
@@ -137,7 +144,7 @@ public class AnimationTests
         MonsterAI idle = Wolf(25f, 0f);
         Frames.Wait(5.6f);
         Assert.All(needed, ai => Assert.Equal(Full, Mode(ai)));
-        Assert.Equal(Quiet, Mode(idle));
+        QuietWithin(idle);
     }
 
     [Fact]

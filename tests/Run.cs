@@ -19,7 +19,8 @@ static class Run
         if (s_started) return;
         s_started = true;
         ManualLogSource.Echo = false;
-        Paths.ConfigPath = Path.Combine(Path.GetTempPath(), "highseat-tests", "config");
+        // A folder of this process's own: the two test projects run at the same time.
+        Paths.ConfigPath = Path.Combine(Path.GetTempPath(), "highseat-tests", System.Environment.ProcessId.ToString(), "config");
         if (Directory.Exists(Paths.ConfigPath)) Directory.Delete(Paths.ConfigPath, true);
 #if BATCHMODE
         Application.isBatchMode = true;
