@@ -18,7 +18,7 @@ public class AnimationTests
         public override Character GetTargetCreature() => On ? throw new InvalidOperationException("broken on purpose") : null;
     }
 
-    static GameObject s_prefabs;
+    static Prefabs s_prefabs;
 
     // The wolf is a creature the scene knows.
     static ZNet World(bool dedicated)
@@ -26,14 +26,10 @@ public class AnimationTests
         ZNet net = Run.World(() => dedicated ? StandIn.Dedicated() : StandIn.Host());
         if (s_prefabs == null)
         {
-            s_prefabs = new GameObject("_AnimPrefabs");
-            s_prefabs.SetActive(false);
-            GameObject wolf = new GameObject("Wolf");
-            wolf.transform.SetParent(s_prefabs.transform);
-            wolf.AddComponent<ZNetView>();
-            wolf.AddComponent<MonsterAI>();
+            s_prefabs = new Prefabs("_AnimPrefabs");
+            s_prefabs.Add("Wolf").AddComponent<MonsterAI>();
         }
-        ZNetScene.instance.m_prefabs.Add(s_prefabs.transform.GetChild(0).gameObject);
+        s_prefabs.Load();
         return net;
     }
 

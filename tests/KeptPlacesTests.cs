@@ -8,7 +8,7 @@ using Xunit;
 // Kept places on a dedicated server: the busiest zones and recent death spots stay loaded.
 public class KeptPlacesTests
 {
-    static GameObject s_prefabs;
+    static Prefabs s_prefabs;
     static int s_peers;
     static readonly Vector2s Away = new Vector2s(-40, -40);
 
@@ -21,21 +21,12 @@ public class KeptPlacesTests
         Run.World(() => StandIn.Dedicated());
         if (s_prefabs == null)
         {
-            s_prefabs = new GameObject("_KeptPrefabs");
-            s_prefabs.SetActive(false);
-            Prefab("Menhir");
-            Prefab("Driftwood").AddComponent<TreeLog>();
-            Prefab("Tomb").AddComponent<TombStone>();
+            s_prefabs = new Prefabs("_KeptPrefabs");
+            s_prefabs.Add("Menhir");
+            s_prefabs.Add("Driftwood").AddComponent<TreeLog>();
+            s_prefabs.Add("Tomb").AddComponent<TombStone>();
         }
-        for (int i = 0; i < s_prefabs.transform.childCount; i++) ZNetScene.instance.m_prefabs.Add(s_prefabs.transform.GetChild(i).gameObject);
-    }
-
-    static GameObject Prefab(string name)
-    {
-        GameObject go = new GameObject(name);
-        go.transform.SetParent(s_prefabs.transform);
-        go.AddComponent<ZNetView>();
-        return go;
+        s_prefabs.Load();
     }
 
     static List<ZNetPeer> Players(int count, Vector2s zone) => Enumerable.Range(0, count)

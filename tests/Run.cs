@@ -55,3 +55,29 @@ static class Run
     public static int Mark() => ManualLogSource.Kept.Count;
     public static List<string> Since(int mark) => ManualLogSource.Kept.GetRange(mark, ManualLogSource.Kept.Count - mark);
 }
+
+/// <summary>A test's networked prefabs: made once under an inactive root, so none of them wakes, and
+/// loaded into each world's scene.</summary>
+sealed class Prefabs
+{
+    readonly GameObject m_root;
+
+    public Prefabs(string root)
+    {
+        m_root = new GameObject(root);
+        m_root.SetActive(false);
+    }
+
+    public GameObject Add(string name)
+    {
+        GameObject go = new GameObject(name);
+        go.transform.SetParent(m_root.transform);
+        go.AddComponent<ZNetView>();
+        return go;
+    }
+
+    public void Load()
+    {
+        for (int i = 0; i < m_root.transform.childCount; i++) ZNetScene.instance.m_prefabs.Add(m_root.transform.GetChild(i).gameObject);
+    }
+}

@@ -26,7 +26,7 @@ public class ServerRunTests
         }
     }
 
-    static GameObject s_prefabs;
+    static Prefabs s_prefabs;
     static readonly Vector3 Far = new Vector3(640f, 0f, 0f);   // zone (10, 0)
 
     // The world's prefabs: slow and fragile things, a bush, a rock (a 6 m box on a solid layer), a
@@ -35,26 +35,17 @@ public class ServerRunTests
     {
         if (s_prefabs == null)
         {
-            s_prefabs = new GameObject("_RunPrefabs");
-            s_prefabs.SetActive(false);
-            Prefab("Slowpoke").AddComponent<Slow>();
-            Prefab("Brittle").AddComponent<Fragile>();
-            Prefab("Bush");
-            GameObject rock = Prefab("Rock");
+            s_prefabs = new Prefabs("_RunPrefabs");
+            s_prefabs.Add("Slowpoke").AddComponent<Slow>();
+            s_prefabs.Add("Brittle").AddComponent<Fragile>();
+            s_prefabs.Add("Bush");
+            GameObject rock = s_prefabs.Add("Rock");
             rock.layer = LayerMask.NameToLayer("static_solid");
             rock.AddComponent<BoxCollider>().size = new Vector3(6f, 2f, 6f);
-            Prefab("Greyling").AddComponent<BaseAI>();
-            Prefab("Nest").AddComponent<SpawnArea>().m_onGroundOnly = true;
+            s_prefabs.Add("Greyling").AddComponent<BaseAI>();
+            s_prefabs.Add("Nest").AddComponent<SpawnArea>().m_onGroundOnly = true;
         }
-        for (int i = 0; i < s_prefabs.transform.childCount; i++) ZNetScene.instance.m_prefabs.Add(s_prefabs.transform.GetChild(i).gameObject);
-    }
-
-    static GameObject Prefab(string name)
-    {
-        GameObject go = new GameObject(name);
-        go.transform.SetParent(s_prefabs.transform);
-        go.AddComponent<ZNetView>();
-        return go;
+        s_prefabs.Load();
     }
 
     static ZNet World(bool dedicated)
