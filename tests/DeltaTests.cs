@@ -275,6 +275,15 @@ public class DeltaTests
         Assert.Equal(new[] { "i".GetStableHashCode() }, LastChange.Lists[3].Keys);
         Assert.Null(LastChange.Connection);
         Assert.Equal(Full(zdos[0]), held.Copies[zdos[0].m_uid]);
+
+        // An entry gone from a list, which a delta cannot tell, goes as the full record.
+        ZDOExtraData.s_ints[zdos[0].m_uid].Remove("j".GetStableHashCode());
+        zdos[0].Set("i", 5);
+        int sent = a.Sent.Count;
+        Frames.Run(10);
+        Read(a, sent, held);
+        Assert.False(held.Told[^1].Delta);
+        Assert.Equal(Full(zdos[0]), held.Copies[zdos[0].m_uid]);
         Run.Set(Guid, "Big server sync", false);
     }
 }

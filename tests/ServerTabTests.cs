@@ -106,6 +106,7 @@ public class ServerTabTests
         Frames.Run(1);
         Click("Players (3)");
         Assert.True(Shows("Ragnhild") && Shows("Torvald") && Shows("Sigrun"));
+        Assert.False(InRow("Keep Inventory", "Button").Enabled);   // the tab beneath takes no clicks
 
         Click("Kick", 1);
         Assert.DoesNotContain(net.GetPlayerList(), p => p.m_name == "Torvald");

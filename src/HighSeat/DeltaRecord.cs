@@ -8,7 +8,7 @@ internal sealed class DeltaRecord {
 
     /// <summary>
     /// Returns the bytes appended, or -1 with nothing appended when either data block cannot be
-    /// parsed or the delta would not be smaller.
+    /// parsed, the new one lost a part or entry, or the delta would not be smaller.
     /// </summary>
     public int Append(RecordBuffer into, byte[] old, int oldAt,
             byte[] now, Records.Span span, uint heldData, ushort heldOwner) {

@@ -3,18 +3,23 @@ using System.Collections.Generic;
 namespace HighSeat;
 
 // Walks both records once per list, so a zdo with many changed container entries costs one
-// pass, not one pass per entry. Rotation and connection move as runs.
+// pass, not one pass per entry. Rotation and connection move as runs. A delta only adds and
+// changes, so a block that lost a part or a list entry gets no delta.
 internal sealed class Diff {
     private readonly DataSections _old = new DataSections();
     private readonly DataSections _new = new DataSections();
     private readonly List<int> _changed = new List<int>();
     private int _oldIndex;
     private int _oldAt;
+    private int _kept;
+    private bool _lost;
 
     public bool Write(byte[] old, int oldAt, int oldLength,
             byte[] now, int nowAt, int nowLength, RecordBuffer into) {
-        // If either block fails to parse, the method returns false with into untouched.
+        // If either block fails to parse, the method returns false with into untouched; if the
+        // new block lost something, it returns false once the walk has found it.
         if (!_old.Read(old, oldAt, oldLength) || !_new.Read(now, nowAt, nowLength)) return false;
+        _lost = false;
 
         into.Clear();
         // A placeholder for the flags, which are patched in once the written parts are known.
@@ -32,23 +37,25 @@ internal sealed class Diff {
         // Overwrites the placeholder written at the start.
         into.Bytes[0] = (byte)flags;
         into.Bytes[1] = (byte)(flags >> 8);
-        return true;
+        return !_lost;
     }
 
     private ushort Part(RecordBuffer into, int nowAt, int oldAt, int size, ushort flag) {
-        // A part absent in the new block is not sent. A part new in this block, or differing from
-        // the old one, is sent whole.
+        // A part absent in the new block is not sent, and one the old block held is lost. A part
+        // new in this block, or differing from the old one, is sent whole.
+        _lost |= nowAt < 0 && oldAt >= 0;
         if (nowAt < 0 || (oldAt >= 0 && RecordBytes.Same(_old.Bytes, oldAt, _new.Bytes, nowAt, size))) return 0;
         into.Run(_new.Bytes, nowAt, size);
         return flag;
     }
 
     // Walked in lock step over uid-ordered lists; entries missing from the old list or
-    // different there are sent.
+    // different there are sent; old entries missing from the new list are lost.
     private ushort List(RecordBuffer into, int type) {
         // Byte-identical lists are skipped without walking them.
         if (Unchanged(type)) return 0;
         Walk(type);
+        _lost |= _kept < _old.ListCount[type];
         if (_changed.Count == 0) return 0;
         // _changed holds start and size pairs, so the entry count is half its length.
         into.Count(_changed.Count / 2);
@@ -66,6 +73,7 @@ internal sealed class Diff {
     private void Walk(int type) {
         _changed.Clear();
         _oldIndex = 0;
+        _kept = 0;
         _oldAt = _old.ListAt[type];
         int stride = RecordBytes.Stride(type);
         int at = _new.ListAt[type];
@@ -90,6 +98,7 @@ internal sealed class Diff {
         }
         // A uid missing from the old list counts as changed.
         if (_oldIndex >= count || RecordBytes.I32(_old.Bytes, _oldAt) != uid) return false;
+        _kept++;
         // Sizes must match before the bytes are compared.
         return (stride > 0 ? stride : RecordBytes.EntrySize(type, _old.Bytes, _oldAt, _old.End)) == size &&
             RecordBytes.Same(_old.Bytes, _oldAt, _new.Bytes, at, size);

@@ -1417,8 +1417,10 @@ namespace BRATAVIK.Highseat
             int edits = ServerOptions.EditCount;
 
             // Applying and saving are two acts here, so they read as two acts. The count is
-            // what makes the button name what it will change.
-            GUI.enabled = edits > 0;
+            // what makes the button name what it will change. An overlay that disabled the tab
+            // keeps it disabled.
+            bool wasEnabled = GUI.enabled;
+            GUI.enabled = wasEnabled && edits > 0;
             if (GUI.Button(new Rect(r.xMax - 200f, r.y - 8f, 200f, Btn.H),
                 edits > 0 ? "Save " + edits + " Change" + (edits == 1 ? "" : "s") : "Saved",
                 edits > 0 ? Theme.BtnPrimary : Theme.Btn))
@@ -1432,7 +1434,7 @@ namespace BRATAVIK.Highseat
             }
             if (GUI.Button(new Rect(r.xMax - 310f, r.y - 8f, 100f, Btn.H), "Revert", Theme.Btn))
                 ServerOptions.Revert();
-            GUI.enabled = true;
+            GUI.enabled = wasEnabled;
 
             // Shares the row with the notice, which takes the rightmost 320px.
             GUI.Label(new Rect(r.x, top, r.width - 320f - 20f, 18f), "Applied immediately for everyone and saved into the world. Name, port and password are launch arguments and cannot be changed from here.", Theme.Small);
@@ -2056,9 +2058,9 @@ namespace BRATAVIK.Highseat
             float next = GUI.HorizontalSlider(new Rect(r.x, r.y + 9f, sliderW, 16f), (float)value, (float)s.Min, (float)s.Max);
             // Integral settings snap to whole numbers while dragging.
             if (s.IsIntegral) next = Mathf.Round(next);
-            // Written only on a real move, so a float round-trip of an unchanged value does not
-            // rewrite the setting every frame.
-            if (Math.Abs(next - value) > 0.0001)
+            // Written only on a real move, compared with the value as the slider got it, so a
+            // float round-trip of an unchanged value does not rewrite the setting every frame.
+            if (Math.Abs(next - (float)value) > 0.0001)
             {
                 ModSettings.Write(s, next);
                 // The buffer must go, or it would go on showing the pre-drag text.
@@ -2512,16 +2514,21 @@ namespace BRATAVIK.Highseat
             Terminal terminal = Console.instance;
             if (terminal == null)
             {
-                // With no console yet the command is still echoed, with a note that it did not
-                // run.
+                // With no console yet the command is still echoed, unless silent, with a note
+                // that it did not run.
+                if (silent) return;
                 ConsoleMirror.Add("> " + command);
                 ConsoleMirror.Add("  no console instance yet");
                 return;
             }
 
-            // Echo ourselves rather than trusting the console's own output.
-            ConsoleMirror.Add("> " + command);
-            HighseatPlugin.Log.LogInfo("Highseat ran: " + command);
+            // Echo ourselves rather than trusting the console's own output; a silent command is
+            // neither echoed nor logged.
+            if (!silent)
+            {
+                ConsoleMirror.Add("> " + command);
+                HighseatPlugin.Log.LogInfo("Highseat ran: " + command);
+            }
             terminal.TryRunCommand(command, false, false);
         }
 
