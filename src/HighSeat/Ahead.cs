@@ -132,9 +132,9 @@ namespace HighSeat
         {
             Start = start,
             Length = length,
-            DataRevision = RecordBytes.U32(bytes, start + 14),
-            OwnerRevision = RecordBytes.U16(bytes, start + 12),
-            Owner = RecordBytes.I64(bytes, start + 18)
+            DataRevision = RecordBytes.U32(bytes, start + DeltaFormat.DataRevisionAt),
+            OwnerRevision = RecordBytes.U16(bytes, start + DeltaFormat.OwnerRevisionAt),
+            Owner = RecordBytes.I64(bytes, start + DeltaFormat.OwnerAt)
         };
 
         /// <summary>Bytes the delta of held would take, -1 while it cannot be measured yet.</summary>

@@ -16,9 +16,9 @@ internal sealed class DataSections {
     public int PrefabAt;
     public int RotationAt;
     public int ConnectionAt;
-    public readonly int[] ListAt = new int[7];
-    public readonly int[] ListCount = new int[7];
-    public readonly int[] ListEnd = new int[7];
+    public readonly int[] ListAt = new int[RecordBytes.Types];
+    public readonly int[] ListCount = new int[RecordBytes.Types];
+    public readonly int[] ListEnd = new int[RecordBytes.Types];
 
     /// <summary>
     /// List type t uses bit t+1: type 0 gives 2 and type 6 gives 128. All of these lie inside
@@ -40,7 +40,7 @@ internal sealed class DataSections {
         ConnectionAt = (Flags & LowBits) != 0 ? Take(ref p, ConnectionFlag, ConnectionSize, end) : -1;
         // p becomes -1 on any overrun. That stops the walk and makes Read fail, since -1 never
         // equals end.
-        for (int type = 0; type < 7 && p >= 0; type++) {
+        for (int type = 0; type < RecordBytes.Types && p >= 0; type++) {
             p = (Flags & LowBits) != 0 && (Flags & ListFlag(type)) != 0 ? List(type, p, end) : Empty(type, p);
             ListEnd[type] = p;
         }

@@ -10,7 +10,7 @@ internal static class DeltaWriter {
     /// Revisions may only move forward, and the data step must fit a signed int for the varint.
     /// </summary>
     public static bool Steps(Records.Span span, uint data, ushort owner) =>
-        span.DataRevision >= data && span.OwnerRevision >= owner && span.DataRevision - data <= 0x7fffffff;
+        span.DataRevision >= data && span.OwnerRevision >= owner && span.DataRevision - data <= int.MaxValue;
 
     public static Records.Span Write(ZPackage pkg, ZDO zdo, ZDOMan.ZDOPeer peer) {
         bool held = peer.m_zdos.TryGetValue(zdo.m_uid, out var info);

@@ -23,7 +23,7 @@ internal sealed class Diff {
 
         into.Clear();
         // A placeholder for the flags, which are patched in once the written parts are known.
-        into.U16(DeltaFormat.End);
+        into.U16(0);
         // The prefab is always copied.
         into.Run(now, _new.PrefabAt, 4);
         // KeptFlags bits pass through unchanged. The rotation, connection and list bits are set
@@ -33,7 +33,7 @@ internal sealed class Diff {
             DataSections.RotationFlag);
         flags |= Part(into, _new.ConnectionAt, _old.ConnectionAt,
             DataSections.ConnectionSize, DataSections.ConnectionFlag);
-        for (int i = 0; i < 7; i++) flags |= List(into, i);
+        for (int i = 0; i < RecordBytes.Types; i++) flags |= List(into, i);
         // Overwrites the placeholder written at the start.
         into.Bytes[0] = (byte)flags;
         into.Bytes[1] = (byte)(flags >> 8);

@@ -26,7 +26,7 @@ namespace HighSeat
         /// At the lowest priority this runs after other prefixes. When one of them has already
         /// skipped the game's method, this one stays out as well.
         /// </summary>
-        [HarmonyPriority(0)]
+        [HarmonyPriority(Priority.Last)]
         private static bool Prefix(ZNet __instance, bool __runOriginal)
         {
             if (!__runOriginal || !ListGate.Active(ListGate.Part.History, __instance))

@@ -24,7 +24,7 @@ namespace HighSeat
         /// At the lowest priority this runs after other prefixes and leaves alone a call that
         /// another prefix has already taken over.
         /// </summary>
-        [HarmonyPriority(0)]
+        [HarmonyPriority(Priority.Last)]
         private static bool Prefix(ZNet __instance, ZNet.CrossNetworkUserInfo userInfo,
             ref string __result, bool __runOriginal)
         {

@@ -110,8 +110,7 @@ namespace HighSeat
 
         private static void Set(int x,int y,PeerSync ps,byte level)
         {
-            var index = ZoneSystem.SectorToIndex(x, y);
-            uint sector = index.Sector;
+            uint sector = ZoneSystem.SectorToIndex(x, y).Sector;
             if (sector == 0 || (long)sector >= _bySector.Length) return;
             var watchers = _bySector[(int)sector];
             int at = watchers == null ? -1 : IndexOf(watchers, ps);

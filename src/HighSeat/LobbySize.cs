@@ -23,11 +23,10 @@ namespace HighSeat
 
         private static bool Prepare()
         {
-            string name = "OnLobbyCreated";
             // The patch is skipped when the method is missing, so the add-on still loads without
             // it.
             return !Application.isBatchMode
-                && typeof(ZSteamMatchmaking).GetMethod(name,
+                && typeof(ZSteamMatchmaking).GetMethod("OnLobbyCreated",
                     BindingFlags.Instance | BindingFlags.Public
                     | BindingFlags.NonPublic) != null;
         }

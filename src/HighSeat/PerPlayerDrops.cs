@@ -54,7 +54,7 @@ namespace HighSeat
                     // The count is at least 1, so a kill with nobody in range still drops one of
                     // each per-player row.
                     nearby = Mathf.Clamp(
-                        PlayersNear(((Component)drop).transform.position),
+                        PlayersNear(drop.transform.position),
                         1, MaxAmount);
                 }
                 list[i] = new KeyValuePair<GameObject, int>(list[i].Key,

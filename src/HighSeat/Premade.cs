@@ -72,8 +72,7 @@ namespace HighSeat
             Now = Time.unscaledTime;
             // Making ahead needs more than one lane, no failure this session and the record
             // writer's checks passing.
-            bool open = lanes > 1 && !_broken && RecordChecks.On;
-            _open = open;
+            _open = lanes > 1 && !_broken && RecordChecks.On;
         }
 
         public static long DeltaTag(uint data, ushort owner)

@@ -57,7 +57,7 @@ namespace HighSeat
 
         private static void Tell(string text)
         {
-            ZRoutedRpc.instance.InvokeRoutedRPC(0L, "ShowMessage", (int)MessageHud.MessageType.TopLeft, (object)text);
+            ZRoutedRpc.instance.InvokeRoutedRPC(ZRoutedRpc.Everybody, "ShowMessage", (int)MessageHud.MessageType.TopLeft, text);
         }
     }
 }
