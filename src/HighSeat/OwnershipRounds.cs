@@ -21,7 +21,7 @@ namespace HighSeat
         /// </summary>
         private const int FramesPerRound = 60;
         private static readonly double TicksPerMs =
-            (double)Stopwatch.Frequency / 1000.0;
+            Stopwatch.Frequency / 1000.0;
 
         public static int Round { get; private set; }
 
@@ -81,12 +81,12 @@ namespace HighSeat
             long start = Stopwatch.GetTimestamp();
             // At least one turn per frame, and enough that a round ends within sixty frames: 59
             // turns give 1 per frame, 60 give 2 and 120 give 3.
-            int frames = (Turns.Count + FramesPerRound)
+            int minTurns = (Turns.Count + FramesPerRound)
                 / FramesPerRound;
             int taken = 0;
             // The minimum share runs even past the budget. Further turns run only while under two
             // milliseconds, and a turn is never cut short.
-            while (Running() && (taken < frames
+            while (Running() && (taken < minTurns
                 || (Stopwatch.GetTimestamp() - start) / TicksPerMs < BudgetMs))
             {
                 One(man);

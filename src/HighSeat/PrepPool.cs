@@ -118,8 +118,7 @@ namespace HighSeat
                     _lanes[n] = new SendPrep();
                     _ahead[n] = new Ahead(n);
                     _go[n - 1] = new ManualResetEventSlim(false);
-                    int lane = n;
-                    new Thread(Work) { IsBackground = true, Name = "HighSeat send " + n }.Start(lane);
+                    new Thread(Work) { IsBackground = true, Name = "HighSeat send " + n }.Start(n);
                     // Set after each start, so a failure part way leaves the count of threads
                     // running.
                     _workers = n;
@@ -161,8 +160,8 @@ namespace HighSeat
         {
             // Nothing else was in: the batch is closed at once.
             if (Interlocked.Add(ref _state, Closed) == Closed) return;
-            long waited = Stopwatch.GetTimestamp();
-            while (Volatile.Read(ref _state) != Closed) Pause(Stopwatch.GetTimestamp() - waited);
+            long start = Stopwatch.GetTimestamp();
+            while (Volatile.Read(ref _state) != Closed) Pause(Stopwatch.GetTimestamp() - start);
         }
 
         private const int HangSeconds = 5;

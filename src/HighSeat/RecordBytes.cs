@@ -66,10 +66,10 @@ internal static class RecordBytes
 		long size = FixedSize[type];
 		if (type == Strings)
 		{
-			int value = q;
-			int n = Varint(b, ref value, end);
+			int at = q;
+			int n = Varint(b, ref at, end);
 			// The size is the length prefix's bytes plus the string's bytes.
-			size = n < 0 ? -1 : (value - q) + n;
+			size = n < 0 ? -1 : (at - q) + n;
 		}
 		else if (type == ByteArrays)
 		{

@@ -52,10 +52,10 @@ internal static class SendChecks
         // Which Steam interface SteamDirect uses is decided once, at the first check.
         GameServerApi = ZNet.instance != null && ZNet.instance.IsDedicated();
         // This verdict counts only when every method was found; a missing method takes precedence.
-        string base_ = CheckedGame.Verdict();
-        _direct = Missing(_send, _queue, _getArray) ?? base_;
-        _nested = Missing(_write, _getArray) ?? base_;
-        _broadcast = Missing(_route, _invoke, _serialize, _sendPackage, _write, _getArray, _send) ?? base_;
+        string verdict = CheckedGame.Verdict();
+        _direct = Missing(_send, _queue, _getArray) ?? verdict;
+        _nested = Missing(_write, _getArray) ?? verdict;
+        _broadcast = Missing(_route, _invoke, _serialize, _sendPackage, _write, _getArray, _send) ?? verdict;
     }
 
     private static void Find()
