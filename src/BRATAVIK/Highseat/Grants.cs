@@ -43,7 +43,7 @@ namespace BRATAVIK.Highseat
                 pkg.Write(platformId);
                 pkg.Write(granted);
                 // Sent to everybody; each receiver checks the target id itself.
-                ZRoutedRpc.instance.InvokeRoutedRPC(0L, RpcName, pkg);
+                ZRoutedRpc.instance.InvokeRoutedRPC(ZRoutedRpc.Everybody, RpcName, pkg);
                 HighseatPlugin.Log.LogInfo((granted ? "Granted" : "Revoked") + " No Cost for " + platformId + ".");
             }
             catch (Exception e)

@@ -248,7 +248,7 @@ namespace BRATAVIK.Highseat
                 pkg.Write(world.z);
                 // Target 0 routes the package to everyone; each receiver checks the target id
                 // itself.
-                ZRoutedRpc.instance.InvokeRoutedRPC(0L, RpcName, pkg);
+                ZRoutedRpc.instance.InvokeRoutedRPC(ZRoutedRpc.Everybody, RpcName, pkg);
                 HighseatPlugin.Log.LogInfo(string.Format("Asked {0} to teleport to {1:0}, {2:0}.", targetId, world.x, world.z));
             }
             catch (Exception e)

@@ -87,7 +87,7 @@ namespace BRATAVIK.Shared
             LinkOn = Ghost(30f, 13, FontStyle.Bold, BrassHi, BrassHi);  LinkOn.alignment = TextAnchor.MiddleCenter;
             Chip = Ghost(26f, 12, FontStyle.Normal, Muted, BrassHi);    Chip.alignment = TextAnchor.MiddleCenter;
             ChipOn = Ghost(26f, 12, FontStyle.Bold, Brass, BrassHi);    ChipOn.alignment = TextAnchor.MiddleCenter;
-            Row = Ghost(30f, 13, FontStyle.Normal, Text, BrassHi);       Row.alignment = TextAnchor.MiddleLeft;  Row.padding = new RectOffset(12, 12, 0, 0);
+            Row = Ghost(RowH, 13, FontStyle.Normal, Text, BrassHi);       Row.alignment = TextAnchor.MiddleLeft;  Row.padding = new RectOffset(12, 12, 0, 0);
             Action = Ghost(34f, 13, FontStyle.Bold, Brass, BrassHi);     Action.alignment = TextAnchor.MiddleCenter;
             ActionKey = Ghost(34f, 13, FontStyle.Bold, BrassInk, BrassInk); ActionKey.alignment = TextAnchor.MiddleCenter;
             Danger = Ghost(34f, 13, FontStyle.Bold, Bad, Hex("FF8B78")); Danger.alignment = TextAnchor.MiddleCenter;
