@@ -288,9 +288,9 @@ namespace BRATAVIK.Highseat
 
         private void SaveRect()
         {
-            // A rect under 400 wide or under 300 tall (ModListW) is not saved, so a degenerate
+            // A rect under 400 wide or under 300 tall is not saved, so a degenerate
             // window never becomes the stored position.
-            if (_window.width < 400f || _window.height < ModListW) return;
+            if (_window.width < 400f || _window.height < 300f) return;
             HighseatPlugin.WindowX.Value = _window.x;
             HighseatPlugin.WindowY.Value = _window.y;
             HighseatPlugin.WindowW.Value = _window.width;
@@ -474,7 +474,7 @@ namespace BRATAVIK.Highseat
             // The Log tab is a fixed 96px (CellMin) at the right edge.
             const float tabW = CellMin;
             // Extension tabs must end 12px short of where the Log tab begins.
-            float strayW = r.xMax - tabW - 12f;
+            float strayEnd = r.xMax - tabW - 12f;
             float x = r.x;
             // Flexible-width: each tab's slot and click rect are its measured label plus
             // padding, so a long caption widens its own tab instead of running through
@@ -500,7 +500,7 @@ namespace BRATAVIK.Highseat
                 string label = Theme.Spaced(stray.Label);
                 // Stop adopting once it would run under Log, rather than letting a long
                 // caption stack past it.
-                if (x + TabWidth(label, active) > strayW) break;
+                if (x + TabWidth(label, active) > strayEnd) break;
                 Rect slot;
                 x += PaintTab(new Rect(x, r.y, 0f, r.height), label, active, out slot);
                 if (GUI.Button(slot, label, active ? Theme.TabOn : Theme.TabOff) && !active)
@@ -523,9 +523,9 @@ namespace BRATAVIK.Highseat
         // check both use, so the two cannot disagree.
         private static float TabWidth(string spacedLabel, bool active)
         {
-            // Label width plus Btn.H (34px) of padding, measured in the style that will draw it,
+            // Label width plus 34px of padding, measured in the style that will draw it,
             // since the active and inactive styles may measure differently.
-            return (active ? Theme.TabOn : Theme.TabOff).CalcSize(new GUIContent(spacedLabel)).x + Btn.H;
+            return (active ? Theme.TabOn : Theme.TabOff).CalcSize(new GUIContent(spacedLabel)).x + 34f;
         }
 
         // One tab's slot, its click rect, and its state paint, shared by the built-in
@@ -663,7 +663,7 @@ namespace BRATAVIK.Highseat
             if (string.IsNullOrEmpty(_search))
                 GUI.Label(new Rect(search.x + 12f, search.y, search.width, search.height), "search", Theme.MonoDim);
 
-            float cx = search.xMax + RowCtrlH;
+            float cx = search.xMax + 26f;
             cx = Filter(cx, y, CatalogCategory.Item, "Items");
             cx = Filter(cx, y, CatalogCategory.Creature, "Beasts");
             cx = Filter(cx, y, CatalogCategory.Piece, "Pieces");
@@ -1455,16 +1455,16 @@ namespace BRATAVIK.Highseat
             float scrollbarW = Theme.ScrollbarV.fixedWidth + Theme.ScrollbarV.margin.left;
             float width = area.width - scrollbarW;
             float height = 0f;
-            string lastCount = null;
+            string measuredGroup = null;
             // This pass must step exactly as the drawing pass does, a header row before each new
             // group, or the scroll extent and the rows disagree.
             foreach (ServerOption o in options)
             {
                 // Groups are detected by change, so options of one group must be adjacent to share
                 // one header.
-                if (o.Group != lastCount)
+                if (o.Group != measuredGroup)
                 {
-                    lastCount = o.Group;
+                    measuredGroup = o.Group;
                     height += SettingRowH;
                 }
                 height += SettingRowH;
@@ -1516,11 +1516,10 @@ namespace BRATAVIK.Highseat
             }
             else
             {
-                float cursor = cx;
-                if (TextButton(new Rect(cursor, row.y + 4f, 24f, RowCtrlH), "-", Theme.Link, TextAlign.Center))
+                if (TextButton(new Rect(cx, row.y + 4f, 24f, RowCtrlH), "-", Theme.Link, TextAlign.Center))
                     ServerOptions.Set(o, value - o.Step);
 
-                Rect field = new Rect(cursor + 28f, row.y + 4f, 62f, RowCtrlH);
+                Rect field = new Rect(cx + 28f, row.y + 4f, 62f, RowCtrlH);
                 Theme.Fill(field, Theme.Carve);
                 // The field shows the current value, so a keystroke only changes anything once it
                 // differs from that.
@@ -1535,11 +1534,11 @@ namespace BRATAVIK.Highseat
                         ServerOptions.Set(o, n);
                 }
 
-                if (TextButton(new Rect(cursor + 94f, row.y + 4f, 24f, RowCtrlH), "+", Theme.Link, TextAlign.Center))
+                if (TextButton(new Rect(cx + 94f, row.y + 4f, 24f, RowCtrlH), "+", Theme.Link, TextAlign.Center))
                     ServerOptions.Set(o, value + o.Step);
 
                 if (o.Kind == OptionKind.Percent)
-                    GUI.Label(new Rect(cursor + 122f, row.y, 24f, row.height), "%", Theme.Dim);
+                    GUI.Label(new Rect(cx + 122f, row.y, 24f, row.height), "%", Theme.Dim);
             }
 
             // The Default link sits at 452px from the row's start: 250 for the label, 190 for the
@@ -1585,7 +1584,7 @@ namespace BRATAVIK.Highseat
             Theme.Outline(modal, new Color(Theme.Brass.r, Theme.Brass.g, Theme.Brass.b, 0.8f), 1f);
 
             GUI.Label(new Rect(modal.x + 18f, modal.y + 20f, 340f, 20f), Theme.Spaced("No Cost"), Theme.Heading);
-            if (GUI.Button(new Rect(modal.xMax - 110f, modal.y + 13f, CellH, Btn.H), "Close", Theme.Btn))
+            if (GUI.Button(new Rect(modal.xMax - 110f, modal.y + 13f, 92f, Btn.H), "Close", Theme.Btn))
                 _noCostOpen = false;
             Theme.Hairline(new Rect(modal.x + 18f, modal.y + 58f, modal.width - 36f, 1f), 0.28f);
 
@@ -1672,7 +1671,7 @@ namespace BRATAVIK.Highseat
             Theme.Outline(modal, new Color(Theme.Brass.r, Theme.Brass.g, Theme.Brass.b, 0.8f), 1f);
 
             GUI.Label(new Rect(modal.x + 18f, modal.y + 20f, ModListW, 20f), Theme.Spaced("Players"), Theme.Heading);
-            if (GUI.Button(new Rect(modal.xMax - 110f, modal.y + 13f, CellH, Btn.H), "Close", Theme.Btn))
+            if (GUI.Button(new Rect(modal.xMax - 110f, modal.y + 13f, 92f, Btn.H), "Close", Theme.Btn))
                 _playersOpen = false;
             Theme.Hairline(new Rect(modal.x + 18f, modal.y + 58f, modal.width - 36f, 1f), 0.28f);
 
@@ -1928,14 +1927,14 @@ namespace BRATAVIK.Highseat
             // whole value in a larger editor.
             if (s.Kind == EditorKind.Text)
             {
-                float rowW = 74f;
+                float editColumnW = 74f;
                 // The text field takes whatever width is left after the 74px Edit column and 90px
                 // for Default, but never less than 160px.
-                float editW = Mathf.Max(160f, row.xMax - cx - rowW - 90f);
+                float editW = Mathf.Max(160f, row.xMax - cx - editColumnW - 90f);
                 DrawTextSetting(new Rect(cx, row.y + 3f, editW, row.height - 6f), s);
 
                 float right = cx + editW + 8f;
-                if (GUI.Button(new Rect(right, row.y + 4f, rowW - 8f, RowCtrlH), "Edit", Theme.BtnSmall))
+                if (GUI.Button(new Rect(right, row.y + 4f, editColumnW - 8f, RowCtrlH), "Edit", Theme.BtnSmall))
                 {
                     _editFor = s;
                     // The editor starts from the saved value, not from any unsaved typing in the
@@ -1943,7 +1942,7 @@ namespace BRATAVIK.Highseat
                     _editText = ModSettings.ReadSerialized(s);
                 }
 
-                right += rowW;
+                right += editColumnW;
                 if (!ModSettings.IsDefault(s) &&
                     TextButton(new Rect(right, row.y + 4f, 66f, RowCtrlH), "Default",
                         Theme.Small, TextAlign.Left))
@@ -2087,7 +2086,7 @@ namespace BRATAVIK.Highseat
                 _textBuffer.Remove(s.ControlName);
             }
 
-            DrawBufferedField(new Rect(r.x + RowCtrlH, r.y + 3f, CellMin, 24f),
+            DrawBufferedField(new Rect(r.x + 26f, r.y + 3f, CellMin, 24f),
                 s, s.IsIntegral ? ((long)Math.Round(value)).ToString(CultureInfo.InvariantCulture)
                                 : value.ToString("0.#####", CultureInfo.InvariantCulture));
 
@@ -2350,8 +2349,7 @@ namespace BRATAVIK.Highseat
             // A zero fixed height lets the rect's height decide, so one style serves rows of any
             // height.
             copy.fixedHeight = 0f;
-            GUIStyle fixedStyle = copy;
-            return GUI.Button(r, label, fixedStyle);
+            return GUI.Button(r, label, copy);
         }
 
         // The primary action button, always one button height tall.
@@ -2370,7 +2368,7 @@ namespace BRATAVIK.Highseat
         private static float FitWidth(string label, float min)
         {
             // Label width plus 26px, never below min.
-            return Mathf.Max(min, Theme.Btn.CalcSize(new GUIContent(label)).x + RowCtrlH);
+            return Mathf.Max(min, Theme.Btn.CalcSize(new GUIContent(label)).x + 26f);
         }
 
         // Anything that would run past the right edge wraps to the next row instead, so
@@ -2481,7 +2479,7 @@ namespace BRATAVIK.Highseat
                     if (string.IsNullOrEmpty(owner)) continue;
                     // Its own patch is skipped, so only another mod's is reported; the first other
                     // owner wins.
-                    if (owner == "bratavik.valheim.highseat") continue;   // us, not another mod
+                    if (owner == HighseatPlugin.PluginGuid) continue;   // us, not another mod
                     _cheatFlagOwner = owner;
                     break;
                 }
