@@ -106,10 +106,10 @@ namespace HighSeat
                 from = span.Start;
                 return true;
             }
-            // made is true only for the caller that must build the record; only that caller writes
+            // mine is true only for the caller that must build the record; only that caller writes
             // it.
-            int at = Premade.Claim(zdo, 0L, 0, out bool made);
-            if (at >= 0 && made) Make(at, zdo);
+            int at = Premade.Claim(zdo, 0L, 0, out bool mine);
+            if (at >= 0 && mine) Make(at, zdo);
             // A negative length means the record is not built yet, so there is nothing to measure.
             if (at < 0 || Premade.LengthIfMade(at) < 0) return false;
             bytes = Premade.BytesOf(at);
@@ -148,8 +148,8 @@ namespace HighSeat
                 return Math.Max(known, 0);
             // The tag carries the held revisions, so each base version the peer holds gets its own
             // slot.
-            int at = Premade.Claim(zdo, Premade.DeltaTag(data, owner), from, out bool made);
-            if (at >= 0 && made) MakeDelta(at, zdo, bytes, span, data, owner);
+            int at = Premade.Claim(zdo, Premade.DeltaTag(data, owner), from, out bool mine);
+            if (at >= 0 && mine) MakeDelta(at, zdo, bytes, span, data, owner);
             return at < 0 ? -1 : Premade.LengthIfMade(at);
         }
 
@@ -163,10 +163,10 @@ namespace HighSeat
                 Premade.Publish(at, _lane, 0, 0, -1);
                 return;
             }
-            int built = Buffer.Size;
+            int deltaStart = Buffer.Size;
             int length = _deltas.Append(Buffer, History.Bytes, start, bytes, span, data, owner);
             // A negative length from Append is stored as 0, with the same full-record meaning.
-            Premade.Publish(at, _lane, built, Math.Max(length, 0), start);
+            Premade.Publish(at, _lane, deltaStart, Math.Max(length, 0), start);
         }
     }
 }

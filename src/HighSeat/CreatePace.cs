@@ -71,8 +71,7 @@ internal static class CreatePace
 
     private static void MakeNear(ZNetScene scene, System.Collections.Generic.List<ZDO> near)
     {
-        ZNet net = ZNet.instance;
-        CreateOrder.Fill(near, net.GetReferencePosition());
+        CreateOrder.Fill(near, ZNet.instance.GetReferencePosition());
         // This counts every near object still waiting, including the ones this update will not
         // reach.
         Waiting = CreateOrder.Count;

@@ -15,9 +15,8 @@ internal static class DeltaCache {
         at = 0;
         length = -1;
         Entry found;
-        var key = new Key { Id = id, Data = data, Owner = owner };
         // An entry built for a different record start counts as a miss.
-        if (!Made.TryGetValue(key, out found) || found.Record != record) return false;
+        if (!Made.TryGetValue(new Key { Id = id, Data = data, Owner = owner }, out found) || found.Record != record) return false;
         at = found.At;
         length = found.Length;
         return true;

@@ -65,8 +65,8 @@ internal static class DeltaPeers {
         // Emptying the peer's held set means every zdo is treated as unsent and goes out in full.
         // Interest entries for that peer are dropped as well.
         to.m_zdos.Clear();
-        foreach (var peer in SyncPeers.All) {
-            if (peer.Peer == to) Interest.Remove(peer);
+        foreach (var ps in SyncPeers.All) {
+            if (ps.Peer == to) Interest.Remove(ps);
         }
     }
 

@@ -40,12 +40,12 @@ namespace HighSeat
             while (Queued.Count > 0 && clock.ElapsedTicks < until)
             {
                 var look = Queued.Dequeue();
-                if (!look.Peer.Gone) Do(man, look);   // a player may have left before the turn came
+                if (!look.Peer.Gone) Walk(man, look);   // a player may have left before the turn came
             }
         }
 
         /// <summary>Finds the zone's objects the way the game does and queues those new to the player.</summary>
-        private static void Do(ZDOMan man,Look look)
+        private static void Walk(ZDOMan man,Look look)
         {
             Objects.Clear();
             // Cleared per walk so each walk sees the whole zone.

@@ -220,8 +220,7 @@ namespace HighSeat
         {
             for (; count > 0; count -= HolderRun)
             {
-                int run = Math.Min(count, HolderRun);
-                Pkg.m_writer.Write(Holders, 0, run * HolderBytes);
+                Pkg.m_writer.Write(Holders, 0, Math.Min(count, HolderRun) * HolderBytes);
             }
         }
 

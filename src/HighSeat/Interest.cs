@@ -31,10 +31,9 @@ namespace HighSeat
         }
 
         /// <summary>
-        /// The long cast keeps large uint values from wrapping. Out-of-range sectors have no
-        /// watchers.
+        /// Out-of-range sectors have no watchers.
         /// </summary>
-        public static List<Watch> At(uint sector) => (long)sector >= _bySector.Length ? null : _bySector[(int)sector];
+        public static List<Watch> At(uint sector) => sector >= _bySector.Length ? null : _bySector[(int)sector];
 
         /// <summary>Keep a player's zone stamps and the watch lists in step with their area.</summary>
         public static void Update(ZDOMan man,PeerSync ps)
@@ -105,13 +104,13 @@ namespace HighSeat
         {
             uint sector = ZoneSystem.SectorToIndex(x, y).Sector;
             // Sector 0 and sectors beyond the grid are skipped, matching Set.
-            return sector != 0 && (long)sector < _bySector.Length;
+            return sector != 0 && sector < _bySector.Length;
         }
 
         private static void Set(int x,int y,PeerSync ps,byte level)
         {
             uint sector = ZoneSystem.SectorToIndex(x, y).Sector;
-            if (sector == 0 || (long)sector >= _bySector.Length) return;
+            if (sector == 0 || sector >= _bySector.Length) return;
             var watchers = _bySector[(int)sector];
             int at = watchers == null ? -1 : IndexOf(watchers, ps);
 

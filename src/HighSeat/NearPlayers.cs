@@ -32,8 +32,7 @@ internal static class NearPlayers
     {
         // The per-zone lists go back to Spare for reuse by Add.
         Clear();
-        SimulationDistance sim = ZNet.instance.GetSyncedSimulationDistance();
-        int reach = Reach(sim);
+        int reach = Reach(ZNet.instance.GetSyncedSimulationDistance());
 
         if (!ZNet.instance.IsDedicated())
             Add(ZDOMan.GetSessionID(), ZNet.instance.GetReferencePosition(), reach);

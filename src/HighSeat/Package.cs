@@ -13,7 +13,7 @@ namespace HighSeat
         /// The hash the game's handler is registered under, so a client reads this package as its
         /// own ZDOData.
         /// </summary>
-        private static readonly int MethodHash = "ZDOData".GetStableHashCode();
+        private static readonly int MethodHash = Method.GetStableHashCode();
         private static readonly ZPackage Pkg = new ZPackage();
         private const string Method = "ZDOData";
 
@@ -73,7 +73,7 @@ namespace HighSeat
         {
             Pkg.Clear();
             Pkg.Write(deltas ? DeltaFormat.DataHash : MethodHash);
-            if (ZRpc.m_DEBUG) Pkg.Write(deltas ? "HighSeat_ZDODeltas" : Method);
+            if (ZRpc.m_DEBUG) Pkg.Write(deltas ? DeltaFormat.DataRpc : Method);
             // The place of the length field, written as zero now and filled in by Deliver once the
             // size is known.
             _lengthAt = Pkg.Size();
@@ -85,7 +85,7 @@ namespace HighSeat
 
         private static void WriteEnd(bool deltas)
         {
-            if (deltas) Pkg.Write((byte)0);
+            if (deltas) Pkg.Write(DeltaFormat.End);
             else Pkg.Write(ZDOID.None);
         }
 

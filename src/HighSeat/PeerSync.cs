@@ -54,14 +54,14 @@ namespace HighSeat
         public byte LevelOf(ZDO zdo)
         {
             uint sector = zdo.GetSectorIndex().Sector;
-            // A record at sector index 0 is level 0 without looking at the shape.
-            if (sector == 0) return 0;
+            // A record at sector index 0 is out without looking at the shape.
+            if (sector == 0) return AreaShape.Out;
             Vector2s zone = ZoneSystem.IndexToSector(sector);
             // The shape is looked up by the sector's offset from the peer's zone, not by its
             // absolute place.
             byte level = Shape.At(zone.x - this.Zone.x, zone.y - this.Zone.y);
-            // Level 1 is kept only for distant records; any other record there counts as level 0.
-            return level == 1 && !zdo.Distant ? (byte)0 : level;
+            // Distant is kept only for distant records; any other record there counts as out.
+            return level == AreaShape.Distant && !zdo.Distant ? AreaShape.Out : level;
         }
 
         /// What is remembered about this peer's view between syncs is no

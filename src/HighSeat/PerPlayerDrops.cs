@@ -38,13 +38,13 @@ namespace HighSeat
         {
             // Per-player rows are found by value: an amount equal to the capped server player
             // count, whose prefab is on a one-per-player drop row.
-            int lowest = Mathf.Min(ZNet.instance.GetNrOfPlayers(), MaxAmount);
+            int cappedPlayers = Mathf.Min(ZNet.instance.GetNrOfPlayers(), MaxAmount);
             // -1 means not yet counted, so players are counted at most once per call and only when
             // a row matches.
             int nearby = -1;
             for (int i = 0; i < list.Count; ++i)
             {
-                if (list[i].Value != lowest
+                if (list[i].Value != cappedPlayers
                     || !OncePerPlayer(drop, list[i].Key))
                 {
                     continue;

@@ -37,9 +37,8 @@ namespace HighSeat
                 {
                     // The labels and exception blocks move to the call, so jumps that targeted the
                     // constant still land on the value being loaded.
-                    CodeInstruction replace =
-                        CodeInstruction.Call(typeof(PlayerCap), nameof(PlayerCap.Limit));
-                    code[literal] = replace.MoveLabelsFrom(code[literal])
+                    code[literal] = CodeInstruction.Call(typeof(PlayerCap), nameof(PlayerCap.Limit))
+                        .MoveLabelsFrom(code[literal])
                         .MoveBlocksFrom(code[literal]);
                     TellOnce();
                     return code;

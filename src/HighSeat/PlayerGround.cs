@@ -44,9 +44,8 @@ namespace HighSeat
         {
             Centres.Clear();
             CentreSet.Clear();
-            ZNet net = ZNet.instance;
             // One centre per distinct zone of a ready peer.
-            foreach (ZNetPeer peer in net.GetPeers())
+            foreach (ZNetPeer peer in ZNet.instance.GetPeers())
             {
                 // Players in the same zone share one centre; Centres keeps the order in which they
                 // were first seen.

@@ -272,13 +272,13 @@ namespace HighSeat
                 ? null : "the runtime's lists keep no change count";
             // Precedence per part: a missing method, then the game code verdict, then a missing
             // list change count.
-            Code[0] = Missing(_rows) ?? code;
-            Code[1] = Missing(_steamHost, _playFabHost) ?? code;
-            Code[2] = Missing(_names, _matches) ?? code ?? rows;
-            Code[3] = Missing(_history) ?? code ?? rows ?? ids;
+            Code[(int)ListGate.Part.Rows] = Missing(_rows) ?? code;
+            Code[(int)ListGate.Part.HostNames] = Missing(_steamHost, _playFabHost) ?? code;
+            Code[(int)ListGate.Part.Names] = Missing(_names, _matches) ?? code ?? rows;
+            Code[(int)ListGate.Part.History] = Missing(_history) ?? code ?? rows ?? ids;
             // Sending also needs the receiving RPC, the history update, Piece.SetCreator and
             // PlatformUserID.TryParse.
-            Code[4] = Missing(_send, _receive, _history, _creator, _parse) ?? code ?? rows ??
+            Code[(int)ListGate.Part.Send] = Missing(_send, _receive, _history, _creator, _parse) ?? code ?? rows ??
                 (HistorySend.EventFound ? null : "the game's HistoricalPlayerListSent event was not found");
         }
 
@@ -425,9 +425,8 @@ namespace HighSeat
             float now = UnityEngine.Time.unscaledTime;
             foreach (var player in players)
             {
-                var id = player.m_userInfo.m_id;
                 // A player listed twice simply keeps the same time.
-                LastSeen[id] = now;
+                LastSeen[player.m_userInfo.m_id] = now;
             }
         }
 

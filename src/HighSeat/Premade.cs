@@ -227,8 +227,8 @@ namespace HighSeat
 
         private static int Slot(ZDO zdo, long tag, int of)
         {
-            int hash = unchecked((int)zdo.m_uid.ID * -1640531535 ^ (int)(uint)tag * -2048144777 ^
-                                 (int)(uint)(tag >> 32) * -1028477379 ^ of * 668265263);
+            int hash = unchecked((int)zdo.m_uid.ID * -1640531535 ^ (int)tag * -2048144777 ^
+                                 (int)(tag >> 32) * -1028477379 ^ of * 668265263);
             // The high bits are folded in, since only the low 15 pick the entry.
             return (hash ^ (int)((uint)hash >> 15)) & Mask;
         }

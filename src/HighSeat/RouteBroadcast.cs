@@ -100,8 +100,8 @@ internal static class RouteBroadcast
     {
         // A changed length means a send wrote into the shared package.
         if (Pkg.m_stream.Length == _size) return true;
-        const string message = "a socket's Send wrote into the broadcast package";
-        NetGate.Fail(NetGate.Feature.Broadcast, new System.InvalidOperationException(message));
+        NetGate.Fail(NetGate.Feature.Broadcast,
+            new System.InvalidOperationException("a socket's Send wrote into the broadcast package"));
         return false;
     }
 }

@@ -136,8 +136,7 @@ internal static class SharedRule
     // each member are held loaded.
     private static void MarkCompany()
     {
-        int company = FullSectors.CompanyZones(ZNet.instance.GetSyncedSimulationDistance());
-        FindCompany(company);
+        FindCompany(FullSectors.CompanyZones(ZNet.instance.GetSyncedSimulationDistance()));
 
         for (int i = 0; i < NearPlayers.Count; i++)
             if (InCompany[i]) FullSectors.MarkAround(NearPlayers.ZoneOf(i), FullSectors.CompanyReach, _now);

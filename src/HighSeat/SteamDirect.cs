@@ -46,14 +46,13 @@ internal static class SteamDirect
         {
             System.Runtime.InteropServices.Marshal.Copy(bytes.Array, bytes.Offset, native, bytes.Count);
             uint size = (uint)bytes.Count;
-            long number;
             // The interface follows SendChecks.GameServerApi, which is decided once per process at
             // the first check.
             return SendChecks.GameServerApi
                 ? Steamworks.SteamGameServerNetworkingSockets.SendMessageToConnection(connection,
-                    native, size, Reliable, out number)
+                    native, size, Reliable, out _)
                 : Steamworks.SteamNetworkingSockets.SendMessageToConnection(connection,
-                    native, size, Reliable, out number);
+                    native, size, Reliable, out _);
         }
         finally { System.Runtime.InteropServices.Marshal.FreeHGlobal(native); }
     }

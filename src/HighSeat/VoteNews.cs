@@ -37,7 +37,7 @@ namespace HighSeat
             // A strict majority: 10 players need 6, 9 players need 5.
             int needed = (players / 2) + 1;
             Tell(string.Format("Skip the night: {0} of {1} votes ({2} needed). Lie in bed or say {3}.",
-                yes, players, needed, "!sleep"));
+                yes, players, needed, SleepWord.Word));
         }
 
         /// <summary>The night passes, in bed or on the vote.</summary>
