@@ -335,7 +335,7 @@ namespace BRATAVIK.Highseat
             Rect whole = new Rect(0f, 0f, _window.width, _window.height);
             Theme.DrawSlab(whole);
 
-            float pad = 30f;
+            float pad = Theme.Pad;
             // With pad 30 the content starts 18.6px from the top and loses 39px of height overall
             // (18.6 top plus 20.4 bottom).
             Rect inner = new Rect(pad, pad * 0.62f, whole.width - pad * 2f, whole.height - pad * 1.3f);
@@ -345,13 +345,13 @@ namespace BRATAVIK.Highseat
 
             // --- tab strip -----------------------------------------------------------
             float tabTop = inner.y + 46f;
-            DrawTabs(new Rect(inner.x, tabTop, inner.width, 46f));
+            DrawTabs(new Rect(inner.x, tabTop, inner.width, Theme.TabH));
 
             // --- body ----------------------------------------------------------------
             // 18 between the cheats row and the tabs, so they read as two groups.
-            float top = tabTop + 46f + 18f;
-            // The footer is one icon height (44px) tall; the body ends 14px above it.
-            float footerH = IconSize;
+            float top = tabTop + Theme.TabH + 18f;
+            // The footer is 44px tall; the body ends 14px above it.
+            float footerH = Theme.FooterH;
             float bodyBottom = inner.yMax - footerH;
             Rect body = new Rect(inner.x, top, inner.width, bodyBottom - top - 14f);
 
@@ -438,10 +438,8 @@ namespace BRATAVIK.Highseat
             if (GUI.Button(pill, on ? "Disable Cheats" : "Enable Cheats",
                            on ? Theme.Btn : Theme.BtnPrimary)) Run("devcommands", false);
 
-            float noteRight = pill.x - 22f;
-
             // Right to left, so each note has to sit left of the ones already placed.
-            float cursor = noteRight;
+            float cursor = pill.x - 22f;
             // Each Mark returns the x its successor must end at: the note's left edge less 24px,
             // which leaves room for the 3px dot drawn 14px to its left.
             cursor = Mark(cursor, r.y + 10f, on ? "CHEATS ON" : "CHEATS OFF", on ? Theme.Good : Theme.Muted);
@@ -452,8 +450,7 @@ namespace BRATAVIK.Highseat
         private float Mark(float right, float y, string label, Color colour)
         {
             string text = Theme.Spaced(label);
-            GUIContent content = new GUIContent(text);
-            float w = Theme.Small.CalcSize(content).x;
+            float w = Theme.Small.CalcSize(new GUIContent(text)).x;
             Rect r = new Rect(right - w, y + 2f, w, 16f);
 
             GUIStyle style = new GUIStyle(Theme.Small);
@@ -1319,14 +1316,14 @@ namespace BRATAVIK.Highseat
             GUI.Label(new Rect(r.x, y + 19f, r.width - 20f, 19f), "Confirming is permanent. It also blocks achievements, which you can turn back on here.", Theme.Dim);
             y += 50f;
 
-            Rect combined = new Rect(r.x, y, 470f, 54f);
-            Theme.Fill(combined, new Color(Theme.Carve.r, Theme.Carve.g, Theme.Carve.b, 0.5f));
-            Theme.Outline(combined, new Color(Theme.StoneLit.r, Theme.StoneLit.g, Theme.StoneLit.b, 0.55f), 1f);
-            Theme.Fill(new Rect(combined.x + combined.width * 0.5f, combined.y + 10f, 1f, combined.height - 20f),
+            Rect statBox = new Rect(r.x, y, 470f, 54f);
+            Theme.Fill(statBox, new Color(Theme.Carve.r, Theme.Carve.g, Theme.Carve.b, 0.5f));
+            Theme.Outline(statBox, new Color(Theme.StoneLit.r, Theme.StoneLit.g, Theme.StoneLit.b, 0.55f), 1f);
+            Theme.Fill(new Rect(statBox.x + statBox.width * 0.5f, statBox.y + 10f, 1f, statBox.height - 20f),
                 new Color(Theme.StoneLit.r, Theme.StoneLit.g, Theme.StoneLit.b, 0.7f));
-            Stat(new Rect(combined.x + 20f, combined.y + 9f, combined.width * 0.5f - 32f, 38f),
+            Stat(new Rect(statBox.x + 20f, statBox.y + 9f, statBox.width * 0.5f - 32f, 38f),
                 "Cheats", confirmed ? "Confirmed" : "Not Confirmed", confirmed ? Theme.Good : Theme.Warn);
-            Stat(new Rect(combined.x + combined.width * 0.5f + 20f, combined.y + 9f, combined.width * 0.5f - 32f, 38f),
+            Stat(new Rect(statBox.x + statBox.width * 0.5f + 20f, statBox.y + 9f, statBox.width * 0.5f - 32f, 38f),
                 "Achievements", restored ? "Enabled" : "Blocked", restored ? Theme.Good : Theme.Muted);
             y += 70f;
 
@@ -1543,12 +1540,12 @@ namespace BRATAVIK.Highseat
 
             // The Default link sits at 452px from the row's start: 250 for the label, 190 for the
             // controls and 12 of gap.
-            float recover = row.x + 250f + 190f + 12f;
+            float defaultX = row.x + 250f + 190f + 12f;
             // Default is offered only while the value differs from the option's default.
-            if (!atDefault && TextButton(new Rect(recover, row.y + 4f, 70f, RowCtrlH), "Default", Theme.Small, TextAlign.Left))
+            if (!atDefault && TextButton(new Rect(defaultX, row.y + 4f, 70f, RowCtrlH), "Default", Theme.Small, TextAlign.Left))
                 ServerOptions.Set(o, o.DefaultValue);
 
-            float noteX = recover + 82f;
+            float noteX = defaultX + 82f;
             // Help is shown only when at least 80px remain after the Default link.
             if (row.xMax - noteX > 80f)
                 GUI.Label(new Rect(noteX, row.y, row.xMax - noteX - 6f, row.height), o.Help, Theme.Small);
@@ -1991,17 +1988,17 @@ namespace BRATAVIK.Highseat
                 _textBuffer.Remove(s.ControlName);
             }
 
-            float right2 = sx + 76f;
+            float noteX = sx + 76f;
 
             // Under 90px left, the override note and description are both left out.
-            if (row.xMax - right2 <= 90f) return;
+            if (row.xMax - noteX <= 90f) return;
 
             // An override note takes the place of the description.
             if (ModSettings.IsOverridden(s))
             {
                 Theme.Fill(new Rect(row.x, row.y + 4f, 2f, row.height - 8f), Theme.Warn);
                 GUIStyle warn = new GUIStyle(Theme.Small) { normal = { textColor = Theme.Warn } };
-                GUI.Label(new Rect(right2, row.y, row.xMax - right2 - 6f, row.height),
+                GUI.Label(new Rect(noteX, row.y, row.xMax - noteX - 6f, row.height),
                     "Server is using " + ModSettings.ActiveText(s) + ". Yours applies when it stops overriding.", warn);
                 return;
             }
@@ -2010,8 +2007,8 @@ namespace BRATAVIK.Highseat
             {
                 // Every mod writes its own line breaks into this, and a Label shows the
                 // break rather than acting on it.
-                string note = s.Description.Replace("\r", " ").Replace("\n", "  ");
-                GUI.Label(new Rect(right2, row.y, row.xMax - right2 - 6f, row.height), note, Theme.Small);
+                GUI.Label(new Rect(noteX, row.y, row.xMax - noteX - 6f, row.height),
+                    s.Description.Replace("\r", " ").Replace("\n", "  "), Theme.Small);
             }
         }
 
@@ -2134,14 +2131,14 @@ namespace BRATAVIK.Highseat
         // Commits the field that just lost focus.
         private void CommitLapsedFocus()
         {
-            string now = GUI.GetNameOfFocusedControl();
+            string focused = GUI.GetNameOfFocusedControl();
             // Does nothing while focus stays on the same control, so a value is not committed
             // while it is still being typed.
-            if (now == _lastFocused) return;
+            if (focused == _lastFocused) return;
 
             // Commit *before* forgetting the name, or the field's value is never written.
             if (!string.IsNullOrEmpty(_lastFocused)) Commit(_lastFocused);
-            _lastFocused = now;
+            _lastFocused = focused;
         }
 
         private void Commit(string controlName)
@@ -2256,8 +2253,8 @@ namespace BRATAVIK.Highseat
             object current = ModSettings.Read(s);
             string shown = current == null ? string.Empty : current.ToString();
 
-            Rect inner2 = new Rect(popup.x + 2f, popup.y + 3f, popup.width - 4f, popup.height - 6f);
-            _choiceScroll = GUI.BeginScrollView(inner2, _choiceScroll,
+            Rect listArea = new Rect(popup.x + 2f, popup.y + 3f, popup.width - 4f, popup.height - 6f);
+            _choiceScroll = GUI.BeginScrollView(listArea, _choiceScroll,
                 new Rect(0f, 0f, popup.width - 22f, s.Choices.Length * RowCtrlH), GUIStyle.none, Theme.ScrollbarV);
 
             float rowH = RowCtrlH;

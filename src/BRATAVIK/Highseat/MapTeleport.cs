@@ -23,7 +23,7 @@ namespace BRATAVIK.Highseat
 
         private static Page _page = Page.Closed;
         private static Vector2 _screen;            // GUI space (top-left origin)
-        private static Vector3 _target;
+        private static Vector3 _destination;
         private static Vector2 _scroll;
         private static readonly List<Target> _targets = new List<Target>();
 
@@ -45,7 +45,7 @@ namespace BRATAVIK.Highseat
             // bottom, so y is flipped here; the world point is captured now and the menu never
             // re-reads the map.
             _screen = new Vector2(pointer.x, Screen.height - pointer.y);
-            _target = world;
+            _destination = world;
             _scroll = Vector2.zero;
         }
 
@@ -86,7 +86,7 @@ namespace BRATAVIK.Highseat
             float y = win.y + 6f;
             if (Item(new Rect(win.x + 5f, y, 200f, 30f), "Teleport Here"))
             {
-                TeleportSelf(_target);
+                TeleportSelf(_destination);
                 Close();
                 return;
             }
@@ -127,7 +127,7 @@ namespace BRATAVIK.Highseat
                 Target t = _targets[i];
                 if (Item(new Rect(0f, i * 28f, viewport.width - 16f, 28f), t.Name))
                 {
-                    Send(t.Id, _target);
+                    Send(t.Id, _destination);
                     Close();
                     // Leaves the loop after a send so one click never sends twice; EndScrollView
                     // still runs so the GUI scroll group stays balanced.

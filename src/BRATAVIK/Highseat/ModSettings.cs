@@ -366,7 +366,7 @@ namespace BRATAVIK.Highseat
 
                 // Example: "Armor preset" with "Custom armors" in the same section scores 1,
                 // because "armor" matches "armors" once the plural is dropped.
-                string[] stem = setting.Key.Split(' ');
+                string[] ownWords = setting.Key.Split(' ');
                 ModSetting companion = null;
                 int bestScore = 0;
                 foreach (ModSetting other in mod.Settings)
@@ -388,7 +388,7 @@ namespace BRATAVIK.Highseat
                     int score = 0;
                     foreach (string word in stemOfOther.Split(' '))
                     {
-                        foreach (string own in stem)
+                        foreach (string own in ownWords)
                         {
                             if (word.Length > 0 && SameWord(word, own))
                             {

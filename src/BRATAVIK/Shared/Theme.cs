@@ -432,8 +432,8 @@ namespace BRATAVIK.Shared
             float u = x / (float)size, v = y / (float)size;
             // Sampling at u-1 and v-1 and lerping by u and v makes the left edge match the right
             // and the bottom match the top, so the tile repeats without a seam.
-            float FBM(float px, float py) { return Mathf.PerlinNoise(px * freq, py * freq); }
-            float a = FBM(u, v), b = FBM(u - 1f, v), c = FBM(u, v - 1f), d = FBM(u - 1f, v - 1f);
+            float Noise(float px, float py) { return Mathf.PerlinNoise(px * freq, py * freq); }
+            float a = Noise(u, v), b = Noise(u - 1f, v), c = Noise(u, v - 1f), d = Noise(u - 1f, v - 1f);
             return Mathf.Lerp(Mathf.Lerp(a, b, u), Mathf.Lerp(c, d, u), v);
         }
     }
