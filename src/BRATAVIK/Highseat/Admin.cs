@@ -55,13 +55,12 @@ namespace BRATAVIK.Highseat
         {
             try
             {
-                var me = UserInfo.GetLocalUser();
-                string id = me.UserId.ToString();
+                string id = UserInfo.GetLocalUser().UserId.ToString();
                 if (string.IsNullOrEmpty(id))
                     return "Your platform user id is not available yet. Still connecting?";
 
-                var list = znet.GetAdminList();
-                if (list == null || list.Count == 0)
+                var admins = znet.GetAdminList();
+                if (admins == null || admins.Count == 0)
                     return "No admin list arrived from the server. Either adminlist.txt is " +
                            "empty, in which case add this line and restart the server:\n    " +
                            id + "\nor the list was sent and lost in transit. Highseat logs " +
@@ -74,7 +73,7 @@ namespace BRATAVIK.Highseat
                 // has no underscore, the whole id is used and this match just repeats a plain
                 // listing.
                 string bare = underscore >= 0 ? id.Substring(underscore + 1) : id;
-                foreach (var entry in list)
+                foreach (var entry in admins)
                 {
                     if (entry != null && entry.Trim() == bare)
                         return "adminlist.txt has your id WITHOUT its platform prefix, which Valheim " +

@@ -384,10 +384,10 @@ namespace BRATAVIK.Highseat
                            ((_playersOpen && _tab == Tab.Server) ||
                             (_tab == Tab.Mods && (_choiceFor != null || _editFor != null)) ||
                             ((_skillOpen || _noCostOpen) && _tab == Tab.Player));
-            bool prev = GUI.enabled;
+            bool wasEnabled = GUI.enabled;
             // Restored right after the tab body, so the popups drawn afterwards stay clickable
             // while the tab beneath them is disabled.
-            GUI.enabled = prev && !overlay;
+            GUI.enabled = wasEnabled && !overlay;
 
             // An open extension tab replaces the built-in one; _tab keeps its value underneath so
             // leaving the extension returns to it.
@@ -401,7 +401,7 @@ namespace BRATAVIK.Highseat
             }
             // Restored before the log and popups draw, so those are enabled even while an overlay
             // disables the tab body.
-            GUI.enabled = prev;
+            GUI.enabled = wasEnabled;
 
             // The fade colour is undone here, so the log, popups and footer never fade.
             GUI.color = savedColour;
@@ -469,9 +469,9 @@ namespace BRATAVIK.Highseat
             Theme.Groove(new Rect(r.x, r.yMax - 2f, r.width, 2f));
 
             // The Log tab is a fixed 96px (CellMin) at the right edge.
-            const float tabW = CellMin;
+            const float logTabW = CellMin;
             // Extension tabs must end 12px short of where the Log tab begins.
-            float strayEnd = r.xMax - tabW - 12f;
+            float strayEnd = r.xMax - logTabW - 12f;
             float x = r.x;
             // Flexible-width: each tab's slot and click rect are its measured label plus
             // padding, so a long caption widens its own tab instead of running through
@@ -504,7 +504,7 @@ namespace BRATAVIK.Highseat
                     SelectExtension(stray);
             }
 
-            Rect logTab = new Rect(r.xMax - tabW, r.y, tabW, r.height);
+            Rect logTab = new Rect(r.xMax - logTabW, r.y, logTabW, r.height);
             // Log stays its own width: it is a utility in its own zone at the right edge.
             if (_showLog) Theme.Fill(new Rect(logTab.x, logTab.yMax - 2f, logTab.width, 2f), Theme.BrassHi);
             if (GUI.Button(logTab, Theme.Spaced("Log"), _showLog ? Theme.TabOn : Theme.TabOff))
@@ -886,13 +886,13 @@ namespace BRATAVIK.Highseat
         private void DrawLog(Rect r)
         {
             Theme.Fill(new Rect(r.x, r.y, 1f, r.height), new Color(Theme.Brass.r, Theme.Brass.g, Theme.Brass.b, 0.35f));
-            Rect rule = new Rect(r.x + 16f, r.y, r.width - 16f, r.height);
+            Rect content = new Rect(r.x + 16f, r.y, r.width - 16f, r.height);
             string title = Theme.Spaced("Log");
             float titleW = Theme.Heading.CalcSize(new GUIContent(title)).x;
-            GUI.Label(new Rect(rule.x, rule.y, titleW + 10f, 18f), title, Theme.Heading);
-            Theme.Hairline(new Rect(rule.x + titleW + 14f, rule.y + 9f, rule.width - titleW - 20f, 1f), 0.28f);
+            GUI.Label(new Rect(content.x, content.y, titleW + 10f, 18f), title, Theme.Heading);
+            Theme.Hairline(new Rect(content.x + titleW + 14f, content.y + 9f, content.width - titleW - 20f, 1f), 0.28f);
 
-            Rect box = new Rect(rule.x, rule.y + RowCtrlH, rule.width - 6f, rule.height - RowCtrlH - 80f);
+            Rect box = new Rect(content.x, content.y + RowCtrlH, content.width - 6f, content.height - RowCtrlH - 80f);
             Theme.Fill(box, new Color(Theme.Carve.r, Theme.Carve.g, Theme.Carve.b, 0.55f));
             Theme.Outline(box, new Color(Theme.StoneLit.r, Theme.StoneLit.g, Theme.StoneLit.b, 0.6f), 1f);
 
@@ -918,26 +918,26 @@ namespace BRATAVIK.Highseat
                 new Rect(0f, 0f, inner.width - 14f, Mathf.Max(height, inner.height)),
                 GUIStyle.none, Theme.ScrollbarV);
 
-            float yy = 0f;
+            float y = 0f;
             for (int i = 0; i < lines.Count; i++)
             {
                 string line = lines[i];
-                float th = Theme.MonoDim.CalcHeight(new GUIContent(line), inner.width - 14f) + 2f;
+                float lineH = Theme.MonoDim.CalcHeight(new GUIContent(line), inner.width - 14f) + 2f;
                 // Typed lines read in brass, results read dim, so this reads as a console
                 // at a glance instead of one undifferentiated column.
                 GUIStyle style = new GUIStyle(line.StartsWith("> ") ? Theme.MonoEcho : i == lines.Count - 1 ? Theme.Mono : Theme.MonoDim)
                 { wordWrap = true, alignment = TextAnchor.UpperLeft };
-                GUI.Label(new Rect(0f, yy, inner.width - 14f, th), line, style);
-                yy += th;
+                GUI.Label(new Rect(0f, y, inner.width - 14f, lineH), line, style);
+                y += lineH;
             }
 
             GUI.EndScrollView();
 
-            DrawCommandLine(new Rect(rule.x, box.yMax + 10f, rule.width - 6f, 30f));
+            DrawCommandLine(new Rect(content.x, box.yMax + 10f, content.width - 6f, 30f));
 
             // Clearing empties the shared mirror, which also blanks the footer status that reads
             // from it.
-            if (GUI.Button(new Rect(rule.x, r.yMax - Btn.H, CellMin, RowCtrlH), "Clear", Theme.BtnSmall))
+            if (GUI.Button(new Rect(content.x, r.yMax - Btn.H, CellMin, RowCtrlH), "Clear", Theme.BtnSmall))
                 ConsoleMirror.Clear();
         }
 
@@ -979,7 +979,7 @@ namespace BRATAVIK.Highseat
             GUI.Label(new Rect(r.x + 8f, r.y, 16f, r.height), ">", Theme.MonoEcho);
 
             GUI.SetNextControlName(CmdControl);
-            string next = GUI.TextField(new Rect(r.x + 22f, r.y, r.width - 30f, r.height), _cmd, Theme.Console_);
+            string next = GUI.TextField(new Rect(r.x + 22f, r.y, r.width - 30f, r.height), _cmd, Theme.CommandLine);
             // Any edit by hand restarts Tab completion from the new text.
             if (next != _cmd) { _cmd = next; _tabStem = null; }
 
@@ -1470,21 +1470,21 @@ namespace BRATAVIK.Highseat
             _optionScroll = GUI.BeginScrollView(area, _optionScroll,
                 new Rect(0f, 0f, width, Mathf.Max(height + 8f, area.height)), GUIStyle.none, Theme.ScrollbarV);
 
-            float yy = 0f;
+            float y = 0f;
             string lastGroup = null;
             foreach (ServerOption o in options)
             {
                 if (o.Group != lastGroup)
                 {
                     lastGroup = o.Group;
-                    GUI.Label(new Rect(0f, yy + 10f, 340f, 18f), Theme.Spaced(lastGroup), Theme.Heading);
+                    GUI.Label(new Rect(0f, y + 10f, 340f, 18f), Theme.Spaced(lastGroup), Theme.Heading);
                     float groupW = Theme.Heading.CalcSize(new GUIContent(Theme.Spaced(lastGroup))).x;
-                    Theme.Hairline(new Rect(groupW + 14f, yy + 19f, width - groupW - 14f, 1f), 0.28f);
-                    yy += SettingRowH;
+                    Theme.Hairline(new Rect(groupW + 14f, y + 19f, width - groupW - 14f, 1f), 0.28f);
+                    y += SettingRowH;
                 }
 
-                DrawOptionRow(new Rect(0f, yy, width, SettingRowH), o);
-                yy += SettingRowH;
+                DrawOptionRow(new Rect(0f, y, width, SettingRowH), o);
+                y += SettingRowH;
             }
 
             GUI.EndScrollView();
@@ -2225,7 +2225,7 @@ namespace BRATAVIK.Highseat
 
             // Open upward when the choices will not fit below the button and there is
             // more room above.
-            float defaultHeight = Mathf.Min(260f, s.Choices.Length * RowCtrlH + 6f);
+            float fullHeight = Mathf.Min(260f, s.Choices.Length * RowCtrlH + 6f);
             float belowSpace = inner.yMax - _choiceBtnRect.yMax - 4f;
             float aboveSpace = _choiceBtnRect.y - inner.y - 4f;
 
@@ -2233,14 +2233,14 @@ namespace BRATAVIK.Highseat
             float top;
             // Below when it fits, or when there is at least as much room below as above; otherwise
             // above. Either way it is never under 60px tall.
-            if (defaultHeight <= belowSpace || belowSpace >= aboveSpace)
+            if (fullHeight <= belowSpace || belowSpace >= aboveSpace)
             {
-                height = Mathf.Min(defaultHeight, Mathf.Max(60f, belowSpace));
+                height = Mathf.Min(fullHeight, Mathf.Max(60f, belowSpace));
                 top = _choiceBtnRect.yMax + 2f;
             }
             else
             {
-                height = Mathf.Min(defaultHeight, Mathf.Max(60f, aboveSpace));
+                height = Mathf.Min(fullHeight, Mathf.Max(60f, aboveSpace));
                 top = _choiceBtnRect.y - height - 2f;
             }
 
@@ -2257,10 +2257,9 @@ namespace BRATAVIK.Highseat
             _choiceScroll = GUI.BeginScrollView(listArea, _choiceScroll,
                 new Rect(0f, 0f, popup.width - 22f, s.Choices.Length * RowCtrlH), GUIStyle.none, Theme.ScrollbarV);
 
-            float rowH = RowCtrlH;
             for (int i = 0; i < s.Choices.Length; i++)
             {
-                Rect row = new Rect(0f, i * rowH, popup.width - 22f, rowH);
+                Rect row = new Rect(0f, i * RowCtrlH, popup.width - 22f, RowCtrlH);
                 // A choice is marked current by comparing it with the setting's ToString().
                 bool here = s.Choices[i] == shown;
                 if (GUI.Button(row, s.Choices[i], here ? Theme.LinkOn : Theme.Row))

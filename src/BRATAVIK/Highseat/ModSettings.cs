@@ -125,8 +125,8 @@ namespace BRATAVIK.Highseat
                     // sit together, for example "Build/Range" before "Combat/Damage".
                     mod.Settings.Sort(delegate (ModSetting a, ModSetting b)
                     {
-                        int section = StringComparer.OrdinalIgnoreCase.Compare(a.Section, b.Section);
-                        return section != 0 ? section : StringComparer.OrdinalIgnoreCase.Compare(a.Key, b.Key);
+                        int bySection = StringComparer.OrdinalIgnoreCase.Compare(a.Section, b.Section);
+                        return bySection != 0 ? bySection : StringComparer.OrdinalIgnoreCase.Compare(a.Key, b.Key);
                     });
                     // Companion links need the final sorted list, and DetectOwner needs the
                     // settings filled in, so both come after the sort.
@@ -203,11 +203,11 @@ namespace BRATAVIK.Highseat
             }
             else
             {
-                string[] list;
-                if (acceptable != null && TryReadList(acceptable, out list))
+                string[] choices;
+                if (acceptable != null && TryReadList(acceptable, out choices))
                 {
                     setting.Kind = EditorKind.Choice;
-                    setting.Choices = list;
+                    setting.Choices = choices;
                 }
                 else if (IsNumeric(type))
                 {
@@ -277,8 +277,8 @@ namespace BRATAVIK.Highseat
 
                     // Tags are read by member name, so any tag object with a public IsAdminOnly
                     // bool counts, with no reference to the library that defines it.
-                    object flag = ReadMember(tag, "IsAdminOnly");
-                    if (flag is bool && (bool)flag)
+                    object adminOnly = ReadMember(tag, "IsAdminOnly");
+                    if (adminOnly is bool && (bool)adminOnly)
                     {
                         return ConfigOwner.JotunnAdmin;
                     }

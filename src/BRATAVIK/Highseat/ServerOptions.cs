@@ -150,20 +150,20 @@ namespace BRATAVIK.Highseat
         {
             // Clamping happens before the comparison with Live, so 1200 on a percent option is
             // stored as 1000; if the world already holds 1000, the edit is dropped.
-            int v = option.Kind == OptionKind.Toggle
+            int clamped = option.Kind == OptionKind.Toggle
                 ? (value != 0 ? 1 : 0)
                 : Math.Max(option.Min, Math.Min(option.Max, value));
 
             // Without a world, Live returns the default, so setting an option to its default
             // offline leaves no pending edit.
-            if (v == Live(option))
+            if (clamped == Live(option))
             {
                 _pending.Remove(option.Key);
                 return;
             }
             // Pending edits are keyed by GlobalKeys, so a second edit to the same option
             // overwrites the first.
-            _pending[option.Key] = v;
+            _pending[option.Key] = clamped;
         }
 
         public static bool IsEdited(ServerOption option)

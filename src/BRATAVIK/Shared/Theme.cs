@@ -40,7 +40,7 @@ namespace BRATAVIK.Shared
         public static GUIStyle Wordmark, Title, Lead;
         public static GUIStyle TabOn, TabOff;
         public static GUIStyle Heading, Body, BodyHi, Dim, Small, SmallRight, Mono, MonoDim, MonoEcho;
-        public static GUIStyle Search, Field, FieldText, FieldArea, Console_;
+        public static GUIStyle Search, Field, FieldText, FieldArea, CommandLine;
         public static GUIStyle Link, LinkOn, Chip, ChipOn, Row, Action, ActionKey, Danger, Btn, BtnOn, BtnPrimary,
                                BtnDanger, BtnSmall, BtnSmallOn, DropItem;
         public static GUIStyle TileName, TileNameHot, Glyph;
@@ -94,16 +94,16 @@ namespace BRATAVIK.Shared
 
             Btn        = Plate(34, 4, Hex("1B1F25"), Hex("272D35"), Hex("3B434E"), Hex("262D36"), Hex("39424E"), Hex("6E5F3A"), Hex("14171C"), Hex("1B2027"), Brass, Text, 13);
             BtnOn      = Plate(34, 4, Hex("312B18"), Hex("43391F"), Brass,        Hex("3B3320"), Hex("4E4227"), BrassHi,        Hex("2A2515"), Hex("352E1A"), BrassHi, BrassHi, 13);
-            BtnPrimary = Plate(34, 4, Hex("A8873A"), Hex("D0A63A"), Hex("F2D9A0"), Hex("C09A38"), Hex("EBC97A"), Hex("F7E6BE"), Hex("8A6E2C"), Hex("A8873A"), Hex("F2D9A0"), Hex("151003"), 13);
+            BtnPrimary = Plate(34, 4, Hex("A8873A"), Hex("D0A63A"), BrassHi, Hex("C09A38"), Hex("EBC97A"), Hex("F7E6BE"), Hex("8A6E2C"), Hex("A8873A"), BrassHi, Hex("151003"), 13);
             BtnPrimary.fontStyle = FontStyle.Bold;
-            BtnDanger  = Plate(34, 4, Hex("5A2621"), Hex("7A332C"), Hex("A8453A"), Hex("7A332C"), Hex("9C4239"), Hex("DD6A57"), Hex("431B17"), Hex("5A2621"), Hex("DD6A57"), Hex("F3C8C0"), 13);
+            BtnDanger  = Plate(34, 4, Hex("5A2621"), Hex("7A332C"), Hex("A8453A"), Hex("7A332C"), Hex("9C4239"), Bad, Hex("431B17"), Hex("5A2621"), Bad, Hex("F3C8C0"), 13);
             BtnDanger.fontStyle = FontStyle.Bold;
             BtnSmall   = Plate(26, 3, Hex("1B1F25"), Hex("272D35"), Hex("3B434E"), Hex("262D36"), Hex("39424E"), Hex("6E5F3A"), Hex("14171C"), Hex("1B2027"), Brass, Text, 12);
             BtnSmallOn = Plate(26, 3, Hex("312B18"), Hex("43391F"), Brass,        Hex("3B3320"), Hex("4E4227"), BrassHi,        Hex("2A2515"), Hex("352E1A"), BrassHi, TextHi, 12);
 
             DropItem = Ghost(28f, 13, FontStyle.Normal, Text, BrassHi);  DropItem.alignment = TextAnchor.MiddleLeft; DropItem.padding = new RectOffset(12, 12, 0, 0);
 
-            // Field, FieldText, FieldArea and Console_ copy Search, so their backgrounds and text
+            // Field, FieldText, FieldArea and CommandLine copy Search, so their backgrounds and text
             // colours follow it unless they are overridden below.
             Search = new GUIStyle(GUI.skin.textField)
             {
@@ -118,18 +118,18 @@ namespace BRATAVIK.Shared
             // A fixedHeight of 0 lets the style size itself to its content, which the multi-line
             // area and the composer need.
             FieldArea = new GUIStyle(Search) { fontSize = 13, fixedHeight = 0f, alignment = TextAnchor.UpperLeft, padding = new RectOffset(10, 10, 8, 8), wordWrap = true };
-            Console_ = new GUIStyle(Search)
+            CommandLine = new GUIStyle(Search)
             {
                 fontSize = 13, fixedHeight = 0f, alignment = TextAnchor.MiddleLeft, padding = new RectOffset(4, 4, 0, 0),
             };
             // A composer with no backdrop of its own: the slat behind supplies it.
-            Console_.normal.textColor = TextHi;
-            Console_.focused.textColor = TextHi;
-            Console_.hover.textColor = TextHi;
-            var none = Solid(new Color(0, 0, 0, 0));
+            CommandLine.normal.textColor = TextHi;
+            CommandLine.focused.textColor = TextHi;
+            CommandLine.hover.textColor = TextHi;
+            var clear = Solid(Color.clear);
             // All four states share one transparent texture. The hover and focus fills inherited
             // from Search would otherwise show through.
-            Console_.normal.background = Console_.focused.background = Console_.hover.background = Console_.active.background = none;
+            CommandLine.normal.background = CommandLine.focused.background = CommandLine.hover.background = CommandLine.active.background = clear;
 
             TileName    = Label(11, FontStyle.Normal, Text);  TileName.alignment = TextAnchor.UpperCenter; TileName.wordWrap = true; TileName.clipping = TextClipping.Clip;
             TileNameHot = Label(11, FontStyle.Bold, TextHi);  TileNameHot.alignment = TextAnchor.UpperCenter; TileNameHot.wordWrap = true; TileNameHot.clipping = TextClipping.Clip;
@@ -172,7 +172,7 @@ namespace BRATAVIK.Shared
             GUI.color = prev;
             FillFade(new Rect(r.x, r.y, r.width, 34f), Carve, 0.6f, true);
             FillFade(new Rect(r.x, r.yMax - 34f, r.width, 34f), Carve, 0.6f, false);
-            Outline(r, Hex("000000"), 1f);
+            Outline(r, Color.black, 1f);
             // This is a bevel: light lines on the top and left, dark lines on the bottom and
             // right, all inside the black outline.
             Fill(new Rect(r.x + 1f, r.y + 1f, r.width - 2f, 1f), new Color(StoneLit.r, StoneLit.g, StoneLit.b, 0.9f));
@@ -284,15 +284,15 @@ namespace BRATAVIK.Shared
 
         static GUIStyle Ghost(float h, int size, FontStyle style, Color normal, Color hover)
         {
-            var tx = Solid(new Color(0, 0, 0, 0));
+            var clear = Solid(Color.clear);
             return new GUIStyle(GUI.skin.button)
             {
-                normal = { background = tx, textColor = normal },
-                hover = { background = tx, textColor = hover },
-                active = { background = tx, textColor = hover },
-                onNormal = { background = tx, textColor = hover },
-                onHover = { background = tx, textColor = hover },
-                onActive = { background = tx, textColor = hover },
+                normal = { background = clear, textColor = normal },
+                hover = { background = clear, textColor = hover },
+                active = { background = clear, textColor = hover },
+                onNormal = { background = clear, textColor = hover },
+                onHover = { background = clear, textColor = hover },
+                onActive = { background = clear, textColor = hover },
                 border = new RectOffset(0, 0, 0, 0),
                 padding = new RectOffset(8, 8, 0, 0),
                 margin = new RectOffset(0, 0, 0, 0),
@@ -345,7 +345,7 @@ namespace BRATAVIK.Shared
                     // The coverage is an antialiased alpha. A pixel centre on the edge (dist 0)
                     // gets 0.5, and anything more than half a pixel outside is transparent.
                     float cover = Mathf.Clamp01(0.5f - dist);
-                    if (cover <= 0f) { t.SetPixel(x, y, new Color(0, 0, 0, 0)); continue; }
+                    if (cover <= 0f) { t.SetPixel(x, y, Color.clear); continue; }
                     // The rim: a one-pixel inset lip in the edge colour.
                     float rim = Mathf.Clamp01(0.5f - (dist + 1.15f));
                     Color rgb = Color.Lerp(edge, c, rim);
