@@ -50,15 +50,15 @@ namespace HighSeat
         /// </summary>
         private static string Unique(ZNet net, ZNet.CrossNetworkUserInfo user)
         {
-            List<ZNet.CrossNetworkUserInfo> list = ZNet.m_world.m_playerHistory;
-            HistoryIndex.Sync(list);
+            List<ZNet.CrossNetworkUserInfo> history = ZNet.m_world.m_playerHistory;
+            HistoryIndex.Sync(history);
             // Position starts at 1, so the first holder of a name is #1.
             Tally tally = new Tally { Position = 1 };
             // The chain visits the history entries with this exact name, in list order.
             for (int i = HistoryIndex.FirstNamed(user.m_displayName); i >= 0;
                 i = HistoryIndex.NextNamed(i))
             {
-                tally.Count(list[i].m_id, user.m_id);
+                tally.Count(history[i].m_id, user.m_id);
             }
             if (!tally.Found)
             {

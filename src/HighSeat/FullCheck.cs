@@ -71,12 +71,12 @@ namespace HighSeat
                 // _cursor persists, so each call resumes after the last peer checked. With no
                 // peers the loop does not run, so there is no modulo by zero.
                 _cursor = (_cursor + 1) % peers.Count;
-                var peer = peers[_cursor];
+                var ps = peers[_cursor];
                 // Skips players with no area, one checked within the last 8 seconds, or one still
                 // draining a backlog.
-                if (!peer.HasArea || now - peer.LastFullCheck < NetSeconds || Backlog.Left(peer) > 0) continue;
-                peer.LastFullCheck = now;
-                QueueArea(peer);
+                if (!ps.HasArea || now - ps.LastFullCheck < NetSeconds || Backlog.Left(ps) > 0) continue;
+                ps.LastFullCheck = now;
+                QueueArea(ps);
                 return;
             }
         }

@@ -180,14 +180,14 @@ namespace HighSeat
                 return false;
             }
             // A full entry replaces a holder that is already counted, hence the subtraction.
-            long entry = Size(history[place]) - HolderBytes;
-            if (bytes + entry > MaxBytes)
+            long extra = Size(history[place]) - HolderBytes;
+            if (bytes + extra > MaxBytes)
             {
                 return false;
             }
             InFull.Add(place);
             Full.Add(place);
-            bytes += entry;
+            bytes += extra;
             return true;
         }
 
@@ -498,9 +498,9 @@ namespace HighSeat
                 }
             }
             Held.Clear();
-            foreach (var held in Kept)
+            foreach (var kept in Kept)
             {
-                Held[held.Key] = held.Value;
+                Held[kept.Key] = kept.Value;
             }
         }
     }

@@ -33,7 +33,7 @@ namespace HighSeat
         /// <summary>
         /// Out-of-range sectors have no watchers.
         /// </summary>
-        public static List<Watch> At(uint sector) => sector >= _bySector.Length ? null : _bySector[(int)sector];
+        public static List<Watch> At(uint sector) => sector >= _bySector.Length ? null : _bySector[sector];
 
         /// <summary>Keep a player's zone stamps and the watch lists in step with their area.</summary>
         public static void Update(ZDOMan man,PeerSync ps)
@@ -111,7 +111,7 @@ namespace HighSeat
         {
             uint sector = ZoneSystem.SectorToIndex(x, y).Sector;
             if (sector == 0 || sector >= _bySector.Length) return;
-            var watchers = _bySector[(int)sector];
+            var watchers = _bySector[sector];
             int at = watchers == null ? -1 : IndexOf(watchers, ps);
 
             if (level == AreaShape.Out) { Unwatch(sector, watchers, at); return; }
@@ -124,12 +124,12 @@ namespace HighSeat
         /// <summary>Put a watcher into a sector's list, whose peer is confirmed absent by the IndexOf in Set.</summary>
         private static void AddWatch(uint sector,Watch watch)
         {
-            var watchers = _bySector[(int)sector];
+            var watchers = _bySector[sector];
             if (watchers == null)
             {
                 // Lists come from the spare pool when one is free.
                 watchers = Spare.Count > 0 ? Spare.Pop() : new List<Watch>();
-                _bySector[(int)sector] = watchers;
+                _bySector[sector] = watchers;
             }
             watchers.Add(watch);
         }
@@ -142,7 +142,7 @@ namespace HighSeat
             list[at] = list[last];      // a sector holds few watchers
             list.RemoveAt(last);
             // An empty list is nulled so At returns null, and it goes back to the pool.
-            if (list.Count == 0) { _bySector[(int)sector] = null; Spare.Push(list); }
+            if (list.Count == 0) { _bySector[sector] = null; Spare.Push(list); }
         }
 
         private static int IndexOf(List<Watch> list,PeerSync ps)

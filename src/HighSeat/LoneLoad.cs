@@ -134,16 +134,16 @@ internal static class LoneLoad
     // box's eight corners; height is ignored.
     private static float Reach(Bounds box, Matrix4x4 toRoot)
     {
-        float reach = 0;
+        float reach2 = 0;
         for (int c = 0; c < 8; c++)
         {
             // The three low bits of c choose the sign on each axis, which gives all eight corners.
             var sign = new Vector3((c & 1) == 0 ? -1 : 1, (c & 2) == 0 ? -1 : 1, (c & 4) == 0 ? -1 : 1);
             Vector3 p = toRoot.MultiplyPoint3x4(box.center + Vector3.Scale(box.extents, sign));
             // Squared distances are compared, and a single square root is taken at the end.
-            reach = Mathf.Max(reach, p.x * p.x + p.z * p.z);
+            reach2 = Mathf.Max(reach2, p.x * p.x + p.z * p.z);
         }
-        return Mathf.Sqrt(reach);
+        return Mathf.Sqrt(reach2);
     }
 
     // The collider's bounds in its own frame; empty for anything unknown.

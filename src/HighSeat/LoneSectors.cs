@@ -116,8 +116,8 @@ internal static class LoneSectors
         cache.BuiltAt = now;
 
         // A sector with no objects has a null list and builds empty.
-        List<ZDO> list = ZDOMan.instance.m_objectsBySector[(int)index];
-        if (list != null) foreach (ZDO zdo in list) Sort(zdo, cache);
+        List<ZDO> members = ZDOMan.instance.m_objectsBySector[index];
+        if (members != null) foreach (ZDO zdo in members) Sort(zdo, cache);
     }
 
     private static void Sort(ZDO zdo, Cache cache)

@@ -212,7 +212,7 @@ namespace HighSeat
         /// Indexed by Part; each starts non-null so a part stays off if Check stops early, and null
         /// after Check means only live patches decide.
         /// </summary>
-        private static readonly string[] Code = new string[5]
+        private static readonly string[] Fixed = new string[5]
         {
             NoCode, NoCode, NoCode, NoCode, NoCode,
         };
@@ -234,7 +234,7 @@ namespace HighSeat
             Check();
             // Live patches are looked up on every call, since other patches may be applied after
             // the first check.
-            return Code[(int)part] ?? Patched(part);
+            return Fixed[(int)part] ?? Patched(part);
         }
 
         private static string Patched(ListGate.Part part)
@@ -260,7 +260,7 @@ namespace HighSeat
             {
                 return;
             }
-            // Set first so a failing check is not retried; whatever it left in Code keeps those
+            // Set first so a failing check is not retried; whatever it left in Fixed keeps those
             // parts off.
             _checked = true;
 
@@ -272,13 +272,13 @@ namespace HighSeat
                 ? null : "the runtime's lists keep no change count";
             // Precedence per part: a missing method, then the game code verdict, then a missing
             // list change count.
-            Code[(int)ListGate.Part.Rows] = Missing(_rows) ?? code;
-            Code[(int)ListGate.Part.HostNames] = Missing(_steamHost, _playFabHost) ?? code;
-            Code[(int)ListGate.Part.Names] = Missing(_names, _matches) ?? code ?? rows;
-            Code[(int)ListGate.Part.History] = Missing(_history) ?? code ?? rows ?? ids;
+            Fixed[(int)ListGate.Part.Rows] = Missing(_rows) ?? code;
+            Fixed[(int)ListGate.Part.HostNames] = Missing(_steamHost, _playFabHost) ?? code;
+            Fixed[(int)ListGate.Part.Names] = Missing(_names, _matches) ?? code ?? rows;
+            Fixed[(int)ListGate.Part.History] = Missing(_history) ?? code ?? rows ?? ids;
             // Sending also needs the receiving RPC, the history update, Piece.SetCreator and
             // PlatformUserID.TryParse.
-            Code[(int)ListGate.Part.Send] = Missing(_send, _receive, _history, _creator, _parse) ?? code ?? rows ??
+            Fixed[(int)ListGate.Part.Send] = Missing(_send, _receive, _history, _creator, _parse) ?? code ?? rows ??
                 (HistorySend.EventFound ? null : "the game's HistoricalPlayerListSent event was not found");
         }
 

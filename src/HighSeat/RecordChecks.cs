@@ -17,7 +17,7 @@ namespace HighSeat
         private const int SampleEvery = 256;
 
         // The game's own writing of a record, to compare against.
-        internal static readonly ZPackage Game = new ZPackage();
+        internal static readonly ZPackage GameRecord = new ZPackage();
         private static readonly ZPackage GameData = new ZPackage();
 
         private static MethodBase[] _methods;
@@ -63,11 +63,11 @@ namespace HighSeat
             if (!Sampled()) return true;
             Serialize(zdo);
             // The lengths must match as well as the bytes.
-            if (Game.Size() == length &&
-                RecordBytes.Same(Game.m_stream.GetBuffer(), 0, bytes, at, length)) return true;
+            if (GameRecord.Size() == length &&
+                RecordBytes.Same(GameRecord.m_stream.GetBuffer(), 0, bytes, at, length)) return true;
             _differs = true;
             Log.LogWarning("a record made without ZDO.Serialize differs from the game's (" + zdo.m_uid +
-                ", prefab " + zdo.GetPrefab() + ", " + length + " bytes against " + Game.Size() + "): records " +
+                ", prefab " + zdo.GetPrefab() + ", " + length + " bytes against " + GameRecord.Size() + "): records " +
                 "are made with ZDO.Serialize for the rest of this session");
             return false;
         }
@@ -95,18 +95,18 @@ namespace HighSeat
 
         internal static void Serialize(ZDO zdo)
         {
-            Game.Clear();
+            GameRecord.Clear();
             // The same fields in the same order as the record writer's output.
-            Game.Write(zdo.m_uid);
-            Game.Write(zdo.OwnerRevision);
-            Game.Write(zdo.DataRevision);
-            Game.Write(zdo.GetOwner());
-            Game.Write(zdo.GetPosition());
+            GameRecord.Write(zdo.m_uid);
+            GameRecord.Write(zdo.OwnerRevision);
+            GameRecord.Write(zdo.DataRevision);
+            GameRecord.Write(zdo.GetOwner());
+            GameRecord.Write(zdo.GetPosition());
             GameData.Clear();
             zdo.Serialize(GameData);
             // The data's length as a plain int, then its bytes.
-            Game.m_writer.Write(GameData.Size());
-            Game.m_writer.Write(GameData.m_stream.GetBuffer(), 0, GameData.Size());
+            GameRecord.m_writer.Write(GameData.Size());
+            GameRecord.m_writer.Write(GameData.m_stream.GetBuffer(), 0, GameData.Size());
         }
 
         /// What the writer copies: any patch from any mod puts it on one side

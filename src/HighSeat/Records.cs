@@ -73,7 +73,7 @@ namespace HighSeat
                 Buffer.Size = start;
                 // The record as the game's own code writes it.
                 RecordChecks.Serialize(zdo);
-                Buffer.Run(RecordChecks.Game.m_stream.GetBuffer(), 0, RecordChecks.Game.Size());
+                Buffer.Run(RecordChecks.GameRecord.m_stream.GetBuffer(), 0, RecordChecks.GameRecord.Size());
             }
             span = new Span
             {

@@ -27,7 +27,7 @@ internal static class RouteBroadcast
     }
 
     private static bool ServerBroadcast(ZRoutedRpc router, ZRoutedRpc.RoutedRPCData data)
-        => data != null && router.m_server && data.m_targetPeerID == 0 && NetGate.Broadcast;
+        => data != null && router.m_server && data.m_targetPeerID == ZRoutedRpc.Everybody && NetGate.Broadcast;
 
     // Serializes the call once after the header, then writes its length into the slot the
     // header left for it.
@@ -35,7 +35,7 @@ internal static class RouteBroadcast
     {
         try
         {
-            // Worked example: the 4-byte hash puts the slot at 4; a 100-byte package then gets 100
+            // For example, the 4-byte hash puts the slot at 4; a 100-byte package then gets 100
             // - 4 - 4 = 92 as the length.
             int at = Head();
             data.Serialize(Pkg);

@@ -142,9 +142,9 @@ internal static class SharedRule
             if (InCompany[i]) FullSectors.MarkAround(NearPlayers.ZoneOf(i), FullSectors.CompanyReach, _now);
     }
 
-    // A player is in the company when another player stands within `company`
+    // A player is in the company when another player stands within `companyZones`
     // zones of them.
-    private static void FindCompany(int company)
+    private static void FindCompany(int companyZones)
     {
         InCompany.Clear();
         // One flag per player, in snapshot order.
@@ -153,7 +153,7 @@ internal static class SharedRule
         // Each pair is compared once, and both members join on a match.
         for (int i = 0; i < NearPlayers.Count; i++)
             for (int j = i + 1; j < NearPlayers.Count; j++)
-                if (Apart(NearPlayers.ZoneOf(i), NearPlayers.ZoneOf(j)) <= company)
+                if (Apart(NearPlayers.ZoneOf(i), NearPlayers.ZoneOf(j)) <= companyZones)
                 {
                     InCompany[i] = true;
                     InCompany[j] = true;
