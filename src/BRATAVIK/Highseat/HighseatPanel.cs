@@ -125,8 +125,8 @@ namespace BRATAVIK.Highseat
 
         private bool _caretToEnd;
         // Where Tab is completing from, so a second press moves on rather than repeating.
-        private int _tabIndex;
-        private string _tabStem;
+        private int _completionIndex;
+        private string _completionStem;
 
         private enum Tab { Spawn, Player, World, Server, Mods }
 
@@ -348,7 +348,7 @@ namespace BRATAVIK.Highseat
             DrawTabs(new Rect(inner.x, tabTop, inner.width, Theme.TabH));
 
             // --- body ----------------------------------------------------------------
-            // 18 between the cheats row and the tabs, so they read as two groups.
+            // 18 between the tab strip and the body, so they read as two groups.
             float top = tabTop + Theme.TabH + 18f;
             // The footer is 44px tall; the body ends 14px above it.
             float footerH = Theme.FooterH;
@@ -981,7 +981,7 @@ namespace BRATAVIK.Highseat
             GUI.SetNextControlName(CmdControl);
             string next = GUI.TextField(new Rect(r.x + 22f, r.y, r.width - 30f, r.height), _cmd, Theme.CommandLine);
             // Any edit by hand restarts Tab completion from the new text.
-            if (next != _cmd) { _cmd = next; _tabStem = null; }
+            if (next != _cmd) { _cmd = next; _completionStem = null; }
 
             // Focus is requested after the named control exists this frame; requesting it before
             // that has no control to find.
@@ -1016,7 +1016,7 @@ namespace BRATAVIK.Highseat
                 // Every run is kept in history, repeats included, oldest first.
                 _cmdHistory.Add(typed);
                 _historyPos = -1;
-                _tabStem = null;
+                _completionStem = null;
                 _cmd = string.Empty;
                 Run(typed);
                 // Focus comes back on the next draw, so several commands can be typed in a row.
@@ -1031,7 +1031,7 @@ namespace BRATAVIK.Highseat
             // 1, 2 and then stays at 2; Down from 0 goes back to empty.
             _historyPos = Mathf.Clamp(_historyPos + direction, -1, _cmdHistory.Count - 1);
             _cmd = _historyPos < 0 ? string.Empty : _cmdHistory[_cmdHistory.Count - 1 - _historyPos];
-            _tabStem = null;
+            _completionStem = null;
             _caretToEnd = true;
         }
 
@@ -1049,25 +1049,25 @@ namespace BRATAVIK.Highseat
             // With no space yet, the command name itself is completed.
             if (split < 0)
             {
-                if (_tabStem == null)
+                if (_completionStem == null)
                 {
                     // The stem is fixed on the first press, so later presses cycle through matches
                     // of what was typed, not of the last completion.
-                    _tabStem = typed;
-                    _tabIndex = 0;
+                    _completionStem = typed;
+                    _completionIndex = 0;
                 }
 
                 List<string> names = new List<string>();
                 foreach (string name in commands.Keys)
-                    if (name.StartsWith(_tabStem, StringComparison.OrdinalIgnoreCase))
+                    if (name.StartsWith(_completionStem, StringComparison.OrdinalIgnoreCase))
                         names.Add(name);
                 if (names.Count == 0) return;
 
                 // Sorted so the cycle order is stable from press to press.
                 names.Sort(StringComparer.OrdinalIgnoreCase);
                 // The index wraps: with 3 matches, presses give 0, 1, 2, 0.
-                _cmd = names[_tabIndex % names.Count];
-                _tabIndex++;
+                _cmd = names[_completionIndex % names.Count];
+                _completionIndex++;
                 _caretToEnd = true;
                 return;
             }
@@ -1079,28 +1079,28 @@ namespace BRATAVIK.Highseat
 
             // A command's options are whatever its GetTabOptions returns on this build,
             // so they are read fresh every time rather than cached.
-            if (!commands.TryGetValue(verb, out Terminal.ConsoleCommand match) || match == null) return;
+            if (!commands.TryGetValue(verb, out Terminal.ConsoleCommand command) || command == null) return;
             List<string> options;
             // A command whose option list throws simply does not complete.
-            try { options = match.GetTabOptions(); } catch { return; }
+            try { options = command.GetTabOptions(); } catch { return; }
             if (options == null || options.Count == 0) return;
 
-            if (_tabStem == null)
+            if (_completionStem == null)
             {
-                _tabStem = partial;
-                _tabIndex = 0;
+                _completionStem = partial;
+                _completionIndex = 0;
             }
 
             List<string> matches = new List<string>();
             foreach (string option in options)
                 if (!string.IsNullOrEmpty(option) &&
-                    option.StartsWith(_tabStem, StringComparison.OrdinalIgnoreCase))
+                    option.StartsWith(_completionStem, StringComparison.OrdinalIgnoreCase))
                     matches.Add(option);
             if (matches.Count == 0) return;
 
             matches.Sort(StringComparer.OrdinalIgnoreCase);
-            _cmd = head + " " + matches[_tabIndex % matches.Count];
-            _tabIndex++;
+            _cmd = head + " " + matches[_completionIndex % matches.Count];
+            _completionIndex++;
             _caretToEnd = true;
         }
 
@@ -1273,9 +1273,8 @@ namespace BRATAVIK.Highseat
 
             if (em != null && em.m_environments != null)
             {
-                int count = em.m_environments.Count;
                 _envScroll = GUI.BeginScrollView(env, _envScroll,
-                    new Rect(0f, 0f, env.width - 16f, Mathf.Max(count * RowCtrlH, env.height)),
+                    new Rect(0f, 0f, env.width - 16f, Mathf.Max(em.m_environments.Count * RowCtrlH, env.height)),
                     GUIStyle.none, Theme.ScrollbarV);
                 float ey = 0f;
                 foreach (EnvSetup setup in em.m_environments)
@@ -1381,8 +1380,8 @@ namespace BRATAVIK.Highseat
             try
             {
                 // GetPlayerList can throw, and that is treated the same as no list.
-                var list = znet != null ? znet.GetPlayerList() : null;
-                return list == null ? -1 : list.Count;
+                var players = znet != null ? znet.GetPlayerList() : null;
+                return players == null ? -1 : players.Count;
             }
             catch
             {
@@ -1559,11 +1558,11 @@ namespace BRATAVIK.Highseat
         /// </summary>
         private void DrawNoCostOverlay(Rect inner)
         {
-            List<ZNet.PlayerInfo> list = null;
+            List<ZNet.PlayerInfo> players = null;
             try
             {
                 ZNet znet = ZNet.instance;
-                list = znet != null ? znet.GetPlayerList() : null;
+                players = znet != null ? znet.GetPlayerList() : null;
             }
             catch (Exception ex)
             {
@@ -1601,19 +1600,19 @@ namespace BRATAVIK.Highseat
 
             Rect area = new Rect(modal.x + 12f, rowY, modal.width - 24f, modal.yMax - rowY - 14f);
 
-            if (list == null || list.Count == 0)
+            if (players == null || players.Count == 0)
             {
                 GUI.Label(new Rect(area.x + 6f, area.y + 6f, 360f, 20f), "No players reported.", Theme.Dim);
                 return;
             }
 
             _noCostScroll = GUI.BeginScrollView(area, _noCostScroll,
-                new Rect(0f, 0f, area.width - 16f, Mathf.Max(list.Count * 46f, area.height)),
+                new Rect(0f, 0f, area.width - 16f, Mathf.Max(players.Count * 46f, area.height)),
                 GUIStyle.none, Theme.ScrollbarV);
 
-            for (int i = 0; i < list.Count; i++)
+            for (int i = 0; i < players.Count; i++)
             {
-                ZNet.PlayerInfo peer = list[i];
+                ZNet.PlayerInfo peer = players[i];
                 Rect row = new Rect(0f, i * 46f, area.width - 16f, 40f);
                 if (row.Contains(Event.current.mousePosition))
                     Theme.Fill(row, new Color(Theme.StoneLit.r, Theme.StoneLit.g, Theme.StoneLit.b, 0.5f));
@@ -1647,11 +1646,11 @@ namespace BRATAVIK.Highseat
 
         private void DrawPlayersOverlay(Rect inner)
         {
-            List<ZNet.PlayerInfo> list = null;
+            List<ZNet.PlayerInfo> players = null;
             try
             {
                 ZNet znet = ZNet.instance;
-                list = znet != null ? znet.GetPlayerList() : null;
+                players = znet != null ? znet.GetPlayerList() : null;
             }
             catch (Exception ex)
             {
@@ -1674,19 +1673,19 @@ namespace BRATAVIK.Highseat
 
             Rect area = new Rect(modal.x + 12f, modal.y + 68f, modal.width - 24f, modal.height - 80f);
 
-            if (list == null || list.Count == 0)
+            if (players == null || players.Count == 0)
             {
                 GUI.Label(new Rect(area.x + 6f, area.y + 6f, 320f, 20f), "No players reported.", Theme.Dim);
             }
             else
             {
                 _playerScroll = GUI.BeginScrollView(area, _playerScroll,
-                    new Rect(0f, 0f, area.width - 16f, Mathf.Max(list.Count * 46f, area.height)),
+                    new Rect(0f, 0f, area.width - 16f, Mathf.Max(players.Count * 46f, area.height)),
                     GUIStyle.none, Theme.ScrollbarV);
 
-                for (int i = 0; i < list.Count; i++)
+                for (int i = 0; i < players.Count; i++)
                 {
-                    ZNet.PlayerInfo peer = list[i];
+                    ZNet.PlayerInfo peer = players[i];
                     Rect row = new Rect(0f, i * 46f, area.width - 16f, 40f);
                     if (row.Contains(Event.current.mousePosition))
                         Theme.Fill(row, new Color(Theme.StoneLit.r, Theme.StoneLit.g, Theme.StoneLit.b, 0.5f));
