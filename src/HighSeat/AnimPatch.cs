@@ -21,7 +21,7 @@ internal static class AnimPlayers {
         // animated.
         Camera cam = ZNet.instance.IsDedicated() ? null : Utils.GetMainCamera();
         _haveCamera = cam != null;
-        _camera = _haveCamera ? cam.transform.position : Vector3.zero;
+        _cameraAt = _haveCamera ? cam.transform.position : Vector3.zero;
     }
     public static bool Near(Vector3 point, float range) {
         // Squared distances avoid a square root. A 20 m range compares against 400.
@@ -31,9 +31,9 @@ internal static class AnimPlayers {
         return false;
     }
     public static bool CameraNear(Vector3 point, float range) =>
-        _haveCamera && (_camera - point).sqrMagnitude <= range * range;
+        _haveCamera && (_cameraAt - point).sqrMagnitude <= range * range;
     private static readonly List<Vector3> Spots = new List<Vector3>();
-    private static Vector3 _camera;
+    private static Vector3 _cameraAt;
     private static bool _haveCamera;
 }
 

@@ -93,18 +93,18 @@ namespace HighSeat
 
         /// <summary>
         /// Records an entry whose list slot already holds its new state;
-        /// <paramref name="before"/> is the name it stood under.
+        /// <paramref name="oldName"/> is the name it stood under.
         /// </summary>
-        public static void Replaced(int at, string before)
+        public static void Replaced(int at, string oldName)
         {
             string name = _list[at].m_displayName;
             // ById is left as it is, because the caller replaces an entry it found by the same
             // identity.
-            if (!string.Equals(name, before))
+            if (!string.Equals(name, oldName))
             {
                 // Unlink runs first so that Next[at] is cleared before the position joins the
                 // chain of its new name.
-                Unlink(at, before);
+                Unlink(at, oldName);
                 Link(at, name);
             }
             _version = ListVersion<ZNet.CrossNetworkUserInfo>.Of(_list);

@@ -11,7 +11,7 @@ internal static class KeptPlaces
 	private static ZDOMan _world;
 	private static bool _broken;
 	private static bool _rebuild;
-	private static float _counted;
+	private static float _countedAt;
 
 	public static bool Noticing => Ready() && Settings.KeptPlaces.Value;
 
@@ -65,12 +65,12 @@ internal static class KeptPlaces
 	private static void Count(bool working)
 	{
 		float now = Time.unscaledTime;
-		bool due = now - _counted >= TrackSeconds;
+		bool due = now - _countedAt >= TrackSeconds;
 		if (due)
 		{
 			// Credit is capped at 20 seconds, so a long stall does not credit one lump.
-			BusyPlaces.Credit(Mathf.Min(now - _counted, TrackSeconds * 2f));
-			_counted = now;
+			BusyPlaces.Credit(Mathf.Min(now - _countedAt, TrackSeconds * 2f));
+			_countedAt = now;
 			DeathSpots.Expire();
 			BusyPlaces.Pick();
 		}
@@ -87,7 +87,7 @@ internal static class KeptPlaces
 		_world = world;
 		_broken = false;
 		_rebuild = false;
-		_counted = Time.unscaledTime;
+		_countedAt = Time.unscaledTime;
 		KeptCalm.Reset();
 		BusyPlaces.Reset();
 		DeathSpots.Reset();

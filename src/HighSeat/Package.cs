@@ -38,7 +38,7 @@ namespace HighSeat
         /// Builds this peer's package and sends it: the drops, then as many
         /// records as the buffer holds. What was written is remembered as
         /// told, and what is left over is taken up again on the next frame.
-        public static void Send(ZDOMan man, PeerSync ps, List<ZDO> list, int budget)
+        public static void Send(ZDOMan man, PeerSync ps, List<ZDO> toSend, int budget)
         {
             try
             {
@@ -48,7 +48,7 @@ namespace HighSeat
                 int start = Begin(deltas);
 
                 WriteDrops(ps.Peer.m_invalidSector);
-                WriteObjects(ps.Peer, list, start + budget, deltas);
+                WriteObjects(ps.Peer, toSend, start + budget, deltas);
                 WriteEnd(deltas);
 
                 // With no drops and no records there is nothing to tell, so nothing is sent and
@@ -118,10 +118,10 @@ namespace HighSeat
         /// Records go in while the buffer has room, one at a time: the first is
         /// always sent, so a record bigger than the buffer still goes on its own
         /// instead of holding the queue forever.
-        private static void WriteObjects(ZDOMan.ZDOPeer peer, List<ZDO> list, int limit, bool deltas)
+        private static void WriteObjects(ZDOMan.ZDOPeer peer, List<ZDO> toSend, int limit, bool deltas)
         {
             bool force = peer.m_forceSend.Count > 0;
-            foreach (ZDO zdo in list)
+            foreach (ZDO zdo in toSend)
             {
                 // Checked before each record, so the last one written may run past the limit by
                 // its own size.

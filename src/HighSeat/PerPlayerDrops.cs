@@ -34,7 +34,7 @@ namespace HighSeat
         }
 
         private static void Adjust(CharacterDrop drop,
-            List<KeyValuePair<GameObject, int>> list)
+            List<KeyValuePair<GameObject, int>> dropList)
         {
             // Per-player rows are found by value: an amount equal to the capped server player
             // count, whose prefab is on a one-per-player drop row.
@@ -42,10 +42,10 @@ namespace HighSeat
             // -1 means not yet counted, so players are counted at most once per call and only when
             // a row matches.
             int nearby = -1;
-            for (int i = 0; i < list.Count; ++i)
+            for (int i = 0; i < dropList.Count; ++i)
             {
-                if (list[i].Value != cappedPlayers
-                    || !OncePerPlayer(drop, list[i].Key))
+                if (dropList[i].Value != cappedPlayers
+                    || !OncePerPlayer(drop, dropList[i].Key))
                 {
                     continue;
                 }
@@ -57,7 +57,7 @@ namespace HighSeat
                         PlayersNear(drop.transform.position),
                         1, MaxAmount);
                 }
-                list[i] = new KeyValuePair<GameObject, int>(list[i].Key,
+                dropList[i] = new KeyValuePair<GameObject, int>(dropList[i].Key,
                     nearby);
             }
         }

@@ -457,13 +457,13 @@ namespace HighSeat
                 _order = new Seen[Math.Max(LastSeen.Count, _order.Length * 2)];
             }
             int count = 0;
-            foreach (var seen in LastSeen)
+            foreach (var entry in LastSeen)
             {
                 // Ids with no place in the history are left out.
-                int place = HistoryIndex.IndexOf(seen.Key);
+                int place = HistoryIndex.IndexOf(entry.Key);
                 if (place >= 0)
                 {
-                    _order[count++] = new Seen { Place = place, At = seen.Value };
+                    _order[count++] = new Seen { Place = place, At = entry.Value };
                 }
             }
             Array.Sort(_order, 0, count, ByLatest);

@@ -113,15 +113,15 @@ namespace HighSeat
         {
             try
             {
-                for (int n = 1; n <= wanted; n++)
+                for (int lane = 1; lane <= wanted; lane++)
                 {
-                    _lanes[n] = new SendPrep();
-                    _ahead[n] = new Ahead(n);
-                    _go[n - 1] = new ManualResetEventSlim(false);
-                    new Thread(Work) { IsBackground = true, Name = "HighSeat send " + n }.Start(n);
+                    _lanes[lane] = new SendPrep();
+                    _ahead[lane] = new Ahead(lane);
+                    _go[lane - 1] = new ManualResetEventSlim(false);
+                    new Thread(Work) { IsBackground = true, Name = "HighSeat send " + lane }.Start(lane);
                     // Set after each start, so a failure part way leaves the count of threads
                     // running.
-                    _workers = n;
+                    _workers = lane;
                 }
             }
             catch (Exception e)
